@@ -1,0 +1,43 @@
+using Sellalor.MaxDb.Dbm;
+using Sellalor.MaxDb.Dbm.Authentication;
+using System;
+using System.Threading.Tasks;
+using Sellalor.MaxDb.Dbm.Exceptions;
+
+internal sealed class AuthenticationHandler : IAuthenticationHandler
+{
+    private readonly AuthenticationHost _host;
+
+    public AuthenticationHandler(AuthenticationHost host)
+    {
+        this._host = host;
+    }
+
+    public async Task HandleAuthenticationAsync(
+        AuthenticationCommand authenticationCommand,
+        object context,
+        IAsyncCommandWithContextHandler<DbmCommand> nextHandler)
+    {
+        // Runs once before the loop, so retries do not reopen or reconnect.
+        this._host.checkIfOpenAndReconnectIfAutoReconnect();
+        DbmException dbmException = null;
+        // Retries for as long as the host reports a caught DbmException as handled; other
+        // exceptions pass straight out.
+        while (true)
+        {
+            try
+            {
+                await this._host.getAuthenticationHandler()
+                    .HandleAuthenticationAsync(authenticationCommand, context, nextHandler)
+                    .ConfigureAwait(false);
+                break;
+            }
+            catch (DbmException ex)
+            {
+                dbmException = ex;
+                if (!this._host.handleTransactionalError(dbmException))
+                    throw;
+            }
+        }
+    }
+}

@@ -1,0 +1,174 @@
+/// <summary>
+/// Decorator that forwards every ByteBuffer call to Inner unchanged. Subclasses override the
+/// virtual members to alter single operations.
+/// </summary>
+internal class BinaryBuffer : ByteBuffer
+{
+    /// <summary>
+    /// Protected, so only subclasses can wrap a buffer. inner is not checked, so a null fails on
+    /// first use.
+    /// </summary>
+    protected BinaryBuffer (ByteBuffer inner)
+    {
+        this.Inner = inner;
+    }
+
+    protected readonly ByteBuffer Inner;
+
+    public virtual byte[] ReadBytes (int pos, int count)
+    {
+        return Inner.ReadBytes(pos, count);
+    }
+
+    public virtual byte ReadByte (int pos)
+    {
+        return Inner.ReadByte(pos);
+    }
+
+    public virtual int GetInt16AtPos (int pos)
+    {
+        return Inner.GetInt16AtPos(pos);
+    }
+
+    public virtual int ReadInt (int pos)
+    {
+        return Inner.ReadInt(pos);
+    }
+
+    public virtual int ReadLength (int pos)
+    {
+        return Inner.ReadLength(pos);
+    }
+
+    public virtual long GetShortLongAtPos (int pos)
+    {
+        return Inner.GetShortLongAtPos(pos);
+    }
+
+    /// <summary>
+    /// GetObjectAtPos, ResetBeforeRead, GetPendingCount and GetInner are not virtual. Subclasses
+    /// cannot override them, and calls through this type always reach Inner.
+    /// </summary>
+    public ByteBuffer GetObjectAtPos (int pos)
+    {
+        return Inner.GetObjectAtPos(pos);
+    }
+
+    public virtual string GetAsciiStringAtPos (int pos, int count)
+    {
+        return Inner.GetAsciiStringAtPos(pos, count);
+    }
+
+    public virtual string FormatMessage (int pos, int lenPos, int count)
+    {
+        return Inner.FormatMessage(pos, lenPos, count);
+    }
+
+    public virtual byte[] GetDbStringBytesAtPos (int pos, int count)
+    {
+        return Inner.GetDbStringBytesAtPos(pos, count);
+    }
+
+    public virtual string ReadText (int pos, int count)
+    {
+        return Inner.ReadText(pos, count);
+    }
+
+    public virtual string ReadAsciiText (int pos, int count)
+    {
+        return Inner.ReadAsciiText(pos, count);
+    }
+
+    public virtual char GetCharAtPos (int pos)
+    {
+        return Inner.GetCharAtPos(pos);
+    }
+
+    public virtual char[] GetCharsAtPos (int pos, int count)
+    {
+        return Inner.GetCharsAtPos(pos, count);
+    }
+
+    public void ResetBeforeRead (int resetPos)
+    {
+        Inner.ResetBeforeRead(resetPos);
+    }
+
+    public virtual void WriteBuffer (byte[] bytes, int pos)
+    {
+        Inner.WriteBuffer(bytes, pos);
+    }
+
+    public virtual void ReadBytes (byte[] buffer, int pos, int count)
+    {
+        Inner.ReadBytes(buffer, pos, count);
+    }
+
+    public virtual void ReadPacketBytes (byte[] buffer, int pos, int count)
+    {
+        Inner.ReadPacketBytes(buffer, pos, count);
+    }
+
+    public virtual void WriteUTF8StringAtPos (byte[] buffer, int pos, int count)
+    {
+        Inner.WriteUTF8StringAtPos(buffer, pos, count);
+    }
+
+    public virtual void WriteChars (char[] value, int pos, int count)
+    {
+        Inner.WriteChars(value, pos, count);
+    }
+
+    public virtual void SetInt16AtPos (int nr, int pos)
+    {
+        Inner.SetInt16AtPos(nr, pos);
+    }
+
+    public virtual void SetInt32AtPos (int nr, int pos)
+    {
+        Inner.SetInt32AtPos(nr, pos);
+    }
+
+    public virtual void SetLengthAtPos (int nr, int pos)
+    {
+        Inner.SetLengthAtPos(nr, pos);
+    }
+
+    public virtual void WriteInteger64 (long nr, int pos)
+    {
+        Inner.WriteInteger64(nr, pos);
+    }
+
+    public virtual int WriteString (string value, int pos)
+    {
+        return Inner.WriteString(value, pos);
+    }
+
+    public virtual int WriteStringRange (string value, int pos, int lenPos)
+    {
+        return Inner.WriteStringRange(value, pos, lenPos);
+    }
+
+    public int GetPendingCount ()
+    {
+        return Inner.GetPendingCount();
+    }
+
+    public virtual int ReadString (string value, int pos)
+    {
+        return Inner.ReadString(value, pos);
+    }
+
+    public virtual void WriteBytes (byte[] bytes, int pos, int count)
+    {
+        Inner.WriteBytes(bytes, pos, count);
+    }
+
+    /// <summary>
+    /// Hands out the wrapped buffer; calls on it bypass any overrides in this wrapper.
+    /// </summary>
+    public ByteBuffer GetInner ()
+    {
+        return Inner;
+    }
+}

@@ -1,0 +1,15 @@
+/// <summary>
+/// Version parts of a connection, each given as a separate integer.
+/// </summary>
+internal interface ConnectionInfo
+{
+    int GetMajorVersion();
+
+    int GetMinorVersion();
+
+    int GetPatchLevel();
+
+    int GetBuildNumber();
+
+    int GetProtocolVersion();
+}

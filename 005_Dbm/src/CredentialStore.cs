@@ -1,0 +1,54 @@
+using Sellalor.MaxDb.Dbm;
+using Sellalor.MaxDb.Dbm.Authentication;
+using System.Collections.Generic;
+using System.Security.Authentication;
+using System.Threading.Tasks;
+
+/// <summary>
+/// Tries challenge-response logon first. Only an AuthenticationException falls back to a plain
+/// logon command carrying the logon data. Any other exception propagates.
+/// </summary>
+internal sealed class CredentialStore : AuthenticationHandlerBase
+{
+    private readonly IEnumerable<RequestPart> handlers;
+
+    public CredentialStore()
+      : this(CreateDefaultHandlers())
+    {
+    }
+
+    public CredentialStore(IEnumerable<RequestPart> handlers)
+      : base()
+    {
+      this.handlers = handlers;
+    }
+
+    /// <summary>
+    /// The handlers are passed to ChallengeAuthenticator in this order.
+    /// </summary>
+    public static IEnumerable<RequestPart> CreateDefaultHandlers()
+    {
+      return new EncryptedSession[3]
+      {
+        new PlainSession(),
+        new EncryptedSession(),
+        new EnvelopeCodec()
+      };
+    }
+
+    public override async Task HandleAuthenticationAsync(AuthenticationCommand command, object context, IAsyncCommandWithContextHandler<DbmCommand> handler)
+    {
+      var (userName, password) = SplitKeyAndUpperValue(command.LogonData);
+      bool failed = false;
+      try
+      {
+        await new ChallengeAuthenticator(context, handler, handlers).AuthenticateAsync(userName, password).ConfigureAwait(false);
+      }
+      catch (AuthenticationException)
+      {
+        failed = true;
+      }
+      if (failed)
+        await handler.HandleCommandAsync(new DbmCommand(command, Resources.GetString(-1216002239) + command.LogonData), context).ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,209 @@
+using System;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Text;
+
+internal class EncryptedSession : RequestPart
+{
+	private byte[] m_randomServerBytes;
+
+	private int m_Iterations;
+
+	private byte[] m_sessionKey;
+
+	protected byte[] tag;
+
+	public EncryptedSession()
+	{
+	}
+
+	public byte[] GenerateRandomKey()
+	{
+		// The random value is cached, so Serialize and EncryptText use the same bytes. The value
+		// sent to the server must match the one used in the computation.
+		if (this.m_randomServerBytes != null)
+			return this.m_randomServerBytes;
+		byte[] randomClientBytes;
+		this.m_randomServerBytes = new byte[64];
+		// Up to 10 attempts are made. The last failure is wrapped in an AuthenticationException.
+		int num1 = 10;
+		for (; ; )
+		{
+			try
+			{
+				using (RandomNumberGenerator randomNumberGenerator = RandomNumberGenerator.Create())
+				{
+					byte[] buf = this.m_randomServerBytes;
+					if (buf == null)
+					{
+						throw new AuthenticationException(Resources.GetString(-1216002996));
+					}
+					randomNumberGenerator.GetBytes(buf);
+				}
+				randomClientBytes = this.m_randomServerBytes;
+				break;
+			}
+			catch (Exception ex)
+			{
+				this.m_randomServerBytes = null;
+				num1--;
+				if (num1 <= 0)
+				{
+					throw new AuthenticationException(string.Format(Resources.GetString(-1216002968), ex.Message), ex);
+				}
+			}
+		}
+		return randomClientBytes;
+	}
+
+	private static byte[] m_getBytes(string serverChallenge, bool isUni)
+	{
+		if (!isUni)
+		{
+			return Encoding.Default.GetBytes(serverChallenge);
+		}
+		// Two bytes are allocated per char for the Unicode form.
+		BufferBase maxDbStream = new BufferBase(serverChallenge.Length * 2);
+		maxDbStream.WriteChars(serverChallenge.ToCharArray(), 0, serverChallenge.Length * 2);
+		return maxDbStream.ReadBytes(0, maxDbStream.GetLength());
+	}
+
+	protected virtual byte[] EncryptText(String serverChallenge, Boolean isUni)
+	{
+		byte[] clientChallengeDataFromString;
+		try
+		{
+			byte[] array = EncryptedSession.m_getBytes(serverChallenge, isUni);
+			CipherTransform cipherTransform = new CipherTransform();
+			byte[] sessionKey = this.m_sessionKey;
+			byte[] array2 = array;
+			byte[] generateClientRandomSalt = this.GenerateRandomKey();
+			byte[] array3 = this.tag;
+			byte[] array4 = cipherTransform.Compute(sessionKey, array2, generateClientRandomSalt, array3);
+			clientChallengeDataFromString = array4;
+		}
+		catch (Exception ex)
+		{
+			throw new AuthenticationException(string.Format(Resources.GetString(-1216003015), ex.Message), ex);
+		}
+		return clientChallengeDataFromString;
+	}
+
+	public virtual void ParseEnvelope(byte[] chapValue)
+	{
+		BufferBase buffer = new BufferBase(chapValue);
+		LengthPrefixedBuffer maxDbParser = new LengthPrefixedBuffer(buffer);
+		// The envelope must hold at least two items, the session key and then the tag.
+		if (!maxDbParser.MoveNextItem())
+		{
+			throw new AuthenticationException(string.Format(Resources.GetString(-1216003015), HexFormatter.ToHex(chapValue)));
+		}
+		this.m_sessionKey = maxDbParser.GetBuffer().ReadBytes(maxDbParser.GetPosition(), maxDbParser.GetCurrentValue());
+		if (!maxDbParser.MoveNextItem())
+		{
+			throw new AuthenticationException(string.Format(Resources.GetString(-1216003015), HexFormatter.ToHex(chapValue)));
+		}
+		this.tag = maxDbParser.GetBuffer().ReadBytes(maxDbParser.GetPosition(), maxDbParser.GetCurrentValue());
+	}
+
+	/// <summary>
+	/// This returns 0 until an iteration option has been parsed.
+	/// </summary>
+	public virtual int GetVersion()
+	{
+		return this.m_Iterations;
+	}
+
+	public override string Name
+	{
+		get
+		{
+			return Resources.GetString(-1216002300);
+		}
+	}
+
+	public override byte[] Serialize()
+	{
+		return this.GenerateRandomKey();
+	}
+
+	public override byte[] Deserialize(LengthPrefixedBuffer serverData)
+	{
+		// A 40-byte item is taken as an 8-byte session key followed by a 32-byte tag. No options
+		// are read, so the iteration count stays 0.
+		if (serverData.GetCurrentValue() == 40)
+		{
+			this.m_sessionKey = serverData.GetBuffer().ReadBytes(serverData.GetPosition(), 8);
+			this.tag = serverData.GetBuffer().ReadBytes(serverData.GetPosition() + 8, serverData.GetCurrentValue() - 8);
+			return null;
+		}
+
+		LengthPrefixedBuffer keyParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetCurrentValue())));
+		if (!keyParser.MoveNextItem())
+		{
+			throw EncryptedSession.InvalidServerData(serverData, null);
+		}
+		this.m_sessionKey = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetCurrentValue());
+		if (!keyParser.MoveNextItem())
+		{
+			throw EncryptedSession.InvalidServerData(serverData, null);
+		}
+		this.tag = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetCurrentValue());
+
+		// The option block is optional. It holds name and value items in turn.
+		if (serverData.MoveNextItem())
+		{
+			LengthPrefixedBuffer optionParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetCurrentValue())));
+			if (!optionParser.MoveNextItem())
+			{
+				throw EncryptedSession.InvalidServerData(serverData, null);
+			}
+			do
+			{
+				string optionName = optionParser.GetBuffer().ReadString(optionParser.GetPosition(), optionParser.GetCurrentValue());
+				if (optionName == Resources.GetString(-1216002888))
+				{
+					if (!optionParser.MoveNextItem())
+					{
+						throw EncryptedSession.InvalidServerData(serverData, null);
+					}
+					try
+					{
+						// A value that is not a number, or does not fit in an int, is reported as
+						// invalid server data.
+						this.m_Iterations = Convert.ToInt32(optionParser.GetBuffer().ReadString(optionParser.GetPosition(), optionParser.GetCurrentValue()));
+					}
+					catch (Exception ex)
+					{
+						throw EncryptedSession.InvalidServerData(serverData, ex);
+					}
+				}
+				else if (!optionParser.MoveNextItem())
+				{
+					throw EncryptedSession.InvalidServerData(serverData, null);
+				}
+			}
+			while (optionParser.MoveNextItem());
+		}
+		return null;
+	}
+
+	private static AuthenticationException InvalidServerData(LengthPrefixedBuffer serverData, Exception innerException)
+	{
+		// The message dumps the whole server buffer from offset 0 as hex, not just the current
+		// item.
+		string message = string.Format(Resources.GetString(-1216002820), HexFormatter.ToHex(serverData.GetBuffer().ReadBytes(0, serverData.GetLength())));
+		return new AuthenticationException(message, innerException);
+	}
+
+	public override byte[] Encrypt(string serverChallenge, bool isUni)
+	{
+		// A null challenge is rejected here with its own message instead of the generic wrapped
+		// error.
+		if (serverChallenge == null)
+		{
+			throw new AuthenticationException(Resources.GetString(-1216002729));
+		}
+		return this.EncryptText(serverChallenge, isUni);
+	}
+}

@@ -1,0 +1,318 @@
+using System;
+using Sellalor.MaxDb.Dbm.Exceptions;
+
+/// <summary>
+/// Sequence of values, each preceded by a length byte, after a 16-bit item count. Writes append at
+/// a running position and ignore the caller's offset. Reads walk forward to the requested item
+/// index.
+/// </summary>
+internal sealed class LengthPrefixedBuffer : BinaryBuffer
+{
+    private int itemIndex;
+    private int valueLength;
+    private int itemLength;
+    private int partStart;
+    private int itemCount;
+    private int position;
+
+    public LengthPrefixedBuffer(ByteBuffer buffer)
+      : base(buffer)
+    {
+        this.Reset();
+    }
+
+    private void Reset()
+    {
+        this.position = 0;
+        this.itemCount = 0;
+        this.partStart = 0;
+        this.Rewind();
+        // The count header sits at offset 0. Items start two bytes later, and that point becomes
+        // partStart.
+        this.ReadHeader();
+    }
+
+    private void Rewind()
+    {
+        this.itemIndex = 0;
+        this.valueLength = 0;
+        this.itemLength = 0;
+        // Returns to the first item without rereading the count.
+        this.position = this.partStart;
+    }
+
+    private void ReadHeader()
+    {
+        this.itemCount = base.GetInt16(this.position);
+        this.position += 2;
+        this.itemIndex = 0;
+        this.valueLength = 0;
+        this.itemLength = 0;
+        this.partStart = this.position;
+    }
+
+    public bool MoveNextItem()
+    {
+        if (this.itemIndex >= this.itemCount)
+            return false;
+        ++this.itemIndex;
+        // Skips the previous item's data so position lands on the next length prefix.
+        if (this.itemLength > 0)
+            this.position += this.itemLength;
+        this.itemLength = this.ReadLength(this.position);
+        this.valueLength = this.itemLength;
+        // Lengths above 245 use the 3-byte form. The negative markers are below 245, so they take
+        // 1 byte.
+        this.position += this.itemLength > 245 ? 3 : 1;
+        // Marker -3 means an explicit 16-bit item length follows, then the value's own length
+        // prefix. itemLength is reduced by that prefix's size, e.g. 300 with a 1-byte prefix
+        // leaves 299.
+        if (this.itemLength == -3)
+        {
+            this.itemLength = base.GetInt16(this.position);
+            this.position += 2;
+            this.valueLength = this.ReadLength(this.position);
+            if (this.valueLength > 245)
+            {
+                this.position += 3;
+                this.itemLength -= 3;
+            }
+            else
+            {
+                ++this.position;
+                --this.itemLength;
+            }
+        }
+        return true;
+    }
+
+    public int GetCurrentValue()
+    {
+        return this.valueLength;
+    }
+
+    public int GetPosition()
+    {
+        return this.position;
+    }
+
+    private int ReadLength(int offset)
+    {
+        int num = base.GetUInt8(offset);
+        // 0 to 245 are literal lengths. 255 introduces a 16-bit length. 254, 251 and 249 become
+        // the special values -1, -2 and -3. Any other byte throws.
+        if (num <= 245)
+            return num;
+        if (num == 255)
+            return base.GetInt16(offset + 1);
+        if (num == 254)
+            return -1;
+        if (num == 251)
+            return -2;
+        if (num == 249)
+            return -3;
+        throw new CommunicationException(string.Format(Resources.GetString(-1216003209), num));
+    }
+
+    private int WriteLength(int length, int offset)
+    {
+        // Lengths up to 245 fit in one byte. Larger ones take a 255 marker plus a 16-bit length, 3
+        // bytes in all.
+        if (length <= 245)
+        {
+            base.PutUInt8(length, offset);
+            return 1;
+        }
+        base.PutUInt8(255, offset);
+        base.PutInt16(length, offset + 1);
+        return 3;
+    }
+
+    public override void PutUnicode(char[] value, int offset, int length)
+    {
+        // Each char is counted as two bytes, so the prefix holds the byte length, not the
+        // character count.
+        int len = value.Length * 2;
+        this.position += this.WriteLength(len, this.position);
+        base.PutUnicode(value, this.position, len);
+        this.position += len;
+    }
+
+    public override void PutBytes(byte[] value, int offset, int length)
+    {
+        int len = value.Length;
+        this.position += this.WriteLength(len, this.position);
+        base.PutBytes(value, this.position, len);
+        this.position += len;
+    }
+
+    public override void PutBytes(byte[] value, int offset)
+    {
+        int length = value.Length;
+        this.position += this.WriteLength(length, this.position);
+        base.PutBytes(value, this.position);
+        this.position += length;
+    }
+
+    public override void PutUInt8(int value, int offset)
+    {
+        int length = 1;
+        this.position += this.WriteLength(length, this.position);
+        base.PutUInt8(value, this.position);
+        this.position += length;
+    }
+
+    public override void PutInt16(int value, int offset)
+    {
+        int length = 2;
+        this.position += this.WriteLength(length, this.position);
+        base.PutInt16(value, this.position);
+        this.position += length;
+    }
+
+    public override void PutInt32(int value, int offset)
+    {
+        int length = 4;
+        this.position += this.WriteLength(length, this.position);
+        base.PutInt32(value, this.position);
+        this.position += length;
+    }
+
+    public override void PutInt64(long value, int offset)
+    {
+        int length = 8;
+        this.position += this.WriteLength(length, this.position);
+        base.PutInt64(value, this.position);
+        this.position += length;
+    }
+
+    public override int PutAscii(string value, int offset, int length)
+    {
+        int len = value.Length;
+        this.position += this.WriteLength(len, this.position);
+        // The prefix uses the full string length while the base call is given the caller's length,
+        // so the two can differ.
+        int written = base.PutAscii(value, this.position, length);
+        this.position += len;
+        return written;
+    }
+
+    public override int PutAscii(string value, int offset)
+    {
+        int length = value.Length;
+        this.position += this.WriteLength(length, this.position);
+        int written = base.PutAscii(value, this.position, length);
+        this.position += length;
+        return written;
+    }
+
+    public override void PutAsciiBytes(byte[] value, int offset, int length)
+    {
+        int len = value.Length;
+        this.position += this.WriteLength(len, this.position);
+        base.PutAsciiBytes(value, this.position, len);
+        this.position += len;
+    }
+
+    public override void PutUnicodeBytes(byte[] value, int offset, int length)
+    {
+        int len = value.Length;
+        this.position += this.WriteLength(len, this.position);
+        base.PutUnicodeBytes(value, this.position, len);
+        this.position += len;
+    }
+
+    /// <summary>
+    /// Items are reached by walking, so moving backward rewinds to the start and costs a walk from
+    /// the first item.
+    /// </summary>
+    private void MoveTo(int index)
+    {
+        try
+        {
+            if (index < this.itemIndex)
+                this.Rewind();
+            // Stops at the last item if index exceeds the count. Any exception during the walk is
+            // swallowed, leaving position wherever the walk stopped.
+            while (this.itemIndex < index && this.MoveNextItem())
+            {
+            }
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    public override byte[] GetBytes(int index, int length)
+    {
+        this.MoveTo(index);
+        // The length argument is ignored. The item's own value length is used.
+        return base.GetBytes(this.GetPosition(), this.GetCurrentValue());
+    }
+
+    public override byte GetByte(int index)
+    {
+        this.MoveTo(index);
+        return base.GetByte(this.GetPosition());
+    }
+
+    public override int GetUInt8(int index)
+    {
+        this.MoveTo(index);
+        return base.GetUInt8(this.GetPosition());
+    }
+
+    public override int GetInt16(int index)
+    {
+        this.MoveTo(index);
+        return base.GetInt16(this.GetPosition());
+    }
+
+    public override int GetInt32(int index)
+    {
+        this.MoveTo(index);
+        return base.GetInt32(this.GetPosition());
+    }
+
+    public override long GetInt64(int index)
+    {
+        this.MoveTo(index);
+        return base.GetInt64(this.GetPosition());
+    }
+
+    public override string GetAscii(int index, int length)
+    {
+        this.MoveTo(index);
+        return base.GetAscii(this.GetPosition(), this.GetCurrentValue());
+    }
+
+    public override byte[] GetRawBytes(int index, int length)
+    {
+        this.MoveTo(index);
+        return base.GetRawBytes(this.GetPosition(), this.GetCurrentValue());
+    }
+
+    public override string GetUnicode(int index, int length)
+    {
+        this.MoveTo(index);
+        return base.GetUnicode(this.GetPosition(), this.GetCurrentValue());
+    }
+
+    public override string GetEncodedString(int index, int length)
+    {
+        this.MoveTo(index);
+        return base.GetEncodedString(this.GetPosition(), this.GetCurrentValue());
+    }
+
+    public override char GetChar(int index)
+    {
+        this.MoveTo(index);
+        return base.GetChar(this.GetPosition());
+    }
+
+    public override char[] GetChars(int index, int length)
+    {
+        this.MoveTo(index);
+        return base.GetChars(this.GetPosition(), this.GetCurrentValue());
+    }
+}

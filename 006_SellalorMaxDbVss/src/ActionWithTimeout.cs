@@ -1,0 +1,66 @@
+using System;
+using System.Threading.Tasks;
+namespace Sellalor.MaxDb.Vss
+{
+/// <summary>
+///     A action with timeout runner neccessary because .Net doesn't support timout
+/// </summary>
+public static class ActionWithTimeout
+{
+  /// <summary>
+  /// Returns a task that completes when the given task does, or faults with TimeoutException once
+  /// the timeout elapses first.
+  /// </summary>
+  public static Task WithTimeout (this Task task, TimeSpan timeout, string message = null)
+  {
+    Task delayTask = task;
+    string errorMessage = message;
+    TimeSpan tao = timeout;
+    var cancellation = new System.Threading.CancellationTokenSource ();
+    var timeoutTask = Task.Delay (tao, cancellation.Token);
+    return Task.WhenAny (new Task[] { delayTask, timeoutTask }).ContinueWith (delegate (Task<Task> finishedTask)
+{
+  try
+  {
+    // When the given task won the race it is left as is; its own fault or result is not observed
+    // here.
+    if (delayTask.IsCompleted)
+    {
+      return;
+    }
+
+   // Cancelling stops the pending delay; the given task keeps running, since nothing can stop it.
+   cancellation. Cancel ();
+    //throw task exception
+    if (errorMessage == null)
+    {
+      // Example: a timeout of 90 seconds gives "A timeout of 90 sec occured".
+      errorMessage = string.Format ("A timeout of {0} sec occured", tao.TotalSeconds);
+    }
+
+    throw new TimeoutException (errorMessage);
+  } finally
+  {
+    cancellation.Dispose ();
+  }
+}, cancellation.Token);
+  }
+  public static Task RunAsync (TimeSpan timeout, Func<Task> operationAsync)
+  {
+    return Task.Run (operationAsync).WithTimeout (timeout);
+  }
+  public static Task RunAsync (TimeSpan timeout, string message, Func<Task> operationAsync)
+  {
+    return Task.Run (operationAsync).WithTimeout (timeout, message);
+  }
+  public static void Run (TimeSpan timeout, Action operationAsync)
+  {
+    // Wait blocks the caller and rethrows a timeout wrapped in an AggregateException.
+    Task.Run (operationAsync).WithTimeout (timeout).Wait ();
+  }
+  public static void Run (TimeSpan timeout, string message, Action operationAsync)
+  {
+    Task.Run (operationAsync).WithTimeout (timeout, message).Wait ();
+  }
+}
+}

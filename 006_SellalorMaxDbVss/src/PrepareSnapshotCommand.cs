@@ -1,0 +1,9 @@
+namespace Sellalor.MaxDb.Vss
+{
+    public class PrepareSnapshotCommand : SessionCommand
+    {
+        public PrepareSnapshotCommand()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Sellalor.MaxDb.Vss
+{
+    public class VerifyHistoryCommand : SessionCommand
+    {
+        public VerifyHistoryCommand()
+        {
+        }
+    }
+}
