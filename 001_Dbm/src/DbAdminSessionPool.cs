@@ -52,4 +52,17 @@ internal sealed partial class DbAdminSessionPool<T> : IDbmSessionPool, IDisposab
     }
 
     Task<bool> IDbmSessionPool.ReturnAsync(IDbAdminSession session) => ReturnAsync((T)(object)session);
+
+    /// <summary>
+    /// Idle sessions are detached first, so disposing them closes their clients.
+    /// </summary>
+    public void Dispose()
+    {
+        while (_queue.TryDequeue(out var session))
+        {
+            Interlocked.Decrement(ref _count);
+            ((IPoolableDbAdminSession)(object)session).SetPool(null);
+            session.Dispose();
+        }
+    }
 }

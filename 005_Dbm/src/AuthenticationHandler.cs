@@ -19,7 +19,7 @@ internal sealed class AuthenticationHandler : IAuthenticationHandler
         IAsyncCommandWithContextHandler<DbmCommand> nextHandler)
     {
         // Runs once before the loop, so retries do not reopen or reconnect.
-        this._host.checkIfOpenAndReconnectIfAutoReconnect();
+        this._host.Cleanup();
         DbmException dbmException = null;
         // Retries for as long as the host reports a caught DbmException as handled; other
         // exceptions pass straight out.
@@ -27,7 +27,7 @@ internal sealed class AuthenticationHandler : IAuthenticationHandler
         {
             try
             {
-                await this._host.getAuthenticationHandler()
+                await this._host.AuthenticationHandler
                     .HandleAuthenticationAsync(authenticationCommand, context, nextHandler)
                     .ConfigureAwait(false);
                 break;
@@ -35,7 +35,7 @@ internal sealed class AuthenticationHandler : IAuthenticationHandler
             catch (DbmException ex)
             {
                 dbmException = ex;
-                if (!this._host.handleTransactionalError(dbmException))
+                if (!this._host.CanHandle(dbmException))
                     throw;
             }
         }

@@ -27,7 +27,7 @@ internal abstract class AuthenticationHandlerBase : IAuthenticationHandler
 		return true;
 	}
 
-	protected static (string, string) SplitKeyAndUpperValue(string implementationDetailsString)
+	internal static (string, string) SplitKeyAndUpperValue(string implementationDetailsString)
 	{
 		// Only the first comma splits the string, so the algorithm list may itself hold further
 		// commas.

@@ -1,3 +1,4 @@
+using Sellalor.MaxDb.Dbm.Authentication;
 using Sellalor.MaxDb.Dbm.Exceptions;
 
 /// <summary>
@@ -5,5 +6,7 @@ using Sellalor.MaxDb.Dbm.Exceptions;
 /// </summary>
 internal interface AuthenticationHost
 {
-    bool HandleException(DbmException exception);
+    bool CanHandle(DbmException exception);
+    void Cleanup();
+    IAuthenticationHandler AuthenticationHandler { get; }
 }

@@ -25,9 +25,9 @@ internal class BinaryBuffer : ByteBuffer
         return Inner.ReadByte(pos);
     }
 
-    public virtual int GetInt16AtPos (int pos)
+    public virtual int ReadInt16 (int pos)
     {
-        return Inner.GetInt16AtPos(pos);
+        return Inner.ReadInt16(pos);
     }
 
     public virtual int ReadInt (int pos)
@@ -35,9 +35,9 @@ internal class BinaryBuffer : ByteBuffer
         return Inner.ReadInt(pos);
     }
 
-    public virtual int ReadLength (int pos)
+    public virtual int ReadInt32 (int pos)
     {
-        return Inner.ReadLength(pos);
+        return Inner.ReadInt32(pos);
     }
 
     public virtual long GetShortLongAtPos (int pos)
@@ -46,7 +46,7 @@ internal class BinaryBuffer : ByteBuffer
     }
 
     /// <summary>
-    /// GetObjectAtPos, ResetBeforeRead, GetPendingCount and GetInner are not virtual. Subclasses
+    /// GetObjectAtPos, ResetBeforeRead, GetLength and GetBuffer are not virtual. Subclasses
     /// cannot override them, and calls through this type always reach Inner.
     /// </summary>
     public ByteBuffer GetObjectAtPos (int pos)
@@ -54,9 +54,9 @@ internal class BinaryBuffer : ByteBuffer
         return Inner.GetObjectAtPos(pos);
     }
 
-    public virtual string GetAsciiStringAtPos (int pos, int count)
+    public virtual string ReadString (int pos, int count)
     {
-        return Inner.GetAsciiStringAtPos(pos, count);
+        return Inner.ReadString(pos, count);
     }
 
     public virtual string FormatMessage (int pos, int lenPos, int count)
@@ -119,14 +119,19 @@ internal class BinaryBuffer : ByteBuffer
         Inner.WriteChars(value, pos, count);
     }
 
-    public virtual void SetInt16AtPos (int nr, int pos)
+    public virtual void WriteByte (int nr, int pos)
     {
-        Inner.SetInt16AtPos(nr, pos);
+        Inner.WriteByte(nr, pos);
     }
 
-    public virtual void SetInt32AtPos (int nr, int pos)
+    public virtual void WriteInt16 (int nr, int pos)
     {
-        Inner.SetInt32AtPos(nr, pos);
+        Inner.WriteInt16(nr, pos);
+    }
+
+    public virtual void WriteInt32 (int nr, int pos)
+    {
+        Inner.WriteInt32(nr, pos);
     }
 
     public virtual void SetLengthAtPos (int nr, int pos)
@@ -139,19 +144,19 @@ internal class BinaryBuffer : ByteBuffer
         Inner.WriteInteger64(nr, pos);
     }
 
-    public virtual int WriteString (string value, int pos)
+    public virtual int WriteAscii (string value, int pos)
     {
-        return Inner.WriteString(value, pos);
+        return Inner.WriteAscii(value, pos);
     }
 
-    public virtual int WriteStringRange (string value, int pos, int lenPos)
+    public virtual int WriteAscii (string value, int pos, int lenPos)
     {
-        return Inner.WriteStringRange(value, pos, lenPos);
+        return Inner.WriteAscii(value, pos, lenPos);
     }
 
-    public int GetPendingCount ()
+    public int GetLength ()
     {
-        return Inner.GetPendingCount();
+        return Inner.GetLength();
     }
 
     public virtual int ReadString (string value, int pos)
@@ -167,7 +172,7 @@ internal class BinaryBuffer : ByteBuffer
     /// <summary>
     /// Hands out the wrapped buffer; calls on it bypass any overrides in this wrapper.
     /// </summary>
-    public ByteBuffer GetInner ()
+    public ByteBuffer GetBuffer ()
     {
         return Inner;
     }

@@ -13,6 +13,11 @@ internal sealed class BlockLimits : ConnectionInfo
       return this.GetMaxDataSize() - this.GetBuildNumber();
     }
 
+    public int GetMinorVersion()
+    {
+      return this.GetMaxDataSize();
+    }
+
     public int GetMaxDataSize()
     {
       return 16336;

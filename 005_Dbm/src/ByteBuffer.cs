@@ -10,7 +10,7 @@ internal interface ByteBuffer
 
     int ReadInt(int position);
 
-    int ReadLength(int position);
+    int ReadInt32(int position);
 
     string FormatMessage(int position, int length, int kind);
 
@@ -20,17 +20,49 @@ internal interface ByteBuffer
 
     void ReadPacketBytes(byte[] buffer, int offset, int count);
 
-    void CopyBytes(byte[] buffer, int offset, int count);
+    void WriteUTF8StringAtPos(byte[] buffer, int offset, int count);
 
     void WriteChars(char[] chars, int offset, int count);
 
-    int WriteString(string value, int position);
+    int WriteAscii(string value, int position);
 
-    int WriteStringRange(string value, int position, int length);
+    int WriteAscii(string value, int position, int length);
 
-    int GetPendingCount();
+    int GetLength();
 
     void WriteInteger64(long value, int position);
 
     int ReadString(string value, int position);
+
+    byte[] ReadBytes(int position, int count);
+
+    byte ReadByte(int position);
+
+    int ReadInt16(int position);
+
+    long GetShortLongAtPos(int position);
+
+    ByteBuffer GetObjectAtPos(int position);
+
+    string ReadString(int position, int count);
+
+    byte[] GetDbStringBytesAtPos(int position, int count);
+
+    string ReadText(int position, int count);
+
+    string ReadAsciiText(int position, int count);
+
+    char GetCharAtPos(int position);
+
+    char[] GetCharsAtPos(int position, int count);
+
+    void ResetBeforeRead(int position);
+
+    void WriteByte(int value, int position);
+
+    void WriteInt16(int value, int position);
+
+    void WriteInt32(int value, int position);
+
+    void SetLengthAtPos(int value, int position);
 }

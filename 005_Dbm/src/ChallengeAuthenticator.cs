@@ -28,7 +28,7 @@ internal sealed class ChallengeAuthenticator
         // The hash is computed with the uppercase flag set whenever the password contains a
         // replacement character.
         var uppercase = !AuthenticationHandlerBase.HasNoReplacementCharacter(password);
-        return $"{Resources.pr(-1216002315)}{authenticator.Identifier}{Resources.pr(-1216002336)}{HexFormatter.tm(authenticator.HashPassword(password, uppercase)).ToUpperInvariant()}";
+        return $"{Resources.pr(-1216002315)}{authenticator.Name}{Resources.pr(-1216002336)}{HexFormatter.tm(authenticator.Encrypt(password, uppercase)).ToUpperInvariant()}";
     }
 
     public async Task AuthenticateAsync(string user, string password)
@@ -43,12 +43,12 @@ internal sealed class ChallengeAuthenticator
             sb.Append($"{Resources.pr(-1216002479)}{user}{Resources.pr(-1216002488)}");
 
             skip = false;
-            foreach (var authenticator in this.authenticators)
+            foreach (var authenticator in authenticators)
             {
                 try
                 {
                     sb.Append(' ');
-                    sb.Append(authenticator.Identifier);
+                    sb.Append(authenticator.Name);
                     sb.Append(' ');
                     sb.Append(HexFormatter.tm(authenticator.Serialize()).ToUpperInvariant());
                     sb.Append(' ');
@@ -63,6 +63,7 @@ internal sealed class ChallengeAuthenticator
                     {
                         throw new AuthenticationException(Resources.pr(-1216002439));
                     }
+                    break;
                 }
             }
 
@@ -98,7 +99,7 @@ internal sealed class ChallengeAuthenticator
             authReply = authReply.Substring(authMethodIndex).Trim();
             // An identifier not in the list leaves selected null, so no proposal is made and the
             // loop ends.
-            selected = authenticators.FirstOrDefault(a => a.Identifier == authMethodIdentifier);
+            selected = authenticators.FirstOrDefault(a => a.Name == authMethodIdentifier);
             // Prefix for the length-prefixed reader: two fixed bytes, then the data length. For
             // example, 32 data bytes give 00 01 20 followed by the data, 35 bytes in all.
             var authMessage = new byte[] { 0x00, 0x01, 0x00 };
@@ -111,7 +112,7 @@ internal sealed class ChallengeAuthenticator
 
             var reader = new LengthPrefixedBuffer(new BufferBase(authMessageLength));
             reader.MoveNextItem();
-            proposal = selected?.AuthenticateClientChallenge(reader);
+            proposal = selected?.Deserialize(reader);
 
             if (proposal != null)
             {

@@ -35,14 +35,14 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
         ConnectionOptions options = session.GetOptions();
         // The prefix is part of the payload, so it is counted in the padded length below.
         text = options.GetCommandPrefix() + text;
-        ByteBuffer request = options.GetRequestBuffer();
+        ByteBuffer request = options.CreatePacket();
         int length;
         if (options.IsAscii())
         {
             // Rounds the character count up to a multiple of 8, e.g. 13 characters gives 16 and 16
             // stays 16. In ASCII mode characters and bytes are counted as equal.
             length = (text.Length + 8 - 1) / 8 * 8;
-            request.PutAscii(text, 0);
+            request.WriteAscii(text, 0);
         }
         else
         {
@@ -60,13 +60,13 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
             // Same multiple-of-8 rounding as the ASCII path, but over encoded bytes, which may
             // outnumber the characters.
             length = (bytes.Length + 8 - 1) / 8 * 8;
-            request.PutBytes(bytes, 0);
+            request.WriteBuffer(bytes, 0);
         }
-        await options.SendAsync(request, length).ConfigureAwait(false);
+        await options.SendPacketAsync(request, length).ConfigureAwait(false);
         ByteBuffer response = await options.ReceiveAsync().ConfigureAwait(false);
         // Only the first four bytes at most are inspected, so a short reply cannot read past its
         // end.
-        string header = response.GetAscii(0, Math.Min(4, response.GetLength()));
+        string header = response.ReadString(0, Math.Min(4, response.GetLength()));
         if (header.StartsWith(Resources.GetString(-1216002669)))
             await this.ReadResponseAsync(command, session, response, header.IndexOf('\n') + 1).ConfigureAwait(false);
         else

@@ -23,10 +23,10 @@ internal sealed class ConnectPacket : BufferBase
         this.WriteByte(13, 5);
         this.WriteByte(0, 6);
         this.WriteByte(0, 7);
-        this.WriteInt32(connection.GetHeaderValue1(), 8);
-        this.WriteInt32(connection.GetHeaderValue2(), 12);
-        this.WriteInt32(connection.GetHeaderValue3(), 16);
-        this.WriteInt32(connection.GetHeaderValue4(), 20);
+        this.WriteInt32(connection.GetPatchLevel(), 8);
+        this.WriteInt32(connection.GetMinorVersion(), 12);
+        this.WriteInt32(connection.GetProtocolVersion(), 16);
+        this.WriteInt32(connection.GetBuildNumber(), 20);
         string text = name;
         // Names longer than 8 characters are cut to 6 plus "/1" so they fit the 8-byte field, e.g.
         // "LONGNAME1" becomes "LONGNA/1".

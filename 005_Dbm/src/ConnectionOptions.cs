@@ -9,4 +9,18 @@ using Sellalor.MaxDb.Dbm.Exceptions;
 internal interface ConnectionOptions : IConnection
 {
     Task SendPacketAsync(ByteBuffer buffer, int length);
+
+    Task<ByteBuffer> ReceiveAsync();
+
+    ByteBuffer CreatePacket();
+
+    bool IsSocketConnection();
+
+    string GetCommandPrefix();
+
+    bool IsAscii();
+
+    int GetEncodingType();
+
+    int GetMaxPacketSize();
 }

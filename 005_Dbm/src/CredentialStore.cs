@@ -36,6 +36,11 @@ internal sealed class CredentialStore : AuthenticationHandlerBase
       };
     }
 
+    /// <summary>
+    /// The handler set of the dbroot connection: the same methods, in the same order.
+    /// </summary>
+    public static IEnumerable<RequestPart> vg() => CreateDefaultHandlers();
+
     public override async Task HandleAuthenticationAsync(AuthenticationCommand command, object context, IAsyncCommandWithContextHandler<DbmCommand> handler)
     {
       var (userName, password) = SplitKeyAndUpperValue(command.LogonData);

@@ -65,6 +65,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 		{
 			StateBuffer state = new StateBuffer();
 			DbAdminConnection connection = CloneConnection();
+			connection.Connect();
 			BufferBase request = GetIpcWriter(8236);
 			SetRequestHeader(request, 65);
 			// Offset 12 carries the reply number of the session to cancel.
@@ -201,7 +202,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 
 	private async Task AuthenticateAsync(string dbName, string username, string password, ConnectionInfo info)
 	{
-		BufferBase request = GetIpcWriter(info.__n128062f3e3eade9d7dfa32dd());
+		BufferBase request = GetIpcWriter(info.GetMajorVersion());
 		SetRequestHeader(request, 91);
 		ConnectPacket packet = new ConnectPacket(request.fc(), dbName, info, _settings.ServicePort, _settings.ServiceType);
 		packet.WriteString(username, 100);
@@ -238,6 +239,37 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 		return new PacketHolder(_connectionInfo.GetMajorVersion());
 	}
 
+	public bool IsSocketConnection()
+	{
+		return _tcpClient != null;
+	}
+
+	/// <summary>
+	/// With compression on, each command goes after the compression command on a line of its own.
+	/// </summary>
+	public string GetCommandPrefix()
+	{
+		return CompressionEnabled ? CompressionCommand + "\n" : string.Empty;
+	}
+
+	/// <summary>
+	/// Requests go as ASCII text (encoding type 0), as the compression command states.
+	/// </summary>
+	public bool IsAscii()
+	{
+		return GetEncodingType() == 0;
+	}
+
+	public int GetEncodingType()
+	{
+		return 0;
+	}
+
+	public int GetMaxPacketSize()
+	{
+		return _connectionInfo.GetMajorVersion();
+	}
+
 	public void TraceConnection(ITraceWriter writer)
 	{
 		writer.WriteTrace(string.Concat(Resources.pr(-1216000193), IsDefaultIsolation ? Resources.pr(-1216000037) : "SERIALIZABLE", Resources.pr(-1216000049)));
@@ -263,7 +295,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 			IsolationLevel = 2;
 		}
 		// If reply compression is not defaulted set that value
-		if (settings.ReplyCompression != DbAdminCompression.None)
+		if (settings.ReplyCompression != DbAdminCompression.Auto)
 		{
 			// Integer division: a ReplyLength of 32768 gives "32K", and 1500 gives "1K".
 			CompressionCommand = string.Format("COMPRESS {0}K {1} ASCII", (int)settings.ReplyLength / 1024, settings.ReplyCompression.ToString().ToLowerInvariant());

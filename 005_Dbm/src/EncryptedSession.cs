@@ -56,7 +56,7 @@ internal class EncryptedSession : RequestPart
 		return randomClientBytes;
 	}
 
-	private static byte[] m_getBytes(string serverChallenge, bool isUni)
+	protected static byte[] m_getBytes(string serverChallenge, bool isUni)
 	{
 		if (!isUni)
 		{

@@ -80,12 +80,12 @@ internal sealed class EnvelopeCodec : EncryptedSession
 
     public override int GetVersion() => -1;
 
-    public override string GetAlgorithmName() => Resources.GetString(-1216002768);
+    public override string Name => Resources.GetString(-1216002768);
 
     /// <summary>
     /// Parses the response's current item the same way as ParseEnvelope, and always returns null.
     /// </summary>
-    public override byte[] ProcessResponse(LengthPrefixedBuffer response)
+    public override byte[] Deserialize(LengthPrefixedBuffer response)
     {
         var reader = new LengthPrefixedBuffer(new BufferBase(response.GetBuffer().ReadBytes(response.GetPosition(), response.GetCurrentValue())));
         if (!reader.MoveNextItem())

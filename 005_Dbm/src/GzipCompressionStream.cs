@@ -145,12 +145,12 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
 
     public long GetInputBytes()
     {
-        return Core.zStream.TotalBytesIn;
+        return Core.zStream.TotalIn;
     }
 
     public long GetOutputBytes()
     {
-        return Core.zStream.TotalBytesOut;
+        return Core.zStream.TotalOut;
     }
 
     protected override void Dispose(bool disposing)
@@ -235,12 +235,12 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
             // it is 0.
             if (Core.state == GZipCodecStream.StreamState.Writer)
             {
-                return Core.zStream.TotalBytesOut + headerLength;
+                return Core.zStream.TotalOut + headerLength;
             }
 
             if (Core.state == GZipCodecStream.StreamState.Reader)
             {
-                return Core.zStream.TotalBytesIn + Core.headerLength;
+                return Core.zStream.TotalIn + Core.headerLength;
             }
 
             return 0;

@@ -43,7 +43,7 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
 
     private void ReadHeader()
     {
-        this.itemCount = base.GetInt16(this.position);
+        this.itemCount = base.ReadInt16(this.position);
         this.position += 2;
         this.itemIndex = 0;
         this.valueLength = 0;
@@ -69,7 +69,7 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         // leaves 299.
         if (this.itemLength == -3)
         {
-            this.itemLength = base.GetInt16(this.position);
+            this.itemLength = base.ReadInt16(this.position);
             this.position += 2;
             this.valueLength = this.ReadLength(this.position);
             if (this.valueLength > 245)
@@ -98,13 +98,13 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
 
     private int ReadLength(int offset)
     {
-        int num = base.GetUInt8(offset);
+        int num = base.ReadInt(offset);
         // 0 to 245 are literal lengths. 255 introduces a 16-bit length. 254, 251 and 249 become
         // the special values -1, -2 and -3. Any other byte throws.
         if (num <= 245)
             return num;
         if (num == 255)
-            return base.GetInt16(offset + 1);
+            return base.ReadInt16(offset + 1);
         if (num == 254)
             return -1;
         if (num == 251)
@@ -120,105 +120,105 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         // bytes in all.
         if (length <= 245)
         {
-            base.PutUInt8(length, offset);
+            base.WriteByte(length, offset);
             return 1;
         }
-        base.PutUInt8(255, offset);
-        base.PutInt16(length, offset + 1);
+        base.WriteByte(255, offset);
+        base.WriteInt16(length, offset + 1);
         return 3;
     }
 
-    public override void PutUnicode(char[] value, int offset, int length)
+    public override void WriteChars(char[] value, int offset, int length)
     {
         // Each char is counted as two bytes, so the prefix holds the byte length, not the
         // character count.
         int len = value.Length * 2;
         this.position += this.WriteLength(len, this.position);
-        base.PutUnicode(value, this.position, len);
+        base.WriteChars(value, this.position, len);
         this.position += len;
     }
 
-    public override void PutBytes(byte[] value, int offset, int length)
+    public override void WriteBytes(byte[] value, int offset, int length)
     {
         int len = value.Length;
         this.position += this.WriteLength(len, this.position);
-        base.PutBytes(value, this.position, len);
+        base.WriteBytes(value, this.position, len);
         this.position += len;
     }
 
-    public override void PutBytes(byte[] value, int offset)
+    public override void WriteBuffer(byte[] value, int offset)
     {
         int length = value.Length;
         this.position += this.WriteLength(length, this.position);
-        base.PutBytes(value, this.position);
+        base.WriteBuffer(value, this.position);
         this.position += length;
     }
 
-    public override void PutUInt8(int value, int offset)
+    public override void WriteByte(int value, int offset)
     {
         int length = 1;
         this.position += this.WriteLength(length, this.position);
-        base.PutUInt8(value, this.position);
+        base.WriteByte(value, this.position);
         this.position += length;
     }
 
-    public override void PutInt16(int value, int offset)
+    public override void WriteInt16(int value, int offset)
     {
         int length = 2;
         this.position += this.WriteLength(length, this.position);
-        base.PutInt16(value, this.position);
+        base.WriteInt16(value, this.position);
         this.position += length;
     }
 
-    public override void PutInt32(int value, int offset)
+    public override void WriteInt32(int value, int offset)
     {
         int length = 4;
         this.position += this.WriteLength(length, this.position);
-        base.PutInt32(value, this.position);
+        base.WriteInt32(value, this.position);
         this.position += length;
     }
 
-    public override void PutInt64(long value, int offset)
+    public override void WriteInteger64(long value, int offset)
     {
         int length = 8;
         this.position += this.WriteLength(length, this.position);
-        base.PutInt64(value, this.position);
+        base.WriteInteger64(value, this.position);
         this.position += length;
     }
 
-    public override int PutAscii(string value, int offset, int length)
+    public override int WriteAscii(string value, int offset, int length)
     {
         int len = value.Length;
         this.position += this.WriteLength(len, this.position);
         // The prefix uses the full string length while the base call is given the caller's length,
         // so the two can differ.
-        int written = base.PutAscii(value, this.position, length);
+        int written = base.WriteAscii(value, this.position, length);
         this.position += len;
         return written;
     }
 
-    public override int PutAscii(string value, int offset)
+    public override int WriteAscii(string value, int offset)
     {
         int length = value.Length;
         this.position += this.WriteLength(length, this.position);
-        int written = base.PutAscii(value, this.position, length);
+        int written = base.WriteAscii(value, this.position, length);
         this.position += length;
         return written;
     }
 
-    public override void PutAsciiBytes(byte[] value, int offset, int length)
+    public override void WriteUTF8StringAtPos(byte[] value, int offset, int length)
     {
         int len = value.Length;
         this.position += this.WriteLength(len, this.position);
-        base.PutAsciiBytes(value, this.position, len);
+        base.WriteUTF8StringAtPos(value, this.position, len);
         this.position += len;
     }
 
-    public override void PutUnicodeBytes(byte[] value, int offset, int length)
+    public override void ReadPacketBytes(byte[] value, int offset, int length)
     {
         int len = value.Length;
         this.position += this.WriteLength(len, this.position);
-        base.PutUnicodeBytes(value, this.position, len);
+        base.ReadPacketBytes(value, this.position, len);
         this.position += len;
     }
 
@@ -243,76 +243,76 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         }
     }
 
-    public override byte[] GetBytes(int index, int length)
+    public override byte[] ReadBytes(int index, int length)
     {
         this.MoveTo(index);
         // The length argument is ignored. The item's own value length is used.
-        return base.GetBytes(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadBytes(this.GetPosition(), this.GetCurrentValue());
     }
 
-    public override byte GetByte(int index)
+    public override byte ReadByte(int index)
     {
         this.MoveTo(index);
-        return base.GetByte(this.GetPosition());
+        return base.ReadByte(this.GetPosition());
     }
 
-    public override int GetUInt8(int index)
+    public override int ReadInt(int index)
     {
         this.MoveTo(index);
-        return base.GetUInt8(this.GetPosition());
+        return base.ReadInt(this.GetPosition());
     }
 
-    public override int GetInt16(int index)
+    public override int ReadInt16(int index)
     {
         this.MoveTo(index);
-        return base.GetInt16(this.GetPosition());
+        return base.ReadInt16(this.GetPosition());
     }
 
-    public override int GetInt32(int index)
+    public override int ReadInt32(int index)
     {
         this.MoveTo(index);
-        return base.GetInt32(this.GetPosition());
+        return base.ReadInt32(this.GetPosition());
     }
 
-    public override long GetInt64(int index)
+    public override long GetShortLongAtPos(int index)
     {
         this.MoveTo(index);
-        return base.GetInt64(this.GetPosition());
+        return base.GetShortLongAtPos(this.GetPosition());
     }
 
-    public override string GetAscii(int index, int length)
+    public override string ReadString(int index, int length)
     {
         this.MoveTo(index);
-        return base.GetAscii(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadString(this.GetPosition(), this.GetCurrentValue());
     }
 
-    public override byte[] GetRawBytes(int index, int length)
+    public override byte[] GetDbStringBytesAtPos(int index, int length)
     {
         this.MoveTo(index);
-        return base.GetRawBytes(this.GetPosition(), this.GetCurrentValue());
+        return base.GetDbStringBytesAtPos(this.GetPosition(), this.GetCurrentValue());
     }
 
-    public override string GetUnicode(int index, int length)
+    public override string ReadText(int index, int length)
     {
         this.MoveTo(index);
-        return base.GetUnicode(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadText(this.GetPosition(), this.GetCurrentValue());
     }
 
-    public override string GetEncodedString(int index, int length)
+    public override string ReadAsciiText(int index, int length)
     {
         this.MoveTo(index);
-        return base.GetEncodedString(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadAsciiText(this.GetPosition(), this.GetCurrentValue());
     }
 
-    public override char GetChar(int index)
+    public override char GetCharAtPos(int index)
     {
         this.MoveTo(index);
-        return base.GetChar(this.GetPosition());
+        return base.GetCharAtPos(this.GetPosition());
     }
 
-    public override char[] GetChars(int index, int length)
+    public override char[] GetCharsAtPos(int index, int length)
     {
         this.MoveTo(index);
-        return base.GetChars(this.GetPosition(), this.GetCurrentValue());
+        return base.GetCharsAtPos(this.GetPosition(), this.GetCurrentValue());
     }
 }

@@ -19,13 +19,13 @@ internal sealed class ProtocolHandler : IAsyncCommandWithContextHandler<DbmComma
     {
       string text = command.Command;
       ConnectionOptions options = ((CommandSession)context).GetOptions();
-      ByteBuffer request = options.GetRequestBuffer();
+      ByteBuffer request = options.CreatePacket();
       int length;
-      if (options.IsUnicode())
+      if (options.IsAscii())
       {
         // The send length is rounded up to a multiple of 8. For example, 13 becomes 16.
         length = (text.Length + 8 - 1) / 8 * 8;
-        request.WriteString(text, 0);
+        request.WriteAscii(text, 0);
       }
       else
       {
@@ -45,16 +45,16 @@ internal sealed class ProtocolHandler : IAsyncCommandWithContextHandler<DbmComma
         request.WriteBuffer(bytes, 0);
       }
       await options.SendPacketAsync(request, length).ConfigureAwait(false);
-      ByteBuffer reply = await options.ReceivePacketAsync().ConfigureAwait(false);
+      ByteBuffer reply = await options.ReceiveAsync().ConfigureAwait(false);
       // Only up to the first 4 bytes are checked for the prefix.
-      string header = reply.GetString(0, Math.Min(4, reply.GetPendingCount()));
+      string header = reply.ReadString(0, Math.Min(4, reply.GetLength()));
       if (header.StartsWith(Resources.GetString(-1216002669)))
       {
         // The payload starts after the first newline. With no newline, IndexOf returns -1, so
         // start is 0 and the whole reply is used.
         int start = header.IndexOf('\n') + 1;
-        command.Result.Text = reply.FormatMessage(start, reply.GetPendingCount() - start, options.GetEncodingType());
-        command.Result.Binary = reply.GetBytes(start, reply.GetPendingCount() - start);
+        command.Result.Text = reply.FormatMessage(start, reply.GetLength() - start, options.GetEncodingType());
+        command.Result.Binary = reply.ReadBytes(start, reply.GetLength() - start);
       }
       else
       {

@@ -3,8 +3,8 @@
 /// </summary>
 internal abstract class RequestPart
 {
-    public abstract byte[] Encode(LengthPrefixedBuffer buffer);
-    public abstract byte[] Encode(string text, bool flag);
-    public abstract string GetCommand();
+    public abstract byte[] Deserialize(LengthPrefixedBuffer buffer);
+    public abstract byte[] Encrypt(string text, bool flag);
+    public abstract string Name { get; }
     public abstract byte[] Serialize();
 }

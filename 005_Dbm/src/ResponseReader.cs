@@ -29,7 +29,7 @@ internal sealed class ResponseReader
     {
         // Only the first 320 bytes after the offset are scanned, so all four header lines must end
         // within that window or parsing fails.
-        string text = buffer.GetString(offset, Math.Min(320, buffer.GetSize() - offset));
+        string text = buffer.ReadString(offset, Math.Min(320, buffer.GetLength() - offset));
         int num = text.IndexOf('\n');
         if (num == -1)
         {
@@ -72,14 +72,14 @@ internal sealed class ResponseReader
         num++;
         // After the increment, num is the header length, so everything left in the buffer must be
         // exactly the declared payload length.
-        int val = buffer.GetSize() - offset - num;
+        int val = buffer.GetLength() - offset - num;
         if (val != num3)
         {
             throw new DbmException(40559, Resources.GetString(-1216002198), Resources.GetString(-1216003379) + val + Resources.GetString(-1216003336) + num3 + Resources.GetString(-1216003443));
         }
         // The payload is copied out so later reads index from zero regardless of the source
         // buffer.
-        m_buffer = buffer.GetBytes(offset + num, num3);
+        m_buffer = buffer.ReadBytes(offset + num, num3);
         m_offset = 0;
     }
 
@@ -87,14 +87,14 @@ internal sealed class ResponseReader
     {
         try
         {
-            ByteBuffer request = m_dbmConnection.CreateBuffer();
+            ByteBuffer request = m_dbmConnection.CreatePacket();
             string command = Resources.GetString(-1216003560) + m_name;
             // Rounds the send length up to a multiple of 8, e.g. 13 characters become 16.
             int length = (command.Length + 8 - 1) / 8 * 8;
-            request.PutString(command, 0);
-            await m_dbmConnection.SendAsync(request, length).ConfigureAwait(continueOnCapturedContext: false);
-            ByteBuffer response = await m_dbmConnection.GetMoreDataNotificationAsync().ConfigureAwait(continueOnCapturedContext: false);
-            string text = response.GetString(0, Math.Min(4, response.GetSize()));
+            request.WriteAscii(command, 0);
+            await m_dbmConnection.SendPacketAsync(request, length).ConfigureAwait(continueOnCapturedContext: false);
+            ByteBuffer response = await m_dbmConnection.ReceiveAsync().ConfigureAwait(continueOnCapturedContext: false);
+            string text = response.ReadString(0, Math.Min(4, response.GetLength()));
             int offset;
             // Only a reply whose first four characters begin with the accepted prefix carries a
             // new header; anything else is parsed as an error reply.

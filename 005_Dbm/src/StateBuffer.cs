@@ -38,16 +38,18 @@ internal sealed class StateBuffer : ConnectionInfo
 
     private void SetProtocolVersion(int value) => protocolVersion = value;
 
+    public int GetMinorVersion() => GetRelease();
+
     public int GetMajorVersion () => GetRelease() - GetBuildNumber();
 
     private void ReadFrom(ByteBuffer buffer)
     {
         // Each value comes from a fixed offset in the header, so read order only matters for the
         // patch level.
-        SetRelease(buffer.ReadLength(36));
-        SetBuildNumber(buffer.ReadLength(44));
+        SetRelease(buffer.ReadInt32(36));
+        SetBuildNumber(buffer.ReadInt32(44));
         // Must be set before the patch level, which copies this value.
-        SetProtocolVersion(buffer.ReadLength(40));
+        SetProtocolVersion(buffer.ReadInt32(40));
         SetPatchLevel(GetProtocolVersion());
     }
 }

@@ -22,10 +22,10 @@ public static class ActionWithTimeout
 {
   try
   {
-    // When the given task won the race it is left as is; its own fault or result is not observed
-    // here.
+    // When the given task won the race its own fault is passed on.
     if (delayTask.IsCompleted)
     {
+      delayTask.GetAwaiter ().GetResult ();
       return;
     }
 

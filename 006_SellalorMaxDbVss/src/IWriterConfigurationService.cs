@@ -8,7 +8,7 @@ namespace Sellalor.MaxDb.Vss
     /// </summary>
     public interface IWriterConfigurationService
     {
-        Configuration GetConfiguration();
+        System.Configuration.Configuration GetConfiguration();
         string DatabaseName { get; }
         Credentials WriterCredentials { get; }
         IWriterSettings Settings { get; }

@@ -53,7 +53,7 @@ namespace Sellalor.MaxDb.Vss
 
         private DateTime GetServerTime()
         {
-            var uri = new Uri("http://licensing.example/lic/");
+            var uri = LicenseServerAddress;
             return GetHttpDate(uri.ToString());
         }
 
@@ -68,7 +68,7 @@ namespace Sellalor.MaxDb.Vss
             var hash = ComputeSha1(licenseVbs);
             var @params = "key=" + Uri.EscapeDataString(license.InstanceKey) + "&NOWTS=" +
                           this.GetServerTime().ToString("yyyyMMddTHHmmss", CultureInfo.InvariantCulture) + "&checksum=" + hash;
-            var request = new HttpRequestMessage(HttpMethod.Post, "http://licensing.example/lic/license.php");
+            var request = new HttpRequestMessage(HttpMethod.Post, new Uri(LicenseServerAddress, "license.php"));
             request.Content = new StringContent(@params);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
             var client = new HttpClient();
@@ -113,10 +113,10 @@ namespace Sellalor.MaxDb.Vss
 
             if (isRestricted)
             {
-                return LicenseState.Restricted;
+                return LicenseState.Expired;
             }
 
-            return LicenseState.Licensed;
+            return LicenseState.Valid;
         }
 
         private DateTime GetHttpDate(string url)

@@ -7,6 +7,11 @@ using Sellalor.MaxDb.Vss;
 
 internal abstract class BackupVolumeService
 {
+    /// <summary>
+    /// Name of the data volume metadata file kept beside the data volumes.
+    /// </summary>
+    public const string MetadataFileName = "DataVolumesBackupMetaData.json";
+
     protected BackupVolumeService(
         ILogManager logManager, IDbmSessionManager sessionManager, IWriterConfigurationService configuration, IFileSystemService fileSystem)
     {

@@ -27,7 +27,7 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
     }
 
     /// <summary>
-    /// Fills the backup session with everything later steps need, then leaves it in InterStep so
+    /// Fills the backup session with everything later steps need, then leaves it in Prepared so
     /// the next command can continue it.
     /// </summary>
     public async Task HandleAsync(PrepareBackupCommand command)
@@ -43,7 +43,7 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
         var backupSession = this.sessionManager.CreateSession(command.SessionId);
         using (var profiler = backupSession.EnterOperation(this.logger, StringDecoder.Resolve(246381618)))
         {
-            backupSession.State = VssBackupSessionState.Scan;
+            backupSession.State = VssBackupSessionState.BackupStarted;
             backupSession.DatabaseName = this.writerConfigurationService.DatabaseName;
 
             backupSession.ComponentMode = command.Writer.AreComponentsSelected();
@@ -133,9 +133,9 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
             {
                 backupSession.DataVolumeBackup = true;
 
-                // A copy backup with the Never behaviour skips the data volumes completely, and
+                // A copy backup with the DisableBackup behaviour skips the data volumes completely, and
                 // the online check is not run.
-                if (backupSession.BackupType == VssBackupType.Copy && backupSession.CopyBackupDataVolumeBehaviour == CopyBackupDataVolumeBehaviour.Never)
+                if (backupSession.BackupType == VssBackupType.Copy && backupSession.CopyBackupDataVolumeBehaviour == CopyBackupDataVolumeBehaviour.DisableBackup)
                 {
                     this.logger.Debug(StringDecoder.Resolve(246382010));
                     backupSession.DataVolumeBackup = false;
@@ -157,7 +157,7 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
             }
         }
 
-        backupSession.State = VssBackupSessionState.InterStep;
+        backupSession.State = VssBackupSessionState.Prepared;
 
         this.logger.Debug(string.Format(StringDecoder.Resolve(246381912), command.SessionId, backupSession.TraceToLog()));
     }

@@ -1,0 +1,19 @@
+/// <summary>
+/// A command packet: the payload a handler fills from offset 0, over tn, the whole request whose
+/// first 24 bytes are the header DbAdminConnection writes before sending.
+/// </summary>
+internal sealed class PacketHolder : BufferBase
+{
+    internal readonly BufferBase tn;
+
+    public PacketHolder(int size)
+      : this(new BufferBase(size + 24))
+    {
+    }
+
+    private PacketHolder(BufferBase request)
+      : base(request.fc(), 24)
+    {
+        this.tn = request;
+    }
+}

@@ -1,0 +1,13 @@
+namespace Sellalor.MaxDb.Dbm.Authentication
+{
+    internal static class AuthenticationCommandFactory
+    {
+        /// <summary>
+        /// The command as an authentication command, or null when it is an ordinary one.
+        /// </summary>
+        public static AuthenticationCommand tl(DbmCommand command)
+        {
+            return command as AuthenticationCommand;
+        }
+    }
+}
