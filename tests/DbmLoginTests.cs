@@ -173,7 +173,9 @@ public class DbmLoginTests
     {
         var next = new Next();
         var command = new AuthenticationCommand(new DbmCommand("logon"), "dbm,secret");
-        await Assert.ThrowsAnyAsync<Exception>(() => new AuthenticationHandler(new SecretHasher(new CredentialStore())).HandleAuthenticationAsync(command, new CommandSession(), next));
+        var stop = await Assert.ThrowsAnyAsync<Exception>(() => new AuthenticationHandler(new SecretHasher(new CredentialStore())).HandleAuthenticationAsync(command, new CommandSession(), next));
+        // The logon data was split and the challenge exchange began; its first text is hidden.
+        Assert.Contains("ChallengeAuthenticator", stop.StackTrace);
         Assert.Empty(next.Commands);
     }
 }
