@@ -51,7 +51,7 @@ public class JniTests
     [Fact]
     public async Task CommandFailureOnJavaSideIsTheCommandsException()
     {
-        SetUpBridge(out _);
+        var jvm = SetUpBridge(out _);
         var client = JniDbAdminClientFactory.CreateDbConnection("localhost", "DB1");
         await client.ConnectAsync();
         var command = new DbmCommand("db_state");
@@ -59,5 +59,14 @@ public class JniTests
         var ex = await Assert.ThrowsAsync<JavaBridgeException>(() => client.SendCommandAsync(command));
         Assert.Same(ex, command.Result.Exception);
         Assert.IsType<NotSupportedException>(ex.InnerException);
+
+        var password = new System.Security.SecureString();
+        foreach (var c in "secret")
+            password.AppendChar(c);
+        // The logon command's text is a hidden string: the logon stops there, before the session.
+        var logon = await Assert.ThrowsAnyAsync<Exception>(() => client.LogonAsync("dbm", password));
+        Assert.Contains("StringDecoder.Resolve", logon.ToString());
+        Assert.Equal(new[] { "db_state" }, jvm.Sessions.Last().Commands);
+        Assert.False(client.IsAuthenticated);
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Sellalor.MaxDb.Dbm.Authentication;
 using Sellalor.MaxDb.Dbm.Tracing;
 
 namespace Sellalor.MaxDb.Dbm.Jni
@@ -33,17 +34,19 @@ namespace Sellalor.MaxDb.Dbm.Jni
         }
 
         /// <summary>
-        /// Runs the command on the session of the context's connection; a failure on the Java side
-        /// is stored in the command's result as a JavaBridgeException and thrown.
+        /// Runs the command on the session of the context's connection, a logon as the DBM logon
+        /// command with its logon data; a failure on the Java side is stored in the command's result
+        /// as a JavaBridgeException and thrown.
         /// </summary>
         private sealed class JniCommandHandler : IAsyncCommandWithContextHandler<DbmCommand>
         {
             public Task HandleCommandAsync(DbmCommand command, object context)
             {
                 var session = ((JniConnectionContext)context).Connection.Session;
+                var text = command is AuthenticationCommand logon ? Resources.GetString(-1216002239) + logon.LogonData : command.Command;
                 try
                 {
-                    command.Result.Text = session.Execute(command.Command);
+                    command.Result.Text = session.Execute(text);
                 }
                 catch (Exception ex)
                 {

@@ -71,7 +71,16 @@ namespace Sellalor.MaxDb.Dbm.Jni
 
     public bool Released { get; private set; }
 
-    public string Execute(string command) => throw new NotSupportedException("The Java side stand-in has no DBM server to run '" + command + "' on.");
+    /// <summary>
+    /// The commands sent so far, in order.
+    /// </summary>
+    public List<string> Commands { get; } = new List<string>();
+
+    public string Execute(string command)
+    {
+      Commands.Add(command);
+      throw new NotSupportedException("The Java side stand-in has no DBM server to run commands on.");
+    }
 
     public void Cancel() => Cancelled = true;
 
