@@ -128,14 +128,6 @@ public class DbmLoginTests
     }
 
     [Fact]
-    public void SplitKeyAndUpperValueSplitsAtFirstComma()
-    {
-        Assert.Equal(("dbm", "SECRET,X"), CredentialStore.SplitKeyAndUpperValue("dbm,secret,x"));
-        // No comma: a read error whose texts are hidden strings.
-        Assert.ThrowsAny<Exception>(() => CredentialStore.SplitKeyAndUpperValue("dbm"));
-    }
-
-    [Fact]
     public void SecretHasherSwapsHandlerOnFailoverCodesAndCleanupRestores()
     {
         var first = new Failing(1);

@@ -310,6 +310,30 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public async Task RelativeVolumePaths_ReadAtPrepare_CompareEqualAtRestore_SoTheDatabaseIsNotStopped()
+        {
+            var dbm = new FakeDbm();
+            dbm.Reply = c => c == DbmCommands.XParamDataVolumeList ? "OK\nDATA_VOLUME_NAME_0001\t100\tF\tDISKD0001"
+                : c == "state" ? "ONLINE" : c.StartsWith("backup_hist_list") ? UsableHistory : "OK";
+            // Read as PrepareBackupCommandHandler reads them, with its run directory.
+            var volumes = await BackupMetadataReader.GetDataVolumesAsync(await dbm.GetSessionAsync(), TempDir(), null);
+            var metadataFile = Path.Combine(TempDir(), "metadata.json");
+            var metadata = new DataVolumesBackupMetaData { DatabaseName = "DSTDB", Volumes = volumes.ToArray() };
+            metadata.Options.SnapshotBackup = true;
+            File.WriteAllText(metadataFile, metadata.ToJson());
+            dbm.Commands.Clear();
+
+            await new UnmanagedRestoreHandler(Logs, new FileSystemService(), dbm, new Config())
+                .HandleAsync(new UnmanagedRestoreCommand { MetadataPath = metadataFile });
+
+            Assert.Equal(new[]
+            {
+                DbmCommands.XParamDataVolumeList, DbmCommands.XParamDataVolumeList,
+                "state", "db_admin", "backup_hist_list history SNAP", "util_connect", "backup_create SNAP"
+            }, dbm.Commands);
+        }
+
+        [Fact]
         public async Task UnmanagedRestore_RelocatesTheVolumes_AppliesTheVolumeList_AndRegistersTheSnapshot()
         {
             var root = TempDir();

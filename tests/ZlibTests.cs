@@ -4,7 +4,7 @@ using System.IO.Compression;
 using System.Text;
 using Xunit;
 
-// Job 8, the zlib reply path: DecompressStream over GZipCodecStream, ZStream, Inflater and SlidingWindow;
+// The zlib reply path: DecompressStream over GZipCodecStream, ZStream, Inflater and SlidingWindow;
 // Deflater and the gzip helpers for the way back.
 public class ZlibTests
 {

@@ -18,7 +18,7 @@ internal sealed class AuthenticationHandler : IAuthenticationHandler
         object context,
         IAsyncCommandWithContextHandler<DbmCommand> nextHandler)
     {
-        // Runs once before the loop, so retries do not reopen or reconnect.
+        // The handler set goes back to its default before the first try.
         this._host.Cleanup();
         DbmException dbmException = null;
         // Retries for as long as the host reports a caught DbmException as handled; other

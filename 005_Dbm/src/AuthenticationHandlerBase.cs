@@ -27,7 +27,7 @@ internal abstract class AuthenticationHandlerBase : IAuthenticationHandler
 		return true;
 	}
 
-	internal static (string, string) SplitKeyAndUpperValue(string implementationDetailsString)
+	protected static (string, string) SplitKeyAndUpperValue(string implementationDetailsString)
 	{
 		// Only the first comma splits the string, so the algorithm list may itself hold further
 		// commas.

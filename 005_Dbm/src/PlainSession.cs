@@ -4,7 +4,7 @@
 /// </summary>
 internal sealed class PlainSession : EncryptedSession
 {
-    // The first commit holds no identifier text for this method; this one names it.
+    // The method identifier sent in the offer and matched against the server's choice.
     public override string Name => "PLAIN";
 
     protected override byte[] EncryptText(string text, bool isUni)

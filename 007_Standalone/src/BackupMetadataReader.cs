@@ -14,10 +14,12 @@ internal static class BackupMetadataReader
     private const string DataVolumePrefix = "DATA_VOLUME_NAME_";
 
     /// <summary>
-    /// Reads the data volume list; each entry line is "DATA_VOLUME_NAME_nnnn size type path", and a
-    /// relative path is taken against the given directory.
+    /// Reads the data volume list; each entry line is "DATA_VOLUME_NAME_nnnn size type path", and the
+    /// path is kept as the reply gives it, so volumes read at backup and at restore compare equal.
+    /// owner names whose volumes are read (a run directory, a database name or a pending restore
+    /// path) and only goes into the debug line.
     /// </summary>
-    public static async Task<IEnumerable<DataVolumeInfo>> GetDataVolumesAsync(IDbAdminSession session, string directory, ILog log)
+    public static async Task<IEnumerable<DataVolumeInfo>> GetDataVolumesAsync(IDbAdminSession session, string owner, ILog log)
     {
         var reply = await session.SendCommandAsync(DbmCommands.XParamDataVolumeList).ConfigureAwait(false);
         var volumes = new List<DataVolumeInfo>();
@@ -27,25 +29,23 @@ internal static class BackupMetadataReader
             if (fields.Length < 4 || !fields[0].StartsWith(DataVolumePrefix))
                 continue;
 
-            var path = fields[3].Trim();
-            ResolvePath(ref path, directory);
             var volume = new DataVolumeInfo
             {
                 Number = uint.Parse(fields[0].Substring(DataVolumePrefix.Length)),
                 Size = uint.Parse(fields[1]),
                 Type = fields[2][0],
-                Path = path
+                Path = fields[3].Trim()
             };
-            log?.Debug($"Data volume {volume.Number}: {volume.Path} {volume.Type} {volume.Size}");
+            log?.Debug($"Data volume {volume.Number} of {owner}: {volume.Path} {volume.Type} {volume.Size}");
             volumes.Add(volume);
         }
 
         return volumes;
     }
 
-    public static Task<IEnumerable<DataVolumeInfo>> GetVolumeInfoAsync(IDbAdminSession session, string directory, ILog log)
+    public static Task<IEnumerable<DataVolumeInfo>> GetVolumeInfoAsync(IDbAdminSession session, string owner, ILog log)
     {
-        return GetDataVolumesAsync(session, directory, log);
+        return GetDataVolumesAsync(session, owner, log);
     }
 
     /// <summary>
