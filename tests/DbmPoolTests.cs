@@ -5,6 +5,7 @@ using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using Sellalor.MaxDb.Dbm;
+using Sellalor.MaxDb.Dbm.Exceptions;
 using Sellalor.MaxDb.Dbm.Sessions;
 using Xunit;
 
@@ -13,13 +14,15 @@ public class DbmPoolTests
     private sealed class Client : IDbAdminClient
     {
         public int Connects, Cancels, Closes;
+        public bool RefuseLogon;
         public Task ConnectAsync() { Connects++; return Task.CompletedTask; }
         public Task CloseAsync() { Closes++; return Task.CompletedTask; }
         public Task CancelAsync() { Cancels++; return Task.CompletedTask; }
         public Task SendCommandAsync(DbmCommand command) => Task.CompletedTask;
         public Task<string> SendCommandAsync(string command) => Task.FromResult("OK " + command);
         public bool IsAuthenticated => false;
-        public Task LogonAsync(string username, SecureString password) => Task.CompletedTask;
+        public Task LogonAsync(string username, SecureString password) =>
+            RefuseLogon ? throw new DbmException(-24950, "ERR_USRFAIL", "wrong password") : Task.CompletedTask;
         public Task LogonAsync(string username, SecureString password, CancellationToken cancellationToken) => Task.CompletedTask;
         public void Dispose() { }
     }
@@ -27,11 +30,23 @@ public class DbmPoolTests
     private sealed class Factory : IDbAdminSessionFactory<DbAdminSession>
     {
         public readonly List<Client> Clients = new List<Client>();
+        public bool WithWrongPassword;
         public DbAdminSession CreateSession()
         {
-            var client = new Client();
+            var client = new Client { RefuseLogon = WithWrongPassword };
             Clients.Add(client);
-            return new DbAdminSession(client);
+            return WithWrongPassword ? new DbAdminSession(client, "dbm", new SecureString()) : new DbAdminSession(client);
+        }
+    }
+
+    // Hands the session to another renter before the closer's return has completed.
+    private sealed class RentingWhileReturnedPool : IDbmSessionPool
+    {
+        public Task<IDbAdminSession> RentAsync() => throw new System.NotSupportedException();
+        public async Task<bool> ReturnAsync(IDbAdminSession session)
+        {
+            await ((IPoolableDbAdminSession)session).ResurrectAsync();
+            return true;
         }
     }
 
@@ -73,5 +88,27 @@ public class DbmPoolTests
         manager.Dispose();
         Assert.All(factory.Clients, c => Assert.Equal(1, c.Closes));
         manager.Dispose();
+    }
+
+    [Fact]
+    public async Task SessionRentedWhileBeingReturnedStaysUsable()
+    {
+        var session = new DbAdminSession(new Client());
+        session.SetPool(new RentingWhileReturnedPool());
+
+        await session.CloseAsync();
+
+        Assert.Equal("OK db_info", await session.SendCommandAsync("db_info"));
+    }
+
+    [Fact]
+    public async Task FailedLogonClosesTheCreatedSessionsClient()
+    {
+        var factory = new Factory { WithWrongPassword = true };
+        var manager = new DbmSessionManager<DbAdminSession>(factory);
+
+        await Assert.ThrowsAsync<DbmException>(() => manager.GetSessionAsync());
+
+        Assert.Equal(1, factory.Clients.Single().Closes);
     }
 }

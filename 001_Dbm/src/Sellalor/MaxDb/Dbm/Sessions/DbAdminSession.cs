@@ -16,6 +16,7 @@ namespace Sellalor.MaxDb.Dbm.Sessions
         readonly SecureString password;
         IDbmSessionPool pool;
         bool isInvalid;
+        int revivals;
 
         public DbAdminSession(IDbAdminClient dbAdminClient, string username = null, SecureString password = null)
         {
@@ -70,6 +71,7 @@ namespace Sellalor.MaxDb.Dbm.Sessions
         {
             // If the pool refuses the session, it is detached and the client is closed for real
             // below.
+            var revivalsBeforeReturn = revivals;
             if (pool != null)
             {
                 ThrowIfInvalid();
@@ -87,8 +89,12 @@ namespace Sellalor.MaxDb.Dbm.Sessions
             }
 
             // Back in the pool with its client open; guarded calls throw until ResurrectAsync or
-            // SetPool(null).
-            isInvalid = true;
+            // SetPool(null). A renter that revived it since it was enqueued keeps it valid.
+            lock (this)
+            {
+                if (revivals == revivalsBeforeReturn)
+                    isInvalid = true;
+            }
         }
 
         public async Task CancelAsync()
@@ -140,7 +146,11 @@ namespace Sellalor.MaxDb.Dbm.Sessions
 
         public Task ResurrectAsync()
         {
-            this.isInvalid = false;
+            lock (this)
+            {
+                this.revivals++;
+                this.isInvalid = false;
+            }
             return Task.CompletedTask;
         }
     }

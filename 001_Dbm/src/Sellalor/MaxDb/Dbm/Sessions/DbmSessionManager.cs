@@ -30,9 +30,17 @@ namespace Sellalor.MaxDb.Dbm.Sessions
         async Task<TDbAdminSession> CreateSessionAsync()
         {
             var result = sessionFactory.CreateSession();
-            // Open before handing out; if opening fails, the exception propagates and no session
-            // is produced.
-            await result.OpenAsync().ConfigureAwait(false);
+            // Open before handing out; if opening fails, the session is disposed, which closes its
+            // client, and the exception propagates.
+            try
+            {
+                await result.OpenAsync().ConfigureAwait(false);
+            }
+            catch
+            {
+                result.Dispose();
+                throw;
+            }
             return result;
         }
 
