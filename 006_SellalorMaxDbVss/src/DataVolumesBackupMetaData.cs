@@ -56,11 +56,14 @@ namespace Sellalor.MaxDb.Vss
     private void FixCompatibility (IWriterConfigurationService configurationService)
     {
       // Older metadata stored the snapshot flag as a top-level "Snapshot" property; it is moved
-      // into Options.
+      // into Options, so a later save does not write it back.
       if (additionalData != null && ((additionalData.Count) > ((int)(0))))
       {
         if (additionalData.ContainsKey ("Snapshot"))
+        {
           Options.SnapshotBackup =(bool) additionalData ["Snapshot"];
+          additionalData.Remove ("Snapshot");
+        }
       }
 
       // Missing media name and database name fall back to the configured values.

@@ -121,8 +121,8 @@ namespace Sellalor.MaxDb.Vss
             }
 
             return this.Running
-                ? string.Format(@"{0}{1} {2: dd.MM.yyyy hh:mm:ss.fff}", padding, this.Message, this.Started)
-                : string.Format(@"{0}{1} {2: dd.MM.yyyy hh:mm:ss.fff} - {3: dd.MM.yyyy hh:mm:ss.fff} ({4:g})", padding,
+                ? string.Format(@"{0}{1} {2: dd.MM.yyyy HH:mm:ss.fff}", padding, this.Message, this.Started)
+                : string.Format(@"{0}{1} {2: dd.MM.yyyy HH:mm:ss.fff} - {3: dd.MM.yyyy HH:mm:ss.fff} ({4:g})", padding,
                     this.Message, this.Started, Finisched, this.Finisched - this.Started);
         }
 
