@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security;
 using System.Text;
 using System.Threading.Tasks;
@@ -145,6 +146,27 @@ public class DbmClientTests : IDisposable
         Assert.Single(server.Packets, p => p.Kind == DbmPacket.Command);
         await client.CloseAsync();
         Assert.Equal(session, server.WaitForPacket(DbmPacket.Release).Session);
+    }
+
+    [Fact]
+    public async Task RepliesSplitAcrossReadsAreReadWhole()
+    {
+        var connect = new BufferBase(64);
+        connect.WriteInt32(64, 0);
+        connect.WriteByte(1, 25);
+        var reply = new BufferBase(27);
+        reply.WriteInt32(27, 0);
+        reply.WriteInt32(27, 20);
+        reply.WriteAscii("OK\n", 24);
+        var connection = new DbAdminConnection(Settings());
+        const BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
+        typeof(DbAdminConnection).GetField("_communicationStream", own).SetValue(connection, new ZlibTests.Trickle(connect.fc().Concat(reply.fc()).ToArray()));
+
+        var header = await (Task<BufferBase>)typeof(DbAdminConnection).GetMethod("ReadPacketAsync", own).Invoke(connection, null);
+        var data = await connection.ReceiveAsync();
+
+        Assert.Equal(64, header.ReadInt32(0));
+        Assert.Equal("OK\n", data.ReadString(0, data.GetLength()));
     }
 
     [Theory]

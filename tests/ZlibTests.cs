@@ -46,7 +46,7 @@ public class ZlibTests
     }
 
     // Hands out at most three bytes per Read, so the decoder stops and resumes inside blocks and codes.
-    private sealed class Trickle : MemoryStream
+    internal sealed class Trickle : MemoryStream
     {
         public Trickle(byte[] data) : base(data) { }
 

@@ -337,7 +337,15 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 		{
 			while (firstTime || currentSize < readLength)
 			{
-				count = _communicationStream.Read(headerBuffer, 0, 24);
+				// A header may arrive over several reads.
+				count = 0;
+				int read;
+				do
+				{
+					read = _communicationStream.Read(headerBuffer, count, 24 - count);
+					count += read;
+				}
+				while (read > 0 && count < 24);
 				if (count != 24)
 				{
 					throw new RteException("Nicht genügend Bytes für Header gelesen", ErrorCatalog.ErrorCodes[8], 8);
@@ -401,8 +409,14 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 		byte[] headerBuffer = new byte[8260];
 		try
 		{
-			int rc = await _communicationStream.ReadAsync(headerBuffer, 0, 8260).ConfigureAwait(false);
-			if (rc < 25)
+			int rc = 0;
+			int read = 1;
+			// The header and the swap kind at offset 25 may arrive over several reads.
+			for (; read > 0 && rc < 26; rc += read)
+			{
+				read = await _communicationStream.ReadAsync(headerBuffer, rc, 8260 - rc).ConfigureAwait(false);
+			}
+			if (rc < 26)
 			{
 				throw new RteException("Nicht genügend Bytes für Header gelesen", ErrorCatalog.ErrorCodes[8], 8);
 			}
