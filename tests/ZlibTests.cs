@@ -128,4 +128,25 @@ public class ZlibTests
         Assert.Equal(data, GzipCompressionStream.DecompressBytes(gzip));
         Assert.Equal(data, ReadAll(new GZipStream(new MemoryStream(gzip), CompressionMode.Decompress), 5000));
     }
+
+    [Fact]
+    public void GzipWithHeaderCrcReadsBackThroughAStreamThatDoesNotSeek()
+    {
+        byte[] data = Text(3000);
+        byte[] gzip = GzipCompressionStream.CompressBytes(data);
+        gzip[3] |= 2;
+        var crc = new Checksum();
+        crc.Update(gzip, 0, 10);
+        byte[] withCrc = new byte[gzip.Length + 2];
+        Array.Copy(gzip, withCrc, 10);
+        Array.Copy(gzip, 10, withCrc, 12, gzip.Length - 10);
+        withCrc[10] = (byte)crc.GetCrc32();
+        withCrc[11] = (byte)(crc.GetCrc32() >> 8);
+
+        var stream = new GZipCodecStream(new MemoryStream(withCrc), CompressionMethod.Decompress, CompressionStrategy.Default, HeaderFormat.GZip, false);
+
+        Assert.False(stream.CanSeek);
+        Assert.Equal(data, ReadAll(stream, 5000));
+        Assert.Equal(data, GzipCompressionStream.DecompressBytes(withCrc));
+    }
 }

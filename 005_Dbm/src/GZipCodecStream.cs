@@ -319,8 +319,9 @@ internal sealed partial class GZipCodecStream : Stream
         fileName = ReadZeroTerminatedString();
       if (((int)array[3] & 16) == 16)
         comment = ReadZeroTerminatedString();
+      // Flag 2: a two-byte header CRC, which is skipped.
       if (((int)array[3] & 2) == 2)
-        Read(singleByte, 0, 1);
+        totalRead += baseStream.Read(array, 0, 2);
       return totalRead;
     }
 
@@ -413,7 +414,7 @@ internal sealed partial class GZipCodecStream : Stream
     {
       get
       {
-        return baseStream.CanSeek;
+        return false;
       }
     }
 
