@@ -169,6 +169,18 @@ public class DbmClientTests : IDisposable
         Assert.Equal("OK\n", data.ReadString(0, data.GetLength()));
     }
 
+    [Fact]
+    public void LittleEndianNegativeNumbersKeepTheirSign()
+    {
+        var buffer = new BufferAccessor(new byte[6]);
+
+        buffer.WriteInt32(-1, 0);
+        buffer.WriteInt16(-2, 4);
+
+        Assert.Equal(new byte[] { 255, 255, 255, 255, 254, 255 }, buffer.fc());
+        Assert.Equal(-1, buffer.ReadInt32(0));
+    }
+
     [Theory]
     [InlineData("2 MB", 2097152, "COMPRESS 2048K zlib ASCII")]
     [InlineData("256", 262144, "COMPRESS 256K zlib ASCII")]

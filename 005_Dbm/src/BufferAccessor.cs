@@ -31,7 +31,7 @@ internal sealed class BufferAccessor : BufferBase
     public override void WriteInt16(int value, int offset)
     {
         // Values above 65535 or below zero are truncated by the byte casts.
-        data[offset + dataOffset + 1] = (byte)(value / (byte.MaxValue + 1));
+        data[offset + dataOffset + 1] = (byte)(value >> 8);
         data[offset + dataOffset] = (byte)(value % (byte.MaxValue + 1));
     }
 
@@ -44,7 +44,7 @@ internal sealed class BufferAccessor : BufferBase
         while (num < 3)
         {
             data[offset + num] = (byte)(value % (byte.MaxValue + 1));
-            value /= byte.MaxValue + 1;
+            value >>= 8;
             num++;
         }
         data[offset + 3] = (byte)value;
