@@ -6,7 +6,7 @@ internal static class ErrorParser
 {
     /// <summary>
     /// Parses a reply of the form "code,name: message" that starts 4 bytes in; a reply without a
-    /// comma gives code 0 and the whole text.
+    /// comma, or without a number before it, gives code 0 and the whole text.
     /// </summary>
     internal static DbmException ParseError(ByteBuffer buffer)
     {
@@ -23,10 +23,8 @@ internal static class ErrorParser
         }
         text = buffer.ReadString(4, buffer.GetLength() - 4);
         num = text.IndexOf(',');
-        if (num != -1)
+        if (num != -1 && int.TryParse(text.Substring(0, num), out num4))
         {
-            // A non-numeric code before the comma makes int.Parse throw.
-            num4 = int.Parse(text.Substring(0, num));
             num2 = num + 1;
             num = text.IndexOf(':', num2);
             if (num != -1)
@@ -58,9 +56,8 @@ internal static class ErrorParser
         string text3 = null;
         num = text2.IndexOf(',');
         int num2;
-        if (num != -1)
+        if (num != -1 && int.TryParse(text2.Substring(0, num), out num4))
         {
-            num4 = int.Parse(text2.Substring(0, num));
             num2 = num + 1;
             num = text2.IndexOf(':', num2);
             if (num != -1)
