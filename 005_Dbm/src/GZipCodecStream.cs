@@ -307,7 +307,7 @@ internal sealed partial class GZipCodecStream : Stream
       {
         read = baseStream.Read(array, 0, 2);
         totalRead += read;
-        short num = (short)((int)array[0] + (int)array[1] * 256);
+        int num = (int)array[0] + (int)array[1] * 256;
         byte[] extra = new byte[(int)num];
         read = baseStream.Read(extra, 0, extra.Length);
         if (read != (int)num)

@@ -338,7 +338,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
         // An unset time is filled with the current time and kept, so it reads back afterwards.
         if (ModifiedTime == null)
         {
-            ModifiedTime = DateTime.Now;
+            ModifiedTime = DateTime.UtcNow;
         }
 
         // Seconds since the Unix epoch, truncated to int. Extra flags 0 and OS byte FF follow.
