@@ -188,10 +188,9 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
 
     public override int WriteAscii(string value, int offset, int length)
     {
-        int len = value.Length;
+        // The prefix records what the base call writes: the string cut to the caller's length.
+        int len = Math.Min(length, value.Length);
         this.position += this.WriteLength(len, this.position);
-        // The prefix uses the full string length while the base call is given the caller's length,
-        // so the two can differ.
         int written = base.WriteAscii(value, this.position, length);
         this.position += len;
         return written;
