@@ -11,6 +11,7 @@ namespace Sellalor.Maxdb.Vss.Standalone
   {
     public const string ExtensionName = "dbname";
     private static string defaultDatabaseName;
+    private string databaseName;
 
     public DatabaseNameDbClientLibLookupExtensionElement()
     {
@@ -50,9 +51,8 @@ namespace Sellalor.Maxdb.Vss.Standalone
     /// </summary>
     protected override bool InitializeProperties()
     {
-      if (string.IsNullOrWhiteSpace(this.Name))
-        this.Name = DefaultDatabaseName;
-      if (!string.IsNullOrWhiteSpace(this.Name))
+      this.databaseName = string.IsNullOrWhiteSpace(this.Name) ? DefaultDatabaseName : this.Name;
+      if (!string.IsNullOrWhiteSpace(this.databaseName))
         return true;
       Log?.Error(StringDecoder.Resolve(246377634));
       return false;
@@ -65,10 +65,10 @@ namespace Sellalor.Maxdb.Vss.Standalone
     protected override string GetJdbcPath(string[] installationPaths, RegistryKey maxdbInstallationKey)
     {
       string foundInInstallation;
-      string jdbcPath = GetJdbcPathFromInstallationRegistry(installationPaths, maxdbInstallationKey, out foundInInstallation, StringDecoder.Resolve(246377707) + this.Name);
+      string jdbcPath = GetJdbcPathFromInstallationRegistry(installationPaths, maxdbInstallationKey, out foundInInstallation, StringDecoder.Resolve(246377707) + this.databaseName);
       if (jdbcPath != null)
         return jdbcPath;
-      jdbcPath = GetJdbcPathFromInstallationRegistry(installationPaths, maxdbInstallationKey, out foundInInstallation, this.Name);
+      jdbcPath = GetJdbcPathFromInstallationRegistry(installationPaths, maxdbInstallationKey, out foundInInstallation, this.databaseName);
       return jdbcPath;
     }
   }
