@@ -88,9 +88,9 @@ internal abstract class BackupVolumeService
     {
         var currentVolumes = (await BackupMetadataReader.GetDataVolumesAsync(session, databaseName, logger).ConfigureAwait(false)).ToArray();
         return currentVolumes.Length == metadata.Volumes.Length
-               && metadata.Volumes.All(expected => !(currentVolumes.FirstOrDefault(current => current.Number == expected.Number) is
-                   DataVolumeInfo actual)
-                   || actual.Path == expected.Path
+               && metadata.Volumes.All(expected => currentVolumes.FirstOrDefault(current => current.Number == expected.Number) is
+                   DataVolumeInfo actual
+                   && actual.Path == expected.Path
                    && actual.Size == expected.Size
                    && actual.Type == expected.Type);
     }
