@@ -40,6 +40,8 @@ internal sealed class DbAdminSessionFactory : IDbmSessionManager, IDbAdminSessio
             throw new System.NotSupportedException(StringDecoder.Resolve(246380013));
         }
 
+        this.dbmSessionManager ??= new DbmSessionManager<DbAdminSession>(this);
+
         // A missing Settings object counts as "not JDBC", so the socket path needs no bridge
         // setup.
         if (writerConfigurationService.Settings?.UseJdbcDriver != true)
@@ -75,8 +77,7 @@ internal sealed class DbAdminSessionFactory : IDbmSessionManager, IDbAdminSessio
     }
 
     /// <summary>
-    /// After this, Enabled depends only on WriterCredentials, and GetManager still returns the null
-    /// provider.
+    /// After this, Enabled depends only on WriterCredentials, and GetManager creates a new provider.
     /// </summary>
     public void ResetSessionProvider()
     {
