@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Common.Logging;
 using Sellalor.MaxDb.Vss;
@@ -46,9 +47,10 @@ internal sealed class VerifyHistoryCommandHandler : IAsyncCommandHandler<VerifyH
       return;
     }
 
+    var stop = new CancellationTokenSource();
     await ActionWithTimeout.RunAsync(new TimeSpan(0, 2, 0), "WaitForRunDirectoryFiles", async delegate
     {
-      for (;;)
+      while (!stop.IsCancellationRequested)
       {
 
         // The file is read again on each pass, once per second, until the two-minute limit that
@@ -69,7 +71,7 @@ internal sealed class VerifyHistoryCommandHandler : IAsyncCommandHandler<VerifyH
 
         await Task.Delay(1000).ConfigureAwait(false);
       }
-    }).ConfigureAwait(false);
+    }).ContinueWith(wait => { stop.Cancel(); wait.GetAwaiter().GetResult(); }).ConfigureAwait(false);
   }
 
   private async Task WaitForLogDirectoryFilesAsync(string runDirectory)
@@ -81,9 +83,10 @@ internal sealed class VerifyHistoryCommandHandler : IAsyncCommandHandler<VerifyH
       return;
     }
 
-    await ActionWithTimeout.RunAsync(new TimeSpan(0, 2, 0), "WaitForRunDirectoryFiles", async delegate
+    var stop = new CancellationTokenSource();
+    await ActionWithTimeout.RunAsync(new TimeSpan(0, 2, 0), "WaitForLogDirectoryFiles", async delegate
     {
-      for (;;)
+      while (!stop.IsCancellationRequested)
       {
 
         var entries = File.ReadAllLines(vfnFile.FullName);
@@ -102,6 +105,6 @@ internal sealed class VerifyHistoryCommandHandler : IAsyncCommandHandler<VerifyH
 
         await Task.Delay(1000).ConfigureAwait(false);
       }
-    }).ConfigureAwait(false);
+    }).ContinueWith(wait => { stop.Cancel(); wait.GetAwaiter().GetResult(); }).ConfigureAwait(false);
   }
 }
