@@ -69,9 +69,9 @@ namespace Sellalor.MaxDb.Dbm.Sessions
 
         public virtual async Task CloseAsync()
         {
+            var revivalsBeforeReturn = revivals;
             // If the pool refuses the session, it is detached and the client is closed for real
             // below.
-            var revivalsBeforeReturn = revivals;
             if (pool != null)
             {
                 ThrowIfInvalid();
