@@ -24,12 +24,12 @@ internal sealed partial class DbAdminSessionPool<T> : IDbmSessionPool, IDisposab
         {
             // _count counts idle sessions only, so taking one frees its slot.
             Interlocked.Decrement(ref _count);
-            await ((IPoolableDbAdminSession)(object)session).ResurrectAsync().ConfigureAwait(false);
+            await ((IPoolableDbAdminSession)session).ResurrectAsync().ConfigureAwait(false);
             return session;
         }
 
         session = await _factory().ConfigureAwait(false);
-        ((IPoolableDbAdminSession)(object)session).SetPool(this);
+        ((IPoolableDbAdminSession)session).SetPool(this);
         return session;
     }
 
@@ -51,7 +51,7 @@ internal sealed partial class DbAdminSessionPool<T> : IDbmSessionPool, IDisposab
         return false;
     }
 
-    Task<bool> IDbmSessionPool.ReturnAsync(IDbAdminSession session) => ReturnAsync((T)(object)session);
+    Task<bool> IDbmSessionPool.ReturnAsync(IDbAdminSession session) => ReturnAsync((T)session);
 
     /// <summary>
     /// Idle sessions are detached first, so disposing them closes their clients.
@@ -61,7 +61,7 @@ internal sealed partial class DbAdminSessionPool<T> : IDbmSessionPool, IDisposab
         while (_queue.TryDequeue(out var session))
         {
             Interlocked.Decrement(ref _count);
-            ((IPoolableDbAdminSession)(object)session).SetPool(null);
+            ((IPoolableDbAdminSession)session).SetPool(null);
             session.Dispose();
         }
     }
