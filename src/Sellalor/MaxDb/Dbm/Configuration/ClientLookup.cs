@@ -25,8 +25,7 @@ namespace Sellalor.MaxDb.Dbm.Configuration {
       // Entries are tried in configured order and the first non-null path wins; an entry returning
       // null means "not found here", and the result is null when no entry finds a path or the
       // collection is empty.
-      var foundPath = this.Select(@extension => @extension.GetClientPath()).FirstOrDefault(clientPath => clientPath != null);
-      return foundPath;
+      return this.Select(extension => extension.GetClientPath()).FirstOrDefault(clientPath => clientPath != null);
     }
   }
 
@@ -64,7 +63,7 @@ namespace Sellalor.MaxDb.Dbm.Configuration {
 
     // static
 
-    public static MaxDbConfigurationSectionGetter<DbmConnectorSection> Get = new MaxDbConfigurationSectionGetter<DbmConnectorSection>("was.maxdb/dbm", "connector");
+    public static MaxDbConfigurationSectionGetter<DbmConnectorSection> Get = new MaxDbConfigurationSectionGetter<DbmConnectorSection>(MaxDbDbmConfigurationGroup.GroupPath, "connector");
   }
 
 
@@ -80,7 +79,7 @@ namespace Sellalor.MaxDb.Dbm.Configuration {
       // Registers "clear" so a configuration can reset inherited lookup entries before adding its
       // own.
       DbClientLibLookupExtensions.Add(new ExtensionTypeConfigurationElement("clear", typeof(ClearDbClientLibLookupExtensionsElement).AssemblyQualifiedName));
-      DbClientLibLookupExtensions.Add(new ExtensionTypeConfigurationElement("filesystem", typeof(FileSystemDbClientLibLookupExtensionElement).AssemblyQualifiedName));
+      DbClientLibLookupExtensions.Add(new ExtensionTypeConfigurationElement(FileSystemDbClientLibLookupExtensionElement.ExtensionName, typeof(FileSystemDbClientLibLookupExtensionElement).AssemblyQualifiedName));
 
     }
 
@@ -100,7 +99,7 @@ namespace Sellalor.MaxDb.Dbm.Configuration {
 
     // static
 
-    public static MaxDbExtensionSectionGetter<ExtensionsSection> Get = new MaxDbExtensionSectionGetter<ExtensionsSection>("was.maxdb/dbm", "extensions");
+    public static MaxDbExtensionSectionGetter<ExtensionsSection> Get = new MaxDbExtensionSectionGetter<ExtensionsSection>(MaxDbDbmConfigurationGroup.GroupPath, "extensions");
   }
 
   public class FileSystemDbClientLibLookupExtensionElement : DbClientLibLookupExtensionElement {
@@ -153,7 +152,7 @@ namespace Sellalor.MaxDb.Dbm.Configuration {
     public const string GroupName = "dbm";
 
     /// <summary>
-    /// Must match the group path passed to both section getters below.
+    /// The group path that both section getters above pass.
     /// </summary>
     public const string GroupPath = "was.maxdb/dbm";
 
