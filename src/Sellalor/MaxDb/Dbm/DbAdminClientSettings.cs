@@ -11,7 +11,7 @@ namespace Sellalor.MaxDb.Dbm
         public const int DefaultTimeout = 0;
         public string DbRoot { get; set; } = "";
         public string DbName { get; set; } = "";
-        public int ServicePort { get; set; } = 7210;
+        public int ServicePort { get; set; } = DefaultPort;
         public int Timeout { get; set; } = DefaultTimeout;
         public ServiceType ServiceType { get; set; } = ServiceType.Default;
         public int ReplyLength { get; set; } = 262144;
