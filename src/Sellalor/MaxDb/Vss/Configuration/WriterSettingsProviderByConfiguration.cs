@@ -20,14 +20,12 @@ namespace Sellalor.MaxDb.Vss.Configuration
         /// </summary>
         public IWriterSettings GetSettings()
         {
-            var vssWriterSection = VssWriterSection.Get.Section(_configuration);
-            return vssWriterSection;
+            return VssWriterSection.Get.Section(_configuration);
         }
 
         public DbmConnectorSection GetMaxDbSettings()
         {
-            var dbmConnectorSection = DbmConnectorSection.Get.Section(_configuration);
-            return dbmConnectorSection;
+            return DbmConnectorSection.Get.Section(_configuration);
         }
 
         /// <summary>
