@@ -13,32 +13,29 @@ public static class ActionWithTimeout
   /// </summary>
   public static Task WithTimeout (this Task task, TimeSpan timeout, string message = null)
   {
-    Task delayTask = task;
-    string errorMessage = message;
-    TimeSpan tao = timeout;
     var cancellation = new System.Threading.CancellationTokenSource ();
-    var timeoutTask = Task.Delay (tao, cancellation.Token);
-    return Task.WhenAny (new Task[] { delayTask, timeoutTask }).ContinueWith (delegate (Task<Task> finishedTask)
+    var timeoutTask = Task.Delay (timeout, cancellation.Token);
+    return Task.WhenAny (new Task[] { task, timeoutTask }).ContinueWith (delegate (Task<Task> finishedTask)
 {
   try
   {
     // When the given task won the race its own fault is passed on.
-    if (delayTask.IsCompleted)
+    if (task.IsCompleted)
     {
-      delayTask.GetAwaiter ().GetResult ();
+      task.GetAwaiter ().GetResult ();
       return;
     }
 
    // Cancelling stops the pending delay; the given task keeps running, since nothing can stop it.
    cancellation. Cancel ();
     //throw task exception
-    if (errorMessage == null)
+    if (message == null)
     {
       // Example: a timeout of 90 seconds gives "A timeout of 90 sec occured".
-      errorMessage = string.Format ("A timeout of {0} sec occured", tao.TotalSeconds);
+      message = string.Format ("A timeout of {0} sec occured", timeout.TotalSeconds);
     }
 
-    throw new TimeoutException (errorMessage);
+    throw new TimeoutException (message);
   } finally
   {
     cancellation.Dispose ();
@@ -53,14 +50,14 @@ public static class ActionWithTimeout
   {
     return Task.Run (operationAsync).WithTimeout (timeout, message);
   }
-  public static void Run (TimeSpan timeout, Action operationAsync)
+  public static void Run (TimeSpan timeout, Action operation)
   {
     // Wait blocks the caller and rethrows a timeout wrapped in an AggregateException.
-    Task.Run (operationAsync).WithTimeout (timeout).Wait ();
+    Task.Run (operation).WithTimeout (timeout).Wait ();
   }
-  public static void Run (TimeSpan timeout, string message, Action operationAsync)
+  public static void Run (TimeSpan timeout, string message, Action operation)
   {
-    Task.Run (operationAsync).WithTimeout (timeout, message).Wait ();
+    Task.Run (operation).WithTimeout (timeout, message).Wait ();
   }
 }
 }
