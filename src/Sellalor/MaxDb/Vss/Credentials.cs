@@ -44,16 +44,16 @@ namespace Sellalor.MaxDb.Vss
     /// Rebuilds the password one character at a time, then makes it read-only so later changes are
     /// refused. A null Password in the settings throws.
     /// </summary>
-    public void ImportUnsecureSettings (UnsecureCredentialsSettings securedSettings)
+    public void ImportUnsecureSettings (UnsecureCredentialsSettings unsecureSettings)
     {
       Password = new SecureString ();
-      foreach (char ch in securedSettings.Password)
+      foreach (char ch in unsecureSettings.Password)
       {
         Password.AppendChar (ch);
       }
 
       Password.MakeReadOnly ();
-      Username =(securedSettings.Username);
+      Username = unsecureSettings.Username;
     }
     private string username;
     private SecureString password;

@@ -11,10 +11,10 @@ namespace Sellalor.MaxDb.Vss
   /// </summary>
   public class CredentialsSerializer
   {
-    private readonly string ItemVolume;
+    private readonly string folderPath;
     public CredentialsSerializer (string path)
     {
-      ItemVolume = path;
+      folderPath = path;
     }
     public void Serialize (Credentials credentials, X509Certificate2 certificate)
     {
@@ -40,14 +40,14 @@ namespace Sellalor.MaxDb.Vss
           EncryptedData encData = encXml.Encrypt (rootElement, certificate);
           // Passing false replaces the entire element, not just its content.
           EncryptedXml.ReplaceElement (rootElement, encData, false);
-          xDoc.Save (Path.Combine (ItemVolume, "Credentials.xml"));
+          xDoc.Save (Path.Combine (folderPath, "Credentials.xml"));
         }
       }
     }
     public Credentials Deserialize ()
     {
       var credentials = new Credentials ();
-      var file = Path.Combine (ItemVolume, "Credentials.xml");
+      var file = Path.Combine (folderPath, "Credentials.xml");
       XmlDocument xDoc = new XmlDocument ();
       xDoc.Load (file);
       EncryptedXml encXml = new EncryptedXml (xDoc);
