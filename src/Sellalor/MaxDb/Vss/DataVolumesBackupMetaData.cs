@@ -57,7 +57,7 @@ namespace Sellalor.MaxDb.Vss
     {
       // Older metadata stored the snapshot flag as a top-level "Snapshot" property; it is moved
       // into Options, so a later save does not write it back.
-      if (additionalData != null && ((additionalData.Count) > ((int)(0))))
+      if (additionalData != null && additionalData.Count > 0)
       {
         if (additionalData.ContainsKey ("Snapshot"))
         {
