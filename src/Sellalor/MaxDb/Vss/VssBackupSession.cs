@@ -64,7 +64,7 @@ namespace Sellalor.MaxDb.Vss
             traceBuilder.AppendLine($"DATABASE: {DatabaseName}");
             traceBuilder.AppendLine($"COMPONENT MODE: {ComponentMode}");
             traceBuilder.AppendLine($"SNAPSHOT: {SnapshotBackup}");
-            traceBuilder.AppendLine($"BACKUP TYPE: {BackupType}"); ;
+            traceBuilder.AppendLine($"BACKUP TYPE: {BackupType}");
             traceBuilder.AppendLine($"LOG BACKUP BEFORE SNAPSHOT: {LogBackupBeforeSnapshot}");
             traceBuilder.AppendLine($"LOG BACKUP ON BACKUP COMPLETE: {LogBackupOnBackupComplete}");
             traceBuilder.AppendLine($"LOG TRUNCATE MODE: {LogTruncateMode}");
@@ -120,8 +120,7 @@ namespace Sellalor.MaxDb.Vss
         /// </summary>
         public void LeaveOperation(SessionLogOperationEntry operation)
         {
-            // The object cast forces a reference comparison rather than any overloaded equality.
-            if ((object)CurrentOperation == operation)
+            if (CurrentOperation == operation)
             {
                 _operationStack.TryPop(out operation);
             }
