@@ -83,9 +83,9 @@ namespace Sellalor.MaxDb.Vss
             this.finisched = value;
         }
 
-        internal void AttachSession(ISessionLog log)
+        internal void AttachSession(ISessionLog sessionLog)
         {
-            this.sessionLog = log;
+            this.sessionLog = sessionLog;
         }
 
         public void Stop()
