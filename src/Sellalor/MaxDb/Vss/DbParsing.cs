@@ -21,22 +21,22 @@ namespace Sellalor.MaxDb.Vss
             foreach (var line in mediaList.Split('\n')
                 .Where(_ => _.Contains("LOG") || _.Contains("AUTOLOG")))
             {
-                var idx = line.IndexOf('\t');
-                if (idx == -1)
+                var tabIndex = line.IndexOf('\t');
+                if (tabIndex == -1)
                 {
                     log?.Error("Ignore malformed line: " + line);
                     continue;
                 }
 
-                var name = line.Substring(0, idx);
+                var name = line.Substring(0, tabIndex);
                 log?.Debug("Log: " + name);
-                var idx2 = line.IndexOf("PATH", idx, System.StringComparison.Ordinal);
-                if (idx2 == -1)
+                var pathIndex = line.IndexOf("PATH", tabIndex, System.StringComparison.Ordinal);
+                if (pathIndex == -1)
                 {
                     log?.Error("Ignore malformed line: " + line);
                     continue;
                 }
-                var path = line.Substring(idx, idx2 - idx).Trim(' ', '\t');
+                var path = line.Substring(tabIndex, pathIndex - tabIndex).Trim(' ', '\t');
                 if (!Path.IsPathRooted(path))
                 {
                     path = Path.Combine(runDirectory, path);
