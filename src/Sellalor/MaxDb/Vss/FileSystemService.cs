@@ -115,13 +115,11 @@ namespace Sellalor.MaxDb.Vss
             }
 
             var directory = new DirectoryInfo(parentPath);
-            var driveInfoAccepter = DriveInfo
+            return DriveInfo
                 .GetDrives()
                 .Where(drive => drive.DriveType != DriveType.Network)
                 .Select(drive => string.Compare(directory.Root.FullName, drive.Name, StringComparison.OrdinalIgnoreCase) == 0)
                 .FirstOrDefault(mightRootEquals => mightRootEquals);
-
-            return driveInfoAccepter;
         }
 
         /// <inheritdoc />
