@@ -130,7 +130,7 @@ namespace Backend.Tests
             new StandaloneWriterPlugin().Bootstrap(container, sandboxMode);
             container.Verify();
 
-            Assert.IsType(sandboxMode ? typeof(SandboxdDbmSessionManager) : typeof(DbAdminSessionFactory), container.GetInstance<IDbmSessionManager>());
+            Assert.IsType(sandboxMode ? typeof(SandboxDbmSessionManager) : typeof(DbAdminSessionFactory), container.GetInstance<IDbmSessionManager>());
             Assert.IsType<VssBackupSessionManager>(container.GetInstance<IVssBackupSessionManager>());
             Assert.IsType<VssRestoreSessionManager>(container.GetInstance<IVssRestoreSessionManager>());
             Assert.IsType(sandboxMode ? typeof(IdentifyCommandHandler) : typeof(HostIdentifyHandler), container.GetInstance<IAsyncCommandHandler<IdentifyCommand>>());

@@ -18,7 +18,7 @@ namespace Sellalor.Maxdb.Vss.Standalone
     public void Bootstrap(Container container, bool sandboxMode)
     {
       if (sandboxMode)
-        container.RegisterSingleton<IDbmSessionManager, SandboxdDbmSessionManager>();
+        container.RegisterSingleton<IDbmSessionManager, SandboxDbmSessionManager>();
       else
         container.RegisterSingleton<IDbmSessionManager, DbAdminSessionFactory>();
       container.RegisterSingleton<IVssBackupSessionManager, VssBackupSessionManager>();

@@ -11,9 +11,9 @@ namespace Sellalor.Maxdb.Vss.Standalone.Sandbox
   /// Test-mode session with no connection. It answers four known commands with canned text, and any
   /// other command gets an empty string.
   /// </summary>
-  public class SandboxdDbAdminSession : IDbAdminSession, IDisposable
+  public class SandboxDbAdminSession : IDbAdminSession, IDisposable
   {
-    public SandboxdDbAdminSession()
+    public SandboxDbAdminSession()
     {
     }
 

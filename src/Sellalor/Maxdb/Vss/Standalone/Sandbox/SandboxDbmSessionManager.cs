@@ -8,9 +8,9 @@ namespace Sellalor.Maxdb.Vss.Standalone.Sandbox
   /// Test-mode manager that always reports itself enabled and hands out a fresh sandbox session on
   /// every request.
   /// </summary>
-  public class SandboxdDbmSessionManager : IDbmSessionManager
+  public class SandboxDbmSessionManager : IDbmSessionManager
   {
-    public SandboxdDbmSessionManager()
+    public SandboxDbmSessionManager()
     {
     }
 
@@ -21,7 +21,7 @@ namespace Sellalor.Maxdb.Vss.Standalone.Sandbox
 
     public Task<IDbAdminSession> GetSessionAsync(CancellationToken cancellationToken)
     {
-      return Task.FromResult<IDbAdminSession>(new SandboxdDbAdminSession());
+      return Task.FromResult<IDbAdminSession>(new SandboxDbAdminSession());
     }
 
     public bool Enabled
