@@ -1,7 +1,7 @@
 /// <summary>
-/// Untyped source of an IEnumerator2.
+/// Untyped source of an IUntypedEnumerator.
 /// </summary>
 internal interface IEnumerableSource
 {
-  IEnumerator2 GetEnumerator();
+  IUntypedEnumerator GetEnumerator();
 }

@@ -1,7 +1,7 @@
 /// <summary>
 /// Typed variant whose GetCurrentObject hides the untyped one.
 /// </summary>
-internal interface ITypedEnumerator<T0> : IEnumerator2, IEnumeratorCleanup
+internal interface ITypedEnumerator<T0> : IUntypedEnumerator, IEnumeratorCleanup
 {
   [System.Runtime.CompilerServices.SpecialName]
   new T0 GetCurrentObject();

@@ -43,7 +43,7 @@ internal static class Sequences
 
     public ITypedEnumerator<int> GetEnumerator() => new Enumerator(this);
 
-    IEnumerator2 IEnumerableSource.GetEnumerator() => this.GetEnumerator();
+    IUntypedEnumerator IEnumerableSource.GetEnumerator() => this.GetEnumerator();
 
     private sealed class Enumerator : ITypedEnumerator<int>
     {
@@ -59,7 +59,7 @@ internal static class Sequences
 
       public int GetCurrentObject() => this.sequence.Seed + this.index;
 
-      object IEnumerator2.GetCurrentObject() => this.GetCurrentObject();
+      object IUntypedEnumerator.GetCurrentObject() => this.GetCurrentObject();
 
       public void Reset() => this.index = -1;
 

@@ -1,7 +1,7 @@
 /// <summary>
 /// Enumerator contract. MoveNext must be called before the current value is read.
 /// </summary>
-internal interface IEnumerator2
+internal interface IUntypedEnumerator
 {
   bool MoveNext();
 
