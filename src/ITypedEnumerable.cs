@@ -1,7 +1,7 @@
 /// <summary>
 /// Typed enumerable whose enumerator must be released after use.
 /// </summary>
-internal interface ITypedEnumerable<T0> : IEnumerableSource
+internal interface ITypedEnumerable<T> : IEnumerableSource
 {
-  new ITypedEnumerator<T0> GetEnumerator();
+  new ITypedEnumerator<T> GetEnumerator();
 }

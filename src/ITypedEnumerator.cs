@@ -1,8 +1,8 @@
 /// <summary>
 /// Typed variant whose GetCurrentObject hides the untyped one.
 /// </summary>
-internal interface ITypedEnumerator<T0> : IUntypedEnumerator, IEnumeratorCleanup
+internal interface ITypedEnumerator<T> : IUntypedEnumerator, IEnumeratorCleanup
 {
   [System.Runtime.CompilerServices.SpecialName]
-  new T0 GetCurrentObject();
+  new T GetCurrentObject();
 }
