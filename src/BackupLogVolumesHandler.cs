@@ -36,8 +36,8 @@ internal sealed class BackupLogVolumesHandler : IAsyncCommandHandler<BackupLogVo
                 
                 using (var session2General = await _dbSessionManager.GetSessionAsync().ConfigureAwait(false))
                 {
-                    string pendingRestoreState = await session2General.SendCommandAsync(DbmCommands.WhichPendingRestoreState).ConfigureAwait(false);
-                    // A "NONE" pending restore state is still set explicitly before the log mode
+                    string pendingRestoreState = await session2General.SendCommandAsync(DbmCommands.GetPendingRestoreState).ConfigureAwait(false);
+                    // A "NONE" pending restore state is still set explicitly before the util_connect
                     // command.
                     if (pendingRestoreState.Contains( "NONE" )) 
                     {
@@ -45,7 +45,7 @@ internal sealed class BackupLogVolumesHandler : IAsyncCommandHandler<BackupLogVo
                         await session2General.SendCommandAsync(DbmCommands.SetPendingRestoreStateNone ).ConfigureAwait(false);
                     }
                     
-                    await session2General.SendCommandAsync(DbmCommands.LogMode ).ConfigureAwait(false);
+                    await session2General.SendCommandAsync(DbmCommands.UtilConnect ).ConfigureAwait(false);
 
                     foreach (var media in mediaArray)
                     {
@@ -59,7 +59,7 @@ internal sealed class BackupLogVolumesHandler : IAsyncCommandHandler<BackupLogVo
                                 if (media.Autolog)
                                 {
                                     _log.Debug( OperationStrings.BackupLogAutolog );
-                                    var versionString = await session2General.SendCommandAsync( DbmCommands.XVersion ).ConfigureAwait(false);     
+                                    var versionString = await session2General.SendCommandAsync( DbmCommands.DbmVersion ).ConfigureAwait(false);     
                                     // Throws if the reply is not a dotted version string; that
                                     // exception is not a DbmException, so it propagates.
                                     var version = System.Version.Parse(versionString);

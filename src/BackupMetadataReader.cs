@@ -21,7 +21,7 @@ internal static class BackupMetadataReader
     /// </summary>
     public static async Task<IEnumerable<DataVolumeInfo>> GetDataVolumesAsync(IDbAdminSession session, string owner, ILog log)
     {
-        var reply = await session.SendCommandAsync(DbmCommands.XParamDataVolumeList).ConfigureAwait(false);
+        var reply = await session.SendCommandAsync(DbmCommands.DataVolumeList).ConfigureAwait(false);
         var volumes = new List<DataVolumeInfo>();
         foreach (var line in reply.Split('\n'))
         {

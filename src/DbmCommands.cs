@@ -3,19 +3,19 @@
 /// </summary>
 internal static class DbmCommands
 {
-    public const string WhichPendingRestoreState = "dbm_configget PendingRestoreState";
+    public const string GetPendingRestoreState = "dbm_configget PendingRestoreState";
 
     public const string SetPendingRestoreStateNone = "dbm_configset PendingRestoreState NONE";
 
     /// <summary>
     /// Opens the utility session the log backup runs in.
     /// </summary>
-    public const string LogMode = "util_connect";
+    public const string UtilConnect = "util_connect";
 
     /// <summary>
     /// Replies with the dotted version of the database, e.g. 7.9.10.12.
     /// </summary>
-    public const string XVersion = "dbm_version VERSION";
+    public const string DbmVersion = "dbm_version VERSION";
 
     public const string RawConfigGetLogAutoOverwrite = "param_directget LogAutoOverwrite";
 
@@ -30,7 +30,7 @@ internal static class DbmCommands
 
     public const string BackupLogMediaSuffix = " LOG";
 
-    public const string XParamDataVolumeList = "param_getvolsall";
+    public const string DataVolumeList = "param_getvolsall";
 
     public const string MediaList = "medium_getall";
 

@@ -35,7 +35,7 @@ internal sealed class UnmanagedRestoreHandler : BackupVolumeService, IAsyncComma
         using (var dbSession = await _sessionManager.GetSessionAsync().ConfigureAwait(false))
         {
 
-            string pendingRestorePath = (await dbSession.SendCommandAsync(DbmCommands.XParamDataVolumeList).ConfigureAwait(false))
+            string pendingRestorePath = (await dbSession.SendCommandAsync(DbmCommands.DataVolumeList).ConfigureAwait(false))
                                     .Replace(CommandResultNoise, string.Empty).Trim();
 
             // An explicit metadata path takes precedence; when it is given, no other location is

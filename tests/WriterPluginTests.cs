@@ -221,7 +221,7 @@ namespace Backend.Tests
         public async Task BackupLogVolumes_BacksUpEachMedium_SwitchingAutoOverwriteOnAndOff_AndSkipsKnownErrors()
         {
             var dbm = new FakeDbm();
-            dbm.Reply = c => c == DbmCommands.WhichPendingRestoreState ? "NONE" : c == DbmCommands.XVersion ? "7.9.4.2"
+            dbm.Reply = c => c == DbmCommands.GetPendingRestoreState ? "NONE" : c == DbmCommands.DbmVersion ? "7.9.4.2"
                 : c == DbmCommands.RawConfigGetLogAutoOverwrite ? "OFF"
                 : c.StartsWith(DbmCommands.BackupLogMediaPrefix + "LOG1") ? throw new DbmException(-28654, "DBM -28654", "-28654 no log pages") : "OK";
             var (handler, id, session) = LogBackup(dbm, new FileLogInfo { Media = "LOG1", Autolog = true }, new FileLogInfo { Media = "LOG2" });
@@ -230,8 +230,8 @@ namespace Backend.Tests
 
             Assert.Equal(new[]
             {
-                DbmCommands.WhichPendingRestoreState, DbmCommands.SetPendingRestoreStateNone, DbmCommands.LogMode,
-                DbmCommands.XVersion, DbmCommands.RawConfigGetLogAutoOverwrite, DbmCommands.RawConfigSetLogAutoOverwrite,
+                DbmCommands.GetPendingRestoreState, DbmCommands.SetPendingRestoreStateNone, DbmCommands.UtilConnect,
+                DbmCommands.DbmVersion, DbmCommands.RawConfigGetLogAutoOverwrite, DbmCommands.RawConfigSetLogAutoOverwrite,
                 DbmCommands.BackupLogMediaPrefix + "LOG1" + DbmCommands.BackupLogMediaSuffix, DbmCommands.RawConfigClearLogAutoOverwrite,
                 DbmCommands.BackupLogMediaPrefix + "LOG2" + DbmCommands.BackupLogMediaSuffix
             }, dbm.Commands);
@@ -244,7 +244,7 @@ namespace Backend.Tests
         public async Task BackupLogVolumes_OtherDbmError_StopsTheRemainingMedia_AfterSwitchingAutoOverwriteBackOff(string version, bool switched)
         {
             var dbm = new FakeDbm();
-            dbm.Reply = c => c == DbmCommands.XVersion ? version : c == DbmCommands.RawConfigGetLogAutoOverwrite ? "OFF"
+            dbm.Reply = c => c == DbmCommands.DbmVersion ? version : c == DbmCommands.RawConfigGetLogAutoOverwrite ? "OFF"
                 : c.StartsWith(DbmCommands.BackupLogMediaPrefix) ? throw new DbmException(-24920, "DBM -24920", "-24920 medium error") : "OK";
             var (handler, id, _) = LogBackup(dbm, new FileLogInfo { Media = "LOG1", Autolog = true }, new FileLogInfo { Media = "LOG2" });
 
@@ -313,7 +313,7 @@ namespace Backend.Tests
         public async Task RelativeVolumePaths_ReadAtPrepare_CompareEqualAtRestore_SoTheDatabaseIsNotStopped()
         {
             var dbm = new FakeDbm();
-            dbm.Reply = c => c == DbmCommands.XParamDataVolumeList ? "OK\nDATA_VOLUME_NAME_0001\t100\tF\tDISKD0001"
+            dbm.Reply = c => c == DbmCommands.DataVolumeList ? "OK\nDATA_VOLUME_NAME_0001\t100\tF\tDISKD0001"
                 : c == "state" ? "ONLINE" : c.StartsWith("backup_hist_list") ? UsableHistory : "OK";
             // Read as PrepareBackupCommandHandler reads them, with its run directory.
             var volumes = await BackupMetadataReader.GetDataVolumesAsync(await dbm.GetSessionAsync(), TempDir(), null);
@@ -328,7 +328,7 @@ namespace Backend.Tests
 
             Assert.Equal(new[]
             {
-                DbmCommands.XParamDataVolumeList, DbmCommands.XParamDataVolumeList,
+                DbmCommands.DataVolumeList, DbmCommands.DataVolumeList,
                 "state", "db_admin", "backup_hist_list history SNAP", "util_connect", "backup_create SNAP"
             }, dbm.Commands);
         }
@@ -344,7 +344,7 @@ namespace Backend.Tests
             var metadataFile = Path.Combine(root, "metadata.json");
             File.WriteAllText(metadataFile, "{\"Snapshot\":true,\"DatabaseName\":\"SRCDB\",\"Volumes\":[{\"Number\":1,\"Type\":\"F\",\"Size\":100,\"Path\":\"" + oldVolume + "\"}]}");
             var dbm = new FakeDbm();
-            dbm.Reply = c => c == DbmCommands.XParamDataVolumeList ? VolumeList : c == "state" ? "ONLINE" : c.StartsWith("backup_hist_list") ? UsableHistory : "OK";
+            dbm.Reply = c => c == DbmCommands.DataVolumeList ? VolumeList : c == "state" ? "ONLINE" : c.StartsWith("backup_hist_list") ? UsableHistory : "OK";
 
             // The database was renamed, so resetting the log pages (a hidden command) ends the run.
             await StopsAtHiddenString(() => new UnmanagedRestoreHandler(Logs, new FileSystemService(), dbm, new Config())
@@ -355,7 +355,7 @@ namespace Backend.Tests
             Assert.False(File.Exists(metadataFile));
             Assert.Equal(new[]
             {
-                DbmCommands.XParamDataVolumeList, DbmCommands.XParamDataVolumeList, DbmCommands.RestartForRestore, DbmCommands.XParamDataVolumeList,
+                DbmCommands.DataVolumeList, DbmCommands.DataVolumeList, DbmCommands.RestartForRestore, DbmCommands.DataVolumeList,
                 "util_execute DROP VOLUME 2", "util_execute DROP VOLUME 3", "util_execute ADD VOLUME 1 '" + newVolume + "' F 100",
                 "state", "db_admin", "backup_hist_list history SNAP", "util_connect", "backup_create SNAP"
             }, dbm.Commands);
