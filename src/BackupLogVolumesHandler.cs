@@ -34,18 +34,18 @@ internal sealed class BackupLogVolumesHandler : IAsyncCommandHandler<BackupLogVo
             using (session.EnterOperation(_log, OperationStrings.BackupLogVolumes))
             {
                 
-                using (var session2General = await _dbSessionManager.GetSessionAsync().ConfigureAwait(false))
+                using (var dbSession = await _dbSessionManager.GetSessionAsync().ConfigureAwait(false))
                 {
-                    string pendingRestoreState = await session2General.SendCommandAsync(DbmCommands.GetPendingRestoreState).ConfigureAwait(false);
+                    string pendingRestoreState = await dbSession.SendCommandAsync(DbmCommands.GetPendingRestoreState).ConfigureAwait(false);
                     // A "NONE" pending restore state is still set explicitly before the util_connect
                     // command.
                     if (pendingRestoreState.Contains( "NONE" )) 
                     {
                         session.CurrentOperation.AddInformation ("It is not needed to set the option x_cons and x_state of the Database Manager before backing up the log", null);
-                        await session2General.SendCommandAsync(DbmCommands.SetPendingRestoreStateNone ).ConfigureAwait(false);
+                        await dbSession.SendCommandAsync(DbmCommands.SetPendingRestoreStateNone ).ConfigureAwait(false);
                     }
                     
-                    await session2General.SendCommandAsync(DbmCommands.UtilConnect ).ConfigureAwait(false);
+                    await dbSession.SendCommandAsync(DbmCommands.UtilConnect ).ConfigureAwait(false);
 
                     foreach (var media in mediaArray)
                     {
@@ -59,7 +59,7 @@ internal sealed class BackupLogVolumesHandler : IAsyncCommandHandler<BackupLogVo
                                 if (media.Autolog)
                                 {
                                     _log.Debug( OperationStrings.BackupLogAutolog );
-                                    var versionString = await session2General.SendCommandAsync( DbmCommands.DbmVersion ).ConfigureAwait(false);     
+                                    var versionString = await dbSession.SendCommandAsync( DbmCommands.DbmVersion ).ConfigureAwait(false);     
                                     // Throws if the reply is not a dotted version string; that
                                     // exception is not a DbmException, so it propagates.
                                     var version = System.Version.Parse(versionString);
@@ -67,13 +67,13 @@ internal sealed class BackupLogVolumesHandler : IAsyncCommandHandler<BackupLogVo
                                     {
                                         _log.Debug($"Version {version} lower than 7.9.4.3");
                                         _log.Debug("Parameter LogAutoOverwrite exists");
-                                        var logAutoOverwrite = await session2General.SendCommandAsync( DbmCommands.RawConfigGetLogAutoOverwrite ).ConfigureAwait(false);     
+                                        var logAutoOverwrite = await dbSession.SendCommandAsync( DbmCommands.RawConfigGetLogAutoOverwrite ).ConfigureAwait(false);     
                                         // Only an "OFF" value is switched on; any other reply
                                         // counts as already set and is left untouched.
                                         if (logAutoOverwrite.Contains( "OFF" ))
                                         {
                                             _log.Debug( OperationStrings.BackupLogAutoOverwrite );
-                                            await session2General.SendCommandAsync( DbmCommands.RawConfigSetLogAutoOverwrite ).ConfigureAwait(false);     
+                                            await dbSession.SendCommandAsync( DbmCommands.RawConfigSetLogAutoOverwrite ).ConfigureAwait(false);     
                                             autoLogOn = true;                                                
                                         }
                                         else
@@ -88,7 +88,7 @@ internal sealed class BackupLogVolumesHandler : IAsyncCommandHandler<BackupLogVo
                                     
                                 }
 
-                                await session2General.SendCommandAsync( string.Concat( DbmCommands.BackupLogMediaPrefix, media.Media, DbmCommands.BackupLogMediaSuffix ) ).ConfigureAwait(false);                                                                        
+                                await dbSession.SendCommandAsync( string.Concat( DbmCommands.BackupLogMediaPrefix, media.Media, DbmCommands.BackupLogMediaSuffix ) ).ConfigureAwait(false);                                                                        
                             }
                             catch (DbmException ex)
                             {
@@ -124,7 +124,7 @@ internal sealed class BackupLogVolumesHandler : IAsyncCommandHandler<BackupLogVo
                                 if (autoLogOn)
                                 {                                    
                                     _log.Debug ( OperationStrings.BackupLogCompletingAutolog );
-                                    await session2General.SendCommandAsync( DbmCommands.RawConfigClearLogAutoOverwrite ).ConfigureAwait(false);                                                                    
+                                    await dbSession.SendCommandAsync( DbmCommands.RawConfigClearLogAutoOverwrite ).ConfigureAwait(false);                                                                    
                                 }
                             }
                         }

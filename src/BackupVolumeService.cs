@@ -49,7 +49,7 @@ internal abstract class BackupVolumeService
 
     protected async Task RunBackupAsync(IDbAdminSession session, DataVolumesBackupMetaData metadata)
     {
-        async Task MountMediaAsync()
+        async Task RegisterSnapshotAsync()
         {
             var backupSession = new SnapshotBackupSession(sessionManager, metadata.Options.MediaName);
             try
@@ -70,7 +70,7 @@ internal abstract class BackupVolumeService
 
         // Registration is bounded to ten minutes; the session is disposed even when the start
         // fails.
-        await ActionWithTimeout.RunAsync(TimeSpan.FromMinutes(10), "register snapshot for volume backup", MountMediaAsync).ConfigureAwait(false);
+        await ActionWithTimeout.RunAsync(TimeSpan.FromMinutes(10), "register snapshot for volume backup", RegisterSnapshotAsync).ConfigureAwait(false);
 
         // The log pages are reset only when the database was renamed, after the snapshot is
         // registered.

@@ -12,16 +12,16 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
 {
     private readonly IWriterConfigurationService writerConfigurationService;
 
-    private readonly IDbmSessionManager componentService;
+    private readonly IDbmSessionManager dbmSessionManager;
 
     private readonly IVssBackupSessionManager sessionManager;
 
     private readonly ILog logger;
 
-    public PrepareBackupCommandHandler(ILogManager logManager, IDbmSessionManager context, IVssBackupSessionManager sessionManager, IWriterConfigurationService writerConfigurationService)
+    public PrepareBackupCommandHandler(ILogManager logManager, IDbmSessionManager dbmSessionManager, IVssBackupSessionManager sessionManager, IWriterConfigurationService writerConfigurationService)
     {
         this.logger = logManager.GetLogger(typeof(PrepareBackupCommandHandler));
-        this.componentService = context;
+        this.dbmSessionManager = dbmSessionManager;
         this.sessionManager = sessionManager;
         this.writerConfigurationService = writerConfigurationService;
     }
@@ -34,7 +34,7 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
     {
         // Without credentials or a provider the writer takes no part; the session is never created
         // and stays unset.
-        if (!this.componentService.Enabled)
+        if (!this.dbmSessionManager.Enabled)
         {
             this.logger.Warn(StringDecoder.Resolve(246381805));
             return;
@@ -53,7 +53,7 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
 
             ILogSettings logSettings;
 
-            using (var dbAdminSession = await this.componentService.GetSessionAsync().ConfigureAwait(false))
+            using (var dbAdminSession = await this.dbmSessionManager.GetSessionAsync().ConfigureAwait(false))
             {
                 backupSession.RunDirectory = await dbAdminSession.SendCommandAsync(StringDecoder.Resolve(246374403)).ConfigureAwait(false);
                 // The reply to the run directory command carries a marker that is removed before
@@ -103,11 +103,11 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
                 {
                     // The database name plus a separator are taken off the component name to get
                     // the media name, which is then matched exactly against the log media.
-                    var compNames = command.WriterComponents.Components.Where(c => c.LogicalPath != null && c.LogicalPath.Contains(StringDecoder.Resolve(246381727))).Select(c => c.ComponentName.Replace(this.writerConfigurationService.DatabaseName + StringDecoder.Resolve(246374801), string.Empty)).Select(ns => backupSession.LogMedia.FirstOrDefault(f => f.Media == ns)).Where(fl => fl != null);
+                    var selectedLogMedia = command.WriterComponents.Components.Where(c => c.LogicalPath != null && c.LogicalPath.Contains(StringDecoder.Resolve(246381727))).Select(c => c.ComponentName.Replace(this.writerConfigurationService.DatabaseName + StringDecoder.Resolve(246374801), string.Empty)).Select(ns => backupSession.LogMedia.FirstOrDefault(f => f.Media == ns)).Where(fl => fl != null);
 
                     // The query is materialised into a list first, because removing from LogMedia
                     // while it is still being evaluated would throw.
-                    foreach (var logFile in compNames)
+                    foreach (var logFile in selectedLogMedia)
                     {
                         this.logger.Debug(StringDecoder.Resolve(246381980) + logFile.Media + StringDecoder.Resolve(246378071));
                         backupSession.LogMedia.Remove(logFile);
@@ -122,7 +122,7 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
                 backupSession.LogBackupOnBackupComplete = logSettings.BackupOnBackupComplete;
             }
 
-            var backupController = new SnapshotBackupSession(this.componentService, this.writerConfigurationService.Settings.MediaName);
+            var backupController = new SnapshotBackupSession(this.dbmSessionManager, this.writerConfigurationService.Settings.MediaName);
             backupSession.ExternalBackupController = backupController;
             backupSession.BackupMedia = this.writerConfigurationService.Settings.MediaName;
 

@@ -76,10 +76,10 @@ internal sealed class VerifyHistoryCommandHandler : IAsyncCommandHandler<VerifyH
 
   private async Task WaitForLogDirectoryFilesAsync(string runDirectory)
   {
-    var vfnFile = new FileInfo(Path.Combine(runDirectory, @"DB\LOG\DIAGHIST.ANF"));
-    if (!vfnFile.Exists)
+    var diagHistFile = new FileInfo(Path.Combine(runDirectory, @"DB\LOG\DIAGHIST.ANF"));
+    if (!diagHistFile.Exists)
     {
-      this.logger.Warn(string.Format("vvanf file {0} does not exists", vfnFile));
+      this.logger.Warn(string.Format("vvanf file {0} does not exists", diagHistFile));
       return;
     }
 
@@ -89,7 +89,7 @@ internal sealed class VerifyHistoryCommandHandler : IAsyncCommandHandler<VerifyH
       while (!stop.IsCancellationRequested)
       {
 
-        var entries = File.ReadAllLines(vfnFile.FullName);
+        var entries = File.ReadAllLines(diagHistFile.FullName);
         if (entries.Length > 0)
         {
           var lastEntry = entries.Last().Trim();
