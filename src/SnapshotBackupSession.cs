@@ -251,15 +251,15 @@ internal sealed class SnapshotBackupSession : IDisposable {
     /// <summary>
     /// Sends the wait command for the snapshot over the held session and releases it.
     /// </summary>
-    /// <param name="attemptNumber">The number passed to the wait command.</param>
+    /// <param name="waitSeconds">The seconds passed to the wait command.</param>
     /// <returns>A task representing the asynchronous operation.</returns>
     /// <exception cref="InvalidBackupStateException">Thrown when no session is held or it is not connected.</exception>
-    public async Task ReleaseSessionAsync(Int32 attemptNumber) {
+    public async Task ReleaseSessionAsync(Int32 waitSeconds) {
         var adminSession = await this.RequireAdminSession().ConfigureAwait(false);
 
-        // The snapshot id fills placeholder {0} and attemptNumber fills {1}, the seconds value.
-        // For example, attemptNumber 30 yields "IN 30 SECONDS".
-        await adminSession.SendCommandAsync(String.Format("sqlcli \"WAIT FOR BACKUP HISTORY PRIMARY BY PROCESS {0} REFERENCING AFTER PVC EXECUTION IN {1} SECONDS\"", this.snapshotId, attemptNumber))
+        // The snapshot id fills placeholder {0} and waitSeconds fills {1}, the seconds value.
+        // For example, waitSeconds 30 yields "IN 30 SECONDS".
+        await adminSession.SendCommandAsync(String.Format("sqlcli \"WAIT FOR BACKUP HISTORY PRIMARY BY PROCESS {0} REFERENCING AFTER PVC EXECUTION IN {1} SECONDS\"", this.snapshotId, waitSeconds))
             .ConfigureAwait(false);
 
         // The null-forgiving operator holds because RequireAdminSession has already thrown if the
