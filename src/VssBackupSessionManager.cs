@@ -6,10 +6,6 @@ internal sealed class VssBackupSessionManager : IVssBackupSessionManager
 {
     private readonly Dictionary<Guid, VssBackupSession> sessions = new Dictionary<Guid, VssBackupSession>();
 
-    public VssBackupSessionManager()
-    {
-    }
-
     public IVssBackupSession CreateSession(Guid sessionId)
     {
         var session = new VssBackupSession();

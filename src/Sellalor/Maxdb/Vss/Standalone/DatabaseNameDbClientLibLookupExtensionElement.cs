@@ -13,10 +13,6 @@ namespace Sellalor.Maxdb.Vss.Standalone
     private static string defaultDatabaseName;
     private string databaseName;
 
-    public DatabaseNameDbClientLibLookupExtensionElement()
-    {
-    }
-
     [ConfigurationProperty("name", IsRequired = false)]
     public string Name
     {
@@ -68,8 +64,7 @@ namespace Sellalor.Maxdb.Vss.Standalone
       string jdbcPath = GetJdbcPathFromInstallationRegistry(installationPaths, maxdbInstallationKey, out foundInInstallation, StringDecoder.Resolve(246377707) + this.databaseName);
       if (jdbcPath != null)
         return jdbcPath;
-      jdbcPath = GetJdbcPathFromInstallationRegistry(installationPaths, maxdbInstallationKey, out foundInInstallation, this.databaseName);
-      return jdbcPath;
+      return GetJdbcPathFromInstallationRegistry(installationPaths, maxdbInstallationKey, out foundInInstallation, this.databaseName);
     }
   }
 }

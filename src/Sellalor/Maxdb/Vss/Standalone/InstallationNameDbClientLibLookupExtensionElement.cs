@@ -10,10 +10,6 @@ namespace Sellalor.Maxdb.Vss.Standalone
   {
     public const string ExtensionName = "installationName";
 
-    public InstallationNameDbClientLibLookupExtensionElement()
-    {
-    }
-
     [ConfigurationProperty("name", IsRequired = true)]
     public string Name
     {

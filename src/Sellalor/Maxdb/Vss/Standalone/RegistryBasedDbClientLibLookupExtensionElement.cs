@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 using System.IO;
-using System.Linq;
 using Common.Logging;
 using Sellalor.MaxDb.Dbm.Configuration;
 using Microsoft.Win32;
@@ -73,7 +72,7 @@ namespace Sellalor.Maxdb.Vss.Standalone
           Log?.Warn(StringDecoder.Resolve(246382281));
           return null;
         }
-        string[] installationPaths = installationsKey.GetSubKeyNames().ToArray();
+        string[] installationPaths = installationsKey.GetSubKeyNames();
         string jdbcPath = this.GetJdbcPath(installationPaths, installationsKey);
         if (jdbcPath != null)
           return jdbcPath;

@@ -7,10 +7,6 @@ namespace Sellalor.Maxdb.Vss.Standalone
 {
   public class StandaloneWriterPlugin : IPlugin
   {
-    public StandaloneWriterPlugin()
-    {
-    }
-
     /// <summary>
     /// In test mode the sandbox session manager replaces the real factory, and every command
     /// handler is wrapped with IdentifyCommandHandler.

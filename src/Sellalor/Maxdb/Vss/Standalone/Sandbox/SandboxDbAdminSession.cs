@@ -13,10 +13,6 @@ namespace Sellalor.Maxdb.Vss.Standalone.Sandbox
   /// </summary>
   public class SandboxDbAdminSession : IDbAdminSession, IDisposable
   {
-    public SandboxDbAdminSession()
-    {
-    }
-
     public Task<string> SendCommandAsync(string command)
     {
       return this.SendCommandAsync(command, CancellationToken.None);

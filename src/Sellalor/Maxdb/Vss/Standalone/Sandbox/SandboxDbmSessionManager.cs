@@ -10,10 +10,6 @@ namespace Sellalor.Maxdb.Vss.Standalone.Sandbox
   /// </summary>
   public class SandboxDbmSessionManager : IDbmSessionManager
   {
-    public SandboxDbmSessionManager()
-    {
-    }
-
     public Task<IDbAdminSession> GetSessionAsync()
     {
       return this.GetSessionAsync(CancellationToken.None);
