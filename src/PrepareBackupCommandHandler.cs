@@ -41,7 +41,7 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
         }
 
         var backupSession = this.sessionManager.CreateSession(command.SessionId);
-        using (var profiler = backupSession.EnterOperation(this.logger, StringDecoder.Resolve(246381618)))
+        using (var operation = backupSession.EnterOperation(this.logger, StringDecoder.Resolve(246381618)))
         {
             backupSession.State = VssBackupSessionState.BackupStarted;
             backupSession.DatabaseName = this.writerConfigurationService.DatabaseName;
