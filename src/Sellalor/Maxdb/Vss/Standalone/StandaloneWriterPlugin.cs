@@ -7,10 +7,6 @@ namespace Sellalor.Maxdb.Vss.Standalone
 {
   public class StandaloneWriterPlugin : IPlugin
   {
-    public StandaloneWriterPlugin()
-    {
-    }
-
     /// <summary>
     /// In test mode the sandbox session manager replaces the real factory, and every command
     /// handler is wrapped with IdentifyCommandHandler.
@@ -18,7 +14,7 @@ namespace Sellalor.Maxdb.Vss.Standalone
     public void Bootstrap(Container container, bool sandboxMode)
     {
       if (sandboxMode)
-        container.RegisterSingleton<IDbmSessionManager, SandboxdDbmSessionManager>();
+        container.RegisterSingleton<IDbmSessionManager, SandboxDbmSessionManager>();
       else
         container.RegisterSingleton<IDbmSessionManager, DbAdminSessionFactory>();
       container.RegisterSingleton<IVssBackupSessionManager, VssBackupSessionManager>();
