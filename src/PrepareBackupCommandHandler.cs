@@ -105,8 +105,8 @@ internal sealed class PrepareBackupCommandHandler : IAsyncCommandHandler<Prepare
                     // the media name, which is then matched exactly against the log media.
                     var selectedLogMedia = command.WriterComponents.Components.Where(c => c.LogicalPath != null && c.LogicalPath.Contains(StringDecoder.Resolve(246381727))).Select(c => c.ComponentName.Replace(this.writerConfigurationService.DatabaseName + StringDecoder.Resolve(246374801), string.Empty)).Select(ns => backupSession.LogMedia.FirstOrDefault(f => f.Media == ns)).Where(fl => fl != null);
 
-                    // The query is materialised into a list first, because removing from LogMedia
-                    // while it is still being evaluated would throw.
+                    // The query runs over the components, and each lookup reads LogMedia afresh, so
+                    // removing from LogMedia inside the loop is safe.
                     foreach (var logFile in selectedLogMedia)
                     {
                         this.logger.Debug(StringDecoder.Resolve(246381980) + logFile.Media + StringDecoder.Resolve(246378071));
