@@ -51,7 +51,7 @@ internal static class ChecksumUtil
     /// Adler-32 (RFC 1950): continues adler over length bytes of buffer from offset. A null buffer
     /// gives the starting value 1.
     /// </summary>
-    internal static uint fo(uint adler, byte[] buffer, int offset, int length)
+    internal static uint Adler32(uint adler, byte[] buffer, int offset, int length)
     {
         if (buffer == null)
         {

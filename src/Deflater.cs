@@ -79,7 +79,7 @@ internal sealed class Deflater
         {
             return -2;
         }
-        dictionaryId = ChecksumUtil.fo(1u, dictionary, 0, dictionary.Length);
+        dictionaryId = ChecksumUtil.Adler32(1u, dictionary, 0, dictionary.Length);
         hasDictionary = true;
         return 0;
     }

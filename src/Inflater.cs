@@ -330,11 +330,11 @@ internal sealed partial class Inflater
         }
         // A mismatch returns -3 and leaves the mode unchanged, so a different dictionary can still
         // be tried.
-        if (ChecksumUtil.fo(1u, dictionary, 0, dictionary.Length) != Stream.Adler32)
+        if (ChecksumUtil.Adler32(1u, dictionary, 0, dictionary.Length) != Stream.Adler32)
         {
             return -3;
         }
-        Stream.Adler32 = ChecksumUtil.fo(0u, null, 0, 0);
+        Stream.Adler32 = ChecksumUtil.Adler32(0u, null, 0, 0);
         // Only the last (1 << WindowBits) - 1 bytes are kept. For example, with WindowBits 8 and a
         // 300-byte dictionary, length is 255 and offset is 45.
         if (length >= 1 << WindowBits)

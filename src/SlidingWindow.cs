@@ -200,7 +200,7 @@ internal sealed class SlidingWindow
         stream.TotalOut += written;
         if (checker != null && written > 0)
         {
-            adler = ChecksumUtil.fo(adler, stream.OutputBuffer, start, written);
+            adler = ChecksumUtil.Adler32(adler, stream.OutputBuffer, start, written);
             stream.Adler32 = adler;
         }
         if (result == 0 && written == 0 && stream.TotalIn == totalIn)

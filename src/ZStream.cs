@@ -283,7 +283,7 @@ internal sealed class ZStream
         // and only when acy() is true.
         if (ActiveDeflater.acy())
         {
-            Adler32 = ChecksumUtil.fo(Adler32, InputBuffer, InputOffset, length);
+            Adler32 = ChecksumUtil.Adler32(Adler32, InputBuffer, InputOffset, length);
         }
         Array.Copy(InputBuffer, InputOffset, buffer, offset, length);
         InputOffset += length;
