@@ -69,7 +69,7 @@ internal sealed partial class Inflater
         // A stream without the header wrapper has no header bytes, so it starts directly at the
         // blocks.
         mode = GetWrapHeader() ? InflateState.Method : InflateState.Blocks;
-        Window.os();
+        Window.Reset();
         return 0;
     }
 
@@ -77,7 +77,7 @@ internal sealed partial class Inflater
     {
         if (Window != null)
         {
-            Window.abz();
+            Window.Release();
         }
         Window = null;
         return 0;
@@ -233,7 +233,7 @@ internal sealed partial class Inflater
                     ErrorCode = 0;
                     return -2;
                 case InflateState.Blocks:
-                    result = Window.os(result);
+                    result = Window.Inflate(result);
                     // -3 moves to the error state. 1 ends the block phase. Any other result goes
                     // back to the caller unchanged.
                     if (result == -3)
@@ -251,7 +251,7 @@ internal sealed partial class Inflater
                         return result;
                     }
                     result = ok;
-                    ExpectedChecksum = Window.os();
+                    ExpectedChecksum = Window.Reset();
                     // A headerless stream has no trailer, so it finishes here.
                     if (!GetWrapHeader())
                     {
@@ -342,7 +342,7 @@ internal sealed partial class Inflater
             length = (1 << WindowBits) - 1;
             offset = dictionary.Length - length;
         }
-        Window.os(dictionary, offset, length);
+        Window.SetDictionary(dictionary, offset, length);
         mode = InflateState.Blocks;
         return 0;
     }
@@ -400,8 +400,8 @@ internal sealed partial class Inflater
         return 0;
     }
 
-    internal int ComputeChecksum(ZStream stream)
+    internal int SyncPoint(ZStream stream)
     {
-        return Window.aca();
+        return Window.SyncPoint();
     }
 }

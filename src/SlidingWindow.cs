@@ -170,7 +170,7 @@ internal sealed class SlidingWindow
     /// Starts over at a block header with an empty window, and returns the Adler-32 of everything
     /// written since the last reset (the value the zlib trailer must hold).
     /// </summary>
-    internal uint os()
+    internal uint Reset()
     {
         uint check = adler;
         adler = 1u;
@@ -191,7 +191,7 @@ internal sealed class SlidingWindow
     /// Decodes as far as input and output room allow. Returns 1 after the last block, -3 for bad
     /// data (with Stream.Message set), 0 once anything was read or written, else r unchanged.
     /// </summary>
-    internal int os(int r)
+    internal int Inflate(int r)
     {
         int start = stream.OutputOffset;
         long totalIn = stream.TotalIn;
@@ -213,7 +213,7 @@ internal sealed class SlidingWindow
     /// <summary>
     /// Puts a preset dictionary into the window as history for back references.
     /// </summary>
-    internal void os(byte[] dictionary, int offset, int length)
+    internal void SetDictionary(byte[] dictionary, int offset, int length)
     {
         for (int i = 0; i < length; i++)
         {
@@ -221,7 +221,7 @@ internal sealed class SlidingWindow
         }
     }
 
-    internal void abz()
+    internal void Release()
     {
         window = null;
     }
@@ -230,7 +230,7 @@ internal sealed class SlidingWindow
     /// 1 when the decoder stands before the lengths of a stored block, where a flush marker's
     /// 00 00 FF FF begins; else 0.
     /// </summary>
-    internal int aca()
+    internal int SyncPoint()
     {
         return step == Step.StoredLength ? 1 : 0;
     }
