@@ -2,19 +2,19 @@ using System;
 
 /// <summary>
 /// The compressing side of ZStream in its plainest form: the input goes out in stored deflate
-/// blocks (RFC 1951, 3.2.4), inside the zlib header and Adler-32 trailer (RFC 1950) unless zh(false)
-/// asked for bare deflate data. Output waits in the pending buffer xh (xj bytes from xi) until
-/// ZStream.CopyPendingOutput moves it to the caller.
+/// blocks (RFC 1951, 3.2.4), inside the zlib header and Adler-32 trailer (RFC 1950) unless
+/// SetWrapHeader(false) asked for bare deflate data. Output waits in PendingBuffer (PendingLength
+/// bytes from PendingOffset) until ZStream.CopyPendingOutput moves it to the caller.
 /// </summary>
 internal sealed class Deflater
 {
     private const int MaxStoredBlock = 65535;
 
-    internal byte[] xh;
+    internal byte[] PendingBuffer;
 
-    internal int xi;
+    internal int PendingOffset;
 
-    internal int xj;
+    internal int PendingLength;
 
     private ZStream stream;
 
@@ -30,7 +30,7 @@ internal sealed class Deflater
 
     private uint dictionaryId;
 
-    internal void zh(bool wrap)
+    internal void SetWrapHeader(bool wrap)
     {
         this.wrap = wrap;
     }
@@ -38,12 +38,12 @@ internal sealed class Deflater
     /// <summary>
     /// True when the input's Adler-32 is kept for the zlib trailer.
     /// </summary>
-    internal bool acy()
+    internal bool GetWrapHeader()
     {
         return wrap;
     }
 
-    internal int zg(ZStream stream, CompressionStrategy strategy, int windowBits, PresetDictionary dictionary)
+    internal int Initialize(ZStream stream, CompressionStrategy strategy, int windowBits, PresetDictionary dictionary)
     {
         // The zlib header can declare windows of 2^8 to 2^15 bytes only.
         if (windowBits < 8 || windowBits > 15)
@@ -52,28 +52,28 @@ internal sealed class Deflater
         }
         this.stream = stream;
         this.windowBits = windowBits;
-        xh = new byte[MaxStoredBlock + 16];
-        xi = xj = 0;
+        PendingBuffer = new byte[MaxStoredBlock + 16];
+        PendingOffset = PendingLength = 0;
         stream.TotalIn = stream.TotalOut = 0L;
         stream.Message = null;
         stream.Adler32 = 1u;
-        return zg(strategy, dictionary);
+        return SetParameters(strategy, dictionary);
     }
 
     /// <summary>
     /// Stored blocks come out the same under every strategy; a dictionary is announced in the header
     /// if that is not written yet.
     /// </summary>
-    internal int zg(CompressionStrategy strategy, PresetDictionary dictionary)
+    internal int SetParameters(CompressionStrategy strategy, PresetDictionary dictionary)
     {
-        return dictionary == null ? 0 : zg(dictionary.Bytes);
+        return dictionary == null ? 0 : SetDictionary(dictionary.Bytes);
     }
 
     /// <summary>
     /// Returns -2 once the header is out or without the zlib wrapper, as there is then no place for
     /// the dictionary's id.
     /// </summary>
-    internal int zg(byte[] dictionary)
+    internal int SetDictionary(byte[] dictionary)
     {
         if (!wrap || headerWritten)
         {
@@ -88,7 +88,7 @@ internal sealed class Deflater
     /// Moves input into stored blocks and pending output to the caller. Returns 1 once Finish has
     /// written the last block and trailer and all of it has been handed out, else 0.
     /// </summary>
-    internal int adb(FlushKind flush)
+    internal int Deflate(FlushKind flush)
     {
         if (!headerWritten)
         {
@@ -103,8 +103,8 @@ internal sealed class Deflater
                     header |= 0x20;
                 }
                 header += 31 - header % 31;
-                xh[xj++] = (byte)(header >> 8);
-                xh[xj++] = (byte)header;
+                PendingBuffer[PendingLength++] = (byte)(header >> 8);
+                PendingBuffer[PendingLength++] = (byte)header;
                 if (hasDictionary)
                 {
                     PutBigEndian(dictionaryId);
@@ -114,7 +114,7 @@ internal sealed class Deflater
         while (true)
         {
             stream.CopyPendingOutput();
-            if (xj != 0)
+            if (PendingLength != 0)
             {
                 return 0;
             }
@@ -128,12 +128,12 @@ internal sealed class Deflater
             }
             int length = Math.Min(stream.AvailableIn, MaxStoredBlock);
             bool last = flush == FlushKind.Finish && length == stream.AvailableIn;
-            xh[xj++] = (byte)(last ? 1 : 0);
-            xh[xj++] = (byte)length;
-            xh[xj++] = (byte)(length >> 8);
-            xh[xj++] = (byte)~length;
-            xh[xj++] = (byte)(~length >> 8);
-            xj += stream.ReadInput(xh, xj, length);
+            PendingBuffer[PendingLength++] = (byte)(last ? 1 : 0);
+            PendingBuffer[PendingLength++] = (byte)length;
+            PendingBuffer[PendingLength++] = (byte)(length >> 8);
+            PendingBuffer[PendingLength++] = (byte)~length;
+            PendingBuffer[PendingLength++] = (byte)(~length >> 8);
+            PendingLength += stream.ReadInput(PendingBuffer, PendingLength, length);
             if (last)
             {
                 if (wrap)
@@ -148,19 +148,19 @@ internal sealed class Deflater
     /// <summary>
     /// Ends the deflater: what is still pending is dropped and later calls produce nothing more.
     /// </summary>
-    internal void zo()
+    internal void End()
     {
-        xh = null;
-        xi = xj = 0;
+        PendingBuffer = null;
+        PendingOffset = PendingLength = 0;
         headerWritten = true;
         finished = true;
     }
 
     private void PutBigEndian(uint value)
     {
-        xh[xj++] = (byte)(value >> 24);
-        xh[xj++] = (byte)(value >> 16);
-        xh[xj++] = (byte)(value >> 8);
-        xh[xj++] = (byte)value;
+        PendingBuffer[PendingLength++] = (byte)(value >> 24);
+        PendingBuffer[PendingLength++] = (byte)(value >> 16);
+        PendingBuffer[PendingLength++] = (byte)(value >> 8);
+        PendingBuffer[PendingLength++] = (byte)value;
     }
 }

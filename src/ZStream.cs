@@ -170,8 +170,8 @@ internal sealed class ZStream
             throw new AppException(Resources.pr(-1215998469));
         }
         ActiveDeflater = new Deflater();
-        ActiveDeflater.zh(wrap);
-        return ActiveDeflater.zg(this, Strategy, WindowBits, Dictionary);
+        ActiveDeflater.SetWrapHeader(wrap);
+        return ActiveDeflater.Initialize(this, Strategy, WindowBits, Dictionary);
     }
 
     public int Deflate(FlushKind flush)
@@ -180,7 +180,7 @@ internal sealed class ZStream
         {
             throw new AppException(Resources.pr(-1215998551));
         }
-        return ActiveDeflater.adb(flush);
+        return ActiveDeflater.Deflate(flush);
     }
 
     public int EndDeflate()
@@ -200,7 +200,7 @@ internal sealed class ZStream
         {
             throw new AppException(Resources.pr(-1215998551));
         }
-        ActiveDeflater.zo();
+        ActiveDeflater.End();
     }
 
     public int SetParameters(CompressionStrategy strategy, PresetDictionary dictionary)
@@ -209,7 +209,7 @@ internal sealed class ZStream
         {
             throw new AppException(Resources.pr(-1215998551));
         }
-        return ActiveDeflater.zg(strategy, dictionary);
+        return ActiveDeflater.SetParameters(strategy, dictionary);
     }
 
     /// <summary>
@@ -224,42 +224,43 @@ internal sealed class ZStream
         }
         if (ActiveDeflater != null)
         {
-            return ActiveDeflater.zg(dictionary);
+            return ActiveDeflater.SetDictionary(dictionary);
         }
         throw new AppException(Resources.pr(-1215999423));
     }
 
     /// <summary>
-    /// Copies at most AvailableOut bytes from ActiveDeflater.xh, starting at xi. For example, with
-    /// xj 100 and AvailableOut 40, 40 bytes are copied and xj becomes 60.
+    /// Copies at most AvailableOut bytes from ActiveDeflater.PendingBuffer, starting at
+    /// PendingOffset. For example, with PendingLength 100 and AvailableOut 40, 40 bytes are copied
+    /// and PendingLength becomes 60.
     /// </summary>
     internal void CopyPendingOutput()
     {
-        int num = ActiveDeflater.xj;
-        if (num > AvailableOut)
+        int length = ActiveDeflater.PendingLength;
+        if (length > AvailableOut)
         {
-            num = AvailableOut;
+            length = AvailableOut;
         }
-        if (num == 0)
+        if (length == 0)
         {
             return;
         }
         // Bounds are checked before any counter moves, so on failure the stream state is
         // unchanged.
-        if (ActiveDeflater.xh.Length <= ActiveDeflater.xi || OutputBuffer.Length <= OutputOffset || ActiveDeflater.xh.Length < ActiveDeflater.xi + num || OutputBuffer.Length < OutputOffset + num)
+        if (ActiveDeflater.PendingBuffer.Length <= ActiveDeflater.PendingOffset || OutputBuffer.Length <= OutputOffset || ActiveDeflater.PendingBuffer.Length < ActiveDeflater.PendingOffset + length || OutputBuffer.Length < OutputOffset + length)
         {
-            throw new AppException(string.Format(CultureInfo.CurrentCulture, Resources.pr(-1215999390), ActiveDeflater.xh.Length, ActiveDeflater.xj));
+            throw new AppException(string.Format(CultureInfo.CurrentCulture, Resources.pr(-1215999390), ActiveDeflater.PendingBuffer.Length, ActiveDeflater.PendingLength));
         }
-        Array.Copy(ActiveDeflater.xh, ActiveDeflater.xi, OutputBuffer, OutputOffset, num);
-        OutputOffset += num;
-        ActiveDeflater.xi += num;
-        TotalOut += num;
-        AvailableOut -= num;
-        ActiveDeflater.xj -= num;
-        // Once xj reaches 0, xi goes back to 0.
-        if (ActiveDeflater.xj == 0)
+        Array.Copy(ActiveDeflater.PendingBuffer, ActiveDeflater.PendingOffset, OutputBuffer, OutputOffset, length);
+        OutputOffset += length;
+        ActiveDeflater.PendingOffset += length;
+        TotalOut += length;
+        AvailableOut -= length;
+        ActiveDeflater.PendingLength -= length;
+        // Once PendingLength reaches 0, PendingOffset goes back to 0.
+        if (ActiveDeflater.PendingLength == 0)
         {
-            ActiveDeflater.xi = 0;
+            ActiveDeflater.PendingOffset = 0;
         }
     }
 
@@ -280,8 +281,8 @@ internal sealed class ZStream
         }
         AvailableIn -= length;
         // The checksum is updated before InputOffset moves, so it covers exactly the copied bytes,
-        // and only when acy() is true.
-        if (ActiveDeflater.acy())
+        // and only when GetWrapHeader() is true.
+        if (ActiveDeflater.GetWrapHeader())
         {
             Adler32 = ChecksumUtil.Adler32(Adler32, InputBuffer, InputOffset, length);
         }
