@@ -55,7 +55,7 @@ internal sealed class ZStream
                 }
                 break;
             case CompressionMethod.Inflate:
-                if (InitializeDefault() != 0)
+                if (InitializeInflate() != 0)
                 {
                     throw new AppException(Resources.pr(-1215998634));
                 }
@@ -74,7 +74,7 @@ internal sealed class ZStream
         return (int)Adler32;
     }
 
-    public int InitializeDefault()
+    public int InitializeInflate()
     {
         return InitializeWindowBits(WindowBits);
     }
@@ -216,7 +216,7 @@ internal sealed class ZStream
     /// With an Inflater active, the bytes are passed on as its dictionary. Otherwise they go to the
     /// Deflater. With neither active, it throws.
     /// </summary>
-    public int FeedInput(byte[] dictionary)
+    public int SetDictionary(byte[] dictionary)
     {
         if (ActiveInflater != null)
         {

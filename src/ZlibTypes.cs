@@ -60,7 +60,7 @@ internal enum InflateState
 
 /// <summary>
 /// A dictionary the compressor announces in the zlib header (RFC 1950, FDICT) before its first
-/// output. The reader must then supply the same bytes through ZStream.FeedInput.
+/// output. The reader must then supply the same bytes through ZStream.SetDictionary.
 /// </summary>
 internal sealed class PresetDictionary
 {
