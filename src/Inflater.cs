@@ -24,7 +24,7 @@ internal sealed partial class Inflater
     /// Outside an error, SyncInflate keeps here how many sync-marker bytes it has matched, so a
     /// marker split across calls is still found.
     /// </summary>
-    internal int ErrorCode;
+    internal int MarkerMatched;
 
     internal int WindowBits;
 
@@ -130,15 +130,14 @@ internal sealed partial class Inflater
                         result = ok;
                         Stream.AvailableIn--;
                         Stream.TotalIn++;
-                        int current = Stream.InputBuffer[Stream.InputOffset++];
-                        CurrentByte = current;
+                        CurrentByte = Stream.InputBuffer[Stream.InputOffset++];
                         // Header example 0x78 0x9C: 0x78 & 0xF is 8, the required method. 0x78 >>
                         // 4 is 7, so the stream declares 7 + 8 = 15 window bits.
-                        if ((current & 0xF) != 8)
+                        if ((CurrentByte & 0xF) != 8)
                         {
                             mode = InflateState.Bad;
                             Stream.Message = string.Format(Resources.pr(-1216001738), CurrentByte);
-                            ErrorCode = 5;
+                            MarkerMatched = 5;
                             continue;
                         }
                         // A stream that declares a larger window than the one configured is
@@ -147,7 +146,7 @@ internal sealed partial class Inflater
                         {
                             mode = InflateState.Bad;
                             Stream.Message = string.Format(Resources.pr(-1216001574), (CurrentByte >> 4) + 8);
-                            ErrorCode = 5;
+                            MarkerMatched = 5;
                             continue;
                         }
                         mode = InflateState.Flag;
@@ -169,7 +168,7 @@ internal sealed partial class Inflater
                         {
                             mode = InflateState.Bad;
                             Stream.Message = Resources.pr(-1216001542);
-                            ErrorCode = 5;
+                            MarkerMatched = 5;
                             continue;
                         }
                         // Flag bit 0x20 means a four-byte dictionary id follows. 0x9C leaves this
@@ -230,7 +229,7 @@ internal sealed partial class Inflater
                     // having been set.
                     mode = InflateState.Bad;
                     Stream.Message = Resources.pr(-1216000859);
-                    ErrorCode = 0;
+                    MarkerMatched = 0;
                     return -2;
                 case InflateState.Blocks:
                     result = Window.Inflate(result);
@@ -239,7 +238,7 @@ internal sealed partial class Inflater
                     if (result == -3)
                     {
                         mode = InflateState.Bad;
-                        ErrorCode = 0;
+                        MarkerMatched = 0;
                         continue;
                     }
                     if (result == 0)
@@ -310,7 +309,7 @@ internal sealed partial class Inflater
                     {
                         mode = InflateState.Bad;
                         Stream.Message = Resources.pr(-1216001639);
-                        ErrorCode = 5;
+                        MarkerMatched = 5;
                         continue;
                     }
                     mode = InflateState.Done;
@@ -354,7 +353,7 @@ internal sealed partial class Inflater
         if (mode != InflateState.Bad)
         {
             mode = InflateState.Bad;
-            ErrorCode = 0;
+            MarkerMatched = 0;
         }
         int available;
         if ((available = Stream.AvailableIn) == 0)
@@ -362,7 +361,7 @@ internal sealed partial class Inflater
             return -5;
         }
         int position = Stream.InputOffset;
-        int matched = ErrorCode;
+        int matched = MarkerMatched;
         while (available != 0 && matched < 4)
         {
             if (Stream.InputBuffer[position] == SyncMarker[matched])
@@ -385,7 +384,7 @@ internal sealed partial class Inflater
         Stream.TotalIn += position - Stream.InputOffset;
         Stream.InputOffset = position;
         Stream.AvailableIn = available;
-        ErrorCode = matched;
+        MarkerMatched = matched;
         if (matched != 4)
         {
             return -3;
