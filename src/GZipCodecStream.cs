@@ -148,7 +148,7 @@ internal sealed partial class GZipCodecStream : Stream
           {
             string operation = (IsCompressing() ? Resources.GetString(-1215998339) : Resources.GetString(-1215998390)) + Resources.GetString(-1215998444);
             if (zStream.Message == null)
-              throw new AppException(string.Format(Resources.GetString(-1215998438), (object)operation, (object)result));
+              throw new AppException(string.Format(Resources.GetString(-1215998438), operation, result));
             else
               throw new AppException(operation + Resources.GetString(-1215998416) + zStream.Message);
           }
@@ -168,7 +168,7 @@ internal sealed partial class GZipCodecStream : Stream
             baseStream.Write(BitConverter.GetBytes(crcValue), 0, 4);
             // The length field keeps only the low 32 bits. For example, 5 GiB of input is recorded
             // as 1 GiB.
-            int totalLength = (int)(crc.GetTotalBytes() & (long)uint.MaxValue);
+            int totalLength = (int)(crc.GetTotalBytes() & uint.MaxValue);
             baseStream.Write(BitConverter.GetBytes(totalLength), 0, 4);
           }
           else
@@ -187,22 +187,22 @@ internal sealed partial class GZipCodecStream : Stream
           // from the base stream.
           if (zStream.AvailableIn < 8)
           {
-            Array.Copy((Array)zStream.InputBuffer, zStream.InputOffset, (Array)trailer, 0, zStream.AvailableIn);
+            Array.Copy(zStream.InputBuffer, zStream.InputOffset, trailer, 0, zStream.AvailableIn);
             int missing = 8 - zStream.AvailableIn;
             int read = baseStream.Read(trailer, zStream.AvailableIn, missing);
             if (missing != read)
-              throw new AppException(string.Format(Resources.GetString(-1215998220), (object)(zStream.AvailableIn + read)));
+              throw new AppException(string.Format(Resources.GetString(-1215998220), zStream.AvailableIn + read));
           }
           else
-            Array.Copy((Array)zStream.InputBuffer, zStream.InputOffset, (Array)trailer, 0, trailer.Length);
+            Array.Copy(zStream.InputBuffer, zStream.InputOffset, trailer, 0, trailer.Length);
           int expectedCrc = BitConverter.ToInt32(trailer, 0);
           int actualCrc = crc.GetCrc32();
           int expectedLength = BitConverter.ToInt32(trailer, 4);
-          int actualLength = (int)(zStream.TotalOut & (long)uint.MaxValue);
+          int actualLength = (int)(zStream.TotalOut & uint.MaxValue);
           if (actualCrc != expectedCrc)
-            throw new AppException(string.Format(Resources.GetString(-1215998285), (object)actualCrc, (object)expectedCrc));
+            throw new AppException(string.Format(Resources.GetString(-1215998285), actualCrc, expectedCrc));
           if (actualLength != expectedLength)
-            throw new AppException(string.Format(Resources.GetString(-1215998081), (object)actualLength, (object)expectedLength));
+            throw new AppException(string.Format(Resources.GetString(-1215998081), actualLength, expectedLength));
         }
         else
           throw new AppException(Resources.GetString(-1215998158));
@@ -265,17 +265,17 @@ internal sealed partial class GZipCodecStream : Stream
     private string ReadZeroTerminatedString()
     {
       var bytes = new List<byte>();
-      bool flag = false;
+      bool terminated = false;
       do
       {
         if (baseStream.Read(singleByte, 0, 1) != 1)
           throw new AppException(Resources.GetString(-1215998003));
         if (singleByte[0] == 0)
-          flag = true;
+          terminated = true;
         else
           bytes.Add(singleByte[0]);
       }
-      while (!flag);
+      while (!terminated);
       byte[] array = bytes.ToArray();
       return GzipCompressionStream.TextEncoding.GetString(array, 0, array.Length);
     }
@@ -286,42 +286,41 @@ internal sealed partial class GZipCodecStream : Stream
     /// </summary>
     private int ReadGzipHeader()
     {
-      byte[] array;
+      byte[] header = new byte[10];
       int totalRead = 0;
-      array = new byte[10];
-      int read = baseStream.Read(array, 0, array.Length);
+      int read = baseStream.Read(header, 0, header.Length);
       if (read == 0)
         return 0;
       if (read != 10)
         throw new AppException(Resources.GetString(-1215998057));
       // Magic bytes 31 and 139, then method 8 (deflate).
-      if (array[0] != (byte)31 || array[1] != (byte)139 || array[2] != (byte)8)
+      if (header[0] != 31 || header[1] != 139 || header[2] != 8)
         throw new AppException(Resources.GetString(-1215998028));
       // Bytes 4 to 7 hold the modification time in seconds since the Unix epoch.
-      int seconds = BitConverter.ToInt32(array, 4);
+      int seconds = BitConverter.ToInt32(header, 4);
       modificationTime = GzipCompressionStream.UnixEpoch.AddSeconds(seconds);
       totalRead += read;
       // Flag 4: a two-byte little-endian length followed by that many extra bytes, which are
       // skipped.
-      if (((int)array[3] & 4) == 4)
+      if ((header[3] & 4) == 4)
       {
-        read = baseStream.Read(array, 0, 2);
+        read = baseStream.Read(header, 0, 2);
         totalRead += read;
-        int num = (int)array[0] + (int)array[1] * 256;
-        byte[] extra = new byte[(int)num];
+        int extraLength = header[0] + header[1] * 256;
+        byte[] extra = new byte[extraLength];
         read = baseStream.Read(extra, 0, extra.Length);
-        if (read != (int)num)
+        if (read != extraLength)
           throw new AppException(Resources.GetString(-1215998035));
         totalRead += read;
       }
       // Flags 8 and 16: a zero-terminated file name and comment.
-      if (((int)array[3] & 8) == 8)
+      if ((header[3] & 8) == 8)
         fileName = ReadZeroTerminatedString();
-      if (((int)array[3] & 16) == 16)
+      if ((header[3] & 16) == 16)
         comment = ReadZeroTerminatedString();
       // Flag 2: a two-byte header CRC, which is skipped.
-      if (((int)array[3] & 2) == 2)
-        totalRead += baseStream.Read(array, 0, 2);
+      if ((header[3] & 2) == 2)
+        totalRead += baseStream.Read(header, 0, 2);
       return totalRead;
     }
 
@@ -354,9 +353,9 @@ internal sealed partial class GZipCodecStream : Stream
         throw new ArgumentNullException(Resources.GetString(-1215998920));
       if (count < 0)
         throw new ArgumentOutOfRangeException(Resources.GetString(-1215998931));
-      if (offset < ((Array)array).GetLowerBound(0))
+      if (offset < array.GetLowerBound(0))
         throw new ArgumentOutOfRangeException(Resources.GetString(-1215998762));
-      if (offset + count > ((Array)array).GetLength(0))
+      if (offset + count > array.GetLength(0))
         throw new ArgumentOutOfRangeException(Resources.GetString(-1215998757));
       int result = 0;
       zStream.OutputBuffer = array;
@@ -380,7 +379,7 @@ internal sealed partial class GZipCodecStream : Stream
         if (endOfInput && result == -5)
           return 0;
         if (result != 0 && result != 1)
-          throw new AppException(string.Format(Resources.GetString(-1215998772), (object)(IsCompressing() ? Resources.GetString(-1215998339) : Resources.GetString(-1215998390)), (object)result, (object)zStream.Message));
+          throw new AppException(string.Format(Resources.GetString(-1215998772), (IsCompressing() ? Resources.GetString(-1215998339) : Resources.GetString(-1215998390)), result, zStream.Message));
       }
       while ((!endOfInput && result != 1 || zStream.AvailableOut != count) && zStream.AvailableOut > 0 && (!endOfInput && result == 0));
       if (zStream.AvailableOut > 0)
@@ -391,7 +390,7 @@ internal sealed partial class GZipCodecStream : Stream
         {
           result = zStream.Deflate(FlushKind.Finish);
           if (result != 0 && result != 1)
-            throw new AppException(string.Format(Resources.GetString(-1215998743), (object)result, (object)zStream.Message));
+            throw new AppException(string.Format(Resources.GetString(-1215998743), result, zStream.Message));
         }
       }
       result = count - zStream.AvailableOut;
@@ -469,7 +468,6 @@ internal sealed partial class GZipCodecStream : Stream
     public static string ReadAllText(byte[] data, Stream stream)
     {
       byte[] readBuffer = new byte[1024];
-      Encoding utF8 = Encoding.UTF8;
       MemoryStream output = new MemoryStream();
       try
       {
@@ -481,7 +479,7 @@ internal sealed partial class GZipCodecStream : Stream
         }
         output.Seek(0L, SeekOrigin.Begin);
         // Everything read is decoded as UTF-8.
-        return new StreamReader((Stream)output, utF8).ReadToEnd();
+        return new StreamReader(output, Encoding.UTF8).ReadToEnd();
       }
       finally
       {
