@@ -96,17 +96,17 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     /// <summary>
     /// Returns the checksum captured in Dispose; it stays zero until then.
     /// </summary>
-    public int GetTotalBytes()
+    public int GetChecksum()
     {
         return this.checksum;
     }
 
-    public FlushKind GetCompressionOptions()
+    public FlushKind GetFlushMode()
     {
         return Core.flushMode;
     }
 
-    public void SetCompressionOptions(FlushKind flushMode)
+    public void SetFlushMode(FlushKind flushMode)
     {
         if (isDisposed)
         {
@@ -258,7 +258,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
             throw new ObjectDisposedException(Resources.pr(-1216001168));
         }
 
-        var numb = Core.Read(buffer, offset, count);
+        var read = Core.Read(buffer, offset, count);
         // The codec has parsed the header only after the first Read, so name and comment are
         // copied once, at that point. They go through the setters, which normalize the name and
         // may throw.
@@ -268,7 +268,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
             SetFileName(Core.fileName);
             SetComment(Core.comment);
         }
-        return numb;
+        return read;
     }
 
     public override long Seek(long offset, SeekOrigin origin)
@@ -319,21 +319,21 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
 
         // Gzip magic bytes 1F 8B, then compression method 8 (deflate).
         header[index++] = 0x1f;
-        header[index++] = (byte)0x8b;
+        header[index++] = 0x8b;
         header[index++] = 8;
 
         // Flag bit 16 marks a comment and bit 8 a file name; no other flags are set.
-        byte ch = 0;
+        byte flags = 0;
         if (GetComment() != null)
         {
-            ch ^= 16;
+            flags ^= 16;
         }
         if (GetFileName() != null)
         {
-            ch ^= 8;
+            flags ^= 8;
         }
 
-        header[index++] = ch;
+        header[index++] = flags;
 
         // An unset time is filled with the current time and kept, so it reads back afterwards.
         if (ModifiedTime == null)
@@ -371,8 +371,8 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
         {
             // Uses the best-compression strategy. The result is the whole MemoryStream content
             // after the helper has written the input.
-            System.IO.Stream dbm = new GzipCompressionStream(memoryStream, CompressionMethod.Compress, CompressionStrategy.BestCompression);
-            GZipCodecStream.WriteAllTextToStream(inputString, dbm);
+            System.IO.Stream stream = new GzipCompressionStream(memoryStream, CompressionMethod.Compress, CompressionStrategy.BestCompression);
+            GZipCodecStream.WriteAllTextToStream(inputString, stream);
 
             return memoryStream.ToArray();
         }
@@ -382,8 +382,8 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     {
         using(var memoryStream = new MemoryStream())
         {
-            System.IO.Stream dbm = new GzipCompressionStream(memoryStream, CompressionMethod.Compress, CompressionStrategy.BestCompression);
-            GZipCodecStream.WriteAllBytesToStream(inputBytes, dbm);
+            System.IO.Stream stream = new GzipCompressionStream(memoryStream, CompressionMethod.Compress, CompressionStrategy.BestCompression);
+            GZipCodecStream.WriteAllBytesToStream(inputBytes, stream);
 
             return memoryStream.ToArray();
         }
@@ -393,8 +393,8 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     {
         using(var memoryStream = new MemoryStream(inputBytes))
         {
-            System.IO.Stream dbm = new GzipCompressionStream(memoryStream, CompressionMethod.Decompress);
-            return GZipCodecStream.ReadAllText(inputBytes, dbm);
+            System.IO.Stream stream = new GzipCompressionStream(memoryStream, CompressionMethod.Decompress);
+            return GZipCodecStream.ReadAllText(inputBytes, stream);
         }
     }
 
@@ -402,8 +402,8 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     {
         using(var memoryStream = new MemoryStream(inputBytes))
         {
-            System.IO.Stream dbm = new GzipCompressionStream(memoryStream, CompressionMethod.Decompress);
-            return GZipCodecStream.ReadAllBytes(inputBytes, dbm);
+            System.IO.Stream stream = new GzipCompressionStream(memoryStream, CompressionMethod.Decompress);
+            return GZipCodecStream.ReadAllBytes(inputBytes, stream);
         }
     }
 }
