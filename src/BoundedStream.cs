@@ -18,24 +18,24 @@ internal sealed class BoundedStream : Stream, IDisposable
     private long maxLength;
 
     public BoundedStream(Stream stream)
-      : this(true, BoundedStream.UnboundedLength, stream, (Checksum)null)
+      : this(true, BoundedStream.UnboundedLength, stream, null)
     {
     }
 
     public BoundedStream(Stream stream, bool leaveOpen)
-      : this(leaveOpen, BoundedStream.UnboundedLength, stream, (Checksum)null)
+      : this(leaveOpen, BoundedStream.UnboundedLength, stream, null)
     {
     }
 
     public BoundedStream(Stream stream, long length)
-      : this(true, length, stream, (Checksum)null)
+      : this(true, length, stream, null)
     {
       if (length < 0L)
         throw new ArgumentException(Resources.GetString(-1216000842));
     }
 
     public BoundedStream(Stream stream, long length, bool leaveOpen)
-      : this(leaveOpen, length, stream, (Checksum)null)
+      : this(leaveOpen, length, stream, null)
     {
       if (length < 0L)
         throw new ArgumentException(Resources.GetString(-1216000842));
@@ -51,7 +51,7 @@ internal sealed class BoundedStream : Stream, IDisposable
     private BoundedStream(bool leaveOpen, long length, Stream stream, Checksum checksum)
       : base()
     {
-      maxLength = -99L;
+      maxLength = BoundedStream.UnboundedLength;
       InnerStream = stream;
       // A caller-supplied checksum is updated in place. Bytes it already counted reduce the room
       // left under maxLength.
@@ -82,7 +82,7 @@ internal sealed class BoundedStream : Stream, IDisposable
 
     public override int Read(byte[] buffer, int offset, int count)
     {
-      int num = count;
+      int toRead = count;
       long length;
       if (maxLength != BoundedStream.UnboundedLength)
       {
@@ -92,9 +92,9 @@ internal sealed class BoundedStream : Stream, IDisposable
           return 0;
         length = maxLength - crc.GetTotalBytes();
         if (length < count)
-          num = (int)length;
+          toRead = (int)length;
       }
-      int read = InnerStream.Read(buffer, offset, num);
+      int read = InnerStream.Read(buffer, offset, toRead);
       if (read > 0)
         crc.Update(buffer, offset, read);
       return read;
