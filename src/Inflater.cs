@@ -24,7 +24,7 @@ internal sealed partial class Inflater
     /// Outside an error, SyncInflate keeps here how many sync-marker bytes it has matched, so a
     /// marker split across calls is still found.
     /// </summary>
-    internal int ErrorCode;
+    internal int MarkerMatched;
 
     internal int WindowBits;
 
@@ -69,7 +69,7 @@ internal sealed partial class Inflater
         // A stream without the header wrapper has no header bytes, so it starts directly at the
         // blocks.
         mode = GetWrapHeader() ? InflateState.Method : InflateState.Blocks;
-        Window.os();
+        Window.Reset();
         return 0;
     }
 
@@ -77,7 +77,7 @@ internal sealed partial class Inflater
     {
         if (Window != null)
         {
-            Window.abz();
+            Window.Release();
         }
         Window = null;
         return 0;
@@ -130,15 +130,14 @@ internal sealed partial class Inflater
                         result = ok;
                         Stream.AvailableIn--;
                         Stream.TotalIn++;
-                        int current = Stream.InputBuffer[Stream.InputOffset++];
-                        CurrentByte = current;
+                        CurrentByte = Stream.InputBuffer[Stream.InputOffset++];
                         // Header example 0x78 0x9C: 0x78 & 0xF is 8, the required method. 0x78 >>
                         // 4 is 7, so the stream declares 7 + 8 = 15 window bits.
-                        if ((current & 0xF) != 8)
+                        if ((CurrentByte & 0xF) != 8)
                         {
                             mode = InflateState.Bad;
                             Stream.Message = string.Format(Resources.pr(-1216001738), CurrentByte);
-                            ErrorCode = 5;
+                            MarkerMatched = 5;
                             continue;
                         }
                         // A stream that declares a larger window than the one configured is
@@ -147,7 +146,7 @@ internal sealed partial class Inflater
                         {
                             mode = InflateState.Bad;
                             Stream.Message = string.Format(Resources.pr(-1216001574), (CurrentByte >> 4) + 8);
-                            ErrorCode = 5;
+                            MarkerMatched = 5;
                             continue;
                         }
                         mode = InflateState.Flag;
@@ -169,7 +168,7 @@ internal sealed partial class Inflater
                         {
                             mode = InflateState.Bad;
                             Stream.Message = Resources.pr(-1216001542);
-                            ErrorCode = 5;
+                            MarkerMatched = 5;
                             continue;
                         }
                         // Flag bit 0x20 means a four-byte dictionary id follows. 0x9C leaves this
@@ -230,16 +229,16 @@ internal sealed partial class Inflater
                     // having been set.
                     mode = InflateState.Bad;
                     Stream.Message = Resources.pr(-1216000859);
-                    ErrorCode = 0;
+                    MarkerMatched = 0;
                     return -2;
                 case InflateState.Blocks:
-                    result = Window.os(result);
+                    result = Window.Inflate(result);
                     // -3 moves to the error state. 1 ends the block phase. Any other result goes
                     // back to the caller unchanged.
                     if (result == -3)
                     {
                         mode = InflateState.Bad;
-                        ErrorCode = 0;
+                        MarkerMatched = 0;
                         continue;
                     }
                     if (result == 0)
@@ -251,7 +250,7 @@ internal sealed partial class Inflater
                         return result;
                     }
                     result = ok;
-                    ExpectedChecksum = Window.os();
+                    ExpectedChecksum = Window.Reset();
                     // A headerless stream has no trailer, so it finishes here.
                     if (!GetWrapHeader())
                     {
@@ -310,7 +309,7 @@ internal sealed partial class Inflater
                     {
                         mode = InflateState.Bad;
                         Stream.Message = Resources.pr(-1216001639);
-                        ErrorCode = 5;
+                        MarkerMatched = 5;
                         continue;
                     }
                     mode = InflateState.Done;
@@ -330,11 +329,11 @@ internal sealed partial class Inflater
         }
         // A mismatch returns -3 and leaves the mode unchanged, so a different dictionary can still
         // be tried.
-        if (ChecksumUtil.fo(1u, dictionary, 0, dictionary.Length) != Stream.Adler32)
+        if (ChecksumUtil.Adler32(1u, dictionary, 0, dictionary.Length) != Stream.Adler32)
         {
             return -3;
         }
-        Stream.Adler32 = ChecksumUtil.fo(0u, null, 0, 0);
+        Stream.Adler32 = ChecksumUtil.Adler32(0u, null, 0, 0);
         // Only the last (1 << WindowBits) - 1 bytes are kept. For example, with WindowBits 8 and a
         // 300-byte dictionary, length is 255 and offset is 45.
         if (length >= 1 << WindowBits)
@@ -342,7 +341,7 @@ internal sealed partial class Inflater
             length = (1 << WindowBits) - 1;
             offset = dictionary.Length - length;
         }
-        Window.os(dictionary, offset, length);
+        Window.SetDictionary(dictionary, offset, length);
         mode = InflateState.Blocks;
         return 0;
     }
@@ -354,7 +353,7 @@ internal sealed partial class Inflater
         if (mode != InflateState.Bad)
         {
             mode = InflateState.Bad;
-            ErrorCode = 0;
+            MarkerMatched = 0;
         }
         int available;
         if ((available = Stream.AvailableIn) == 0)
@@ -362,7 +361,7 @@ internal sealed partial class Inflater
             return -5;
         }
         int position = Stream.InputOffset;
-        int matched = ErrorCode;
+        int matched = MarkerMatched;
         while (available != 0 && matched < 4)
         {
             if (Stream.InputBuffer[position] == SyncMarker[matched])
@@ -385,7 +384,7 @@ internal sealed partial class Inflater
         Stream.TotalIn += position - Stream.InputOffset;
         Stream.InputOffset = position;
         Stream.AvailableIn = available;
-        ErrorCode = matched;
+        MarkerMatched = matched;
         if (matched != 4)
         {
             return -3;
@@ -400,8 +399,8 @@ internal sealed partial class Inflater
         return 0;
     }
 
-    internal int ComputeChecksum(ZStream stream)
+    internal int SyncPoint(ZStream stream)
     {
-        return Window.aca();
+        return Window.SyncPoint();
     }
 }
