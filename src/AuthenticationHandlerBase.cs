@@ -35,7 +35,7 @@ internal abstract class AuthenticationHandlerBase : IAuthenticationHandler
 		// A string with no comma has no realm part and is rejected as a read error.
 		if (-1 == commaIndex)
 		{
-			throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.pr(-1216002328), Resources.pr(-1216002427));
+			throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.GetString(-1216002328), Resources.GetString(-1216002427));
 		}
 
 		var realmString = implementationDetailsString.Substring(0, commaIndex);

@@ -28,7 +28,7 @@ internal sealed class ChallengeAuthenticator
         // The hash is computed with the uppercase flag set whenever the password contains a
         // replacement character.
         var uppercase = !AuthenticationHandlerBase.HasNoReplacementCharacter(password);
-        return $"{Resources.pr(-1216002315)}{authenticator.Name}{Resources.pr(-1216002336)}{HexFormatter.tm(authenticator.Encrypt(password, uppercase)).ToUpperInvariant()}";
+        return $"{Resources.GetString(-1216002315)}{authenticator.Name}{Resources.GetString(-1216002336)}{HexFormatter.tm(authenticator.Encrypt(password, uppercase)).ToUpperInvariant()}";
     }
 
     public async Task AuthenticateAsync(string user, string password)
@@ -40,7 +40,7 @@ internal sealed class ChallengeAuthenticator
         // is rebuilt from scratch. An empty list ends the login with an AuthenticationException.
         do
         {
-            sb.Append($"{Resources.pr(-1216002479)}{user}{Resources.pr(-1216002488)}");
+            sb.Append($"{Resources.GetString(-1216002479)}{user}{Resources.GetString(-1216002488)}");
 
             skip = false;
             foreach (var authenticator in authenticators)
@@ -61,7 +61,7 @@ internal sealed class ChallengeAuthenticator
 
                     if (authenticators.Count == 0)
                     {
-                        throw new AuthenticationException(Resources.pr(-1216002439));
+                        throw new AuthenticationException(Resources.GetString(-1216002439));
                     }
                     break;
                 }
@@ -82,7 +82,7 @@ internal sealed class ChallengeAuthenticator
                 authMethodIndex = authReply.IndexOf('\n');
                 if (authMethodIndex == -1)
                 {
-                    throw new AuthenticationException(Resources.pr(-1216002439));
+                    throw new AuthenticationException(Resources.GetString(-1216002439));
                 }
             }
             var authMethodIdentifier = authReply.Substring(0, authMethodIndex);
@@ -93,7 +93,7 @@ internal sealed class ChallengeAuthenticator
             // data.
             if (authReply.Length - authMethodIndex < 8)
             {
-                throw new AuthenticationException(string.Format(Resources.pr(-1216002557), authReply));
+                throw new AuthenticationException(string.Format(Resources.GetString(-1216002557), authReply));
             }
 
             authReply = authReply.Substring(authMethodIndex).Trim();
@@ -117,7 +117,7 @@ internal sealed class ChallengeAuthenticator
             if (proposal != null)
             {
                 sb = new StringBuilder();
-                sb.Append($"{Resources.pr(-1216002479)}{user}{Resources.pr(-1216002363)}");
+                sb.Append($"{Resources.GetString(-1216002479)}{user}{Resources.GetString(-1216002363)}");
                 sb.Append(authMethodIdentifier);
                 sb.Append(' ');
                 sb.Append(HexFormatter.tm(proposal).ToUpperInvariant());

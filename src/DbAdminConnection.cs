@@ -272,18 +272,18 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 
 	public void TraceConnection(ITraceWriter writer)
 	{
-		writer.WriteTrace(string.Concat(Resources.pr(-1216000193), IsDefaultIsolation ? Resources.pr(-1216000037) : "SERIALIZABLE", Resources.pr(-1216000049)));
+		writer.WriteTrace(string.Concat(Resources.GetString(-1216000193), IsDefaultIsolation ? Resources.GetString(-1216000037) : "SERIALIZABLE", Resources.GetString(-1216000049)));
 		if (!CompressionEnabled)
 		{
-			writer.WriteTrace(Resources.pr(-1216000009));
+			writer.WriteTrace(Resources.GetString(-1216000009));
 		}
 		else
 		{
-			writer.WriteTrace(Resources.pr(-1216000099));
-			writer.WriteTrace(string.Concat(Resources.pr(-1216000065), _settings.ReplyCompression, Resources.pr(-1216000049)));
-			writer.WriteTrace(string.Concat(Resources.pr(-1216000931), _settings.ReplyLength, Resources.pr(-1216000049)));
+			writer.WriteTrace(Resources.GetString(-1216000099));
+			writer.WriteTrace(string.Concat(Resources.GetString(-1216000065), _settings.ReplyCompression, Resources.GetString(-1216000049)));
+			writer.WriteTrace(string.Concat(Resources.GetString(-1216000931), _settings.ReplyLength, Resources.GetString(-1216000049)));
 		}
-		writer.WriteTrace(string.Concat(Resources.pr(-1216000909), this));
+		writer.WriteTrace(string.Concat(Resources.GetString(-1216000909), this));
 	}
 
 	public void ConfigureCommunicationSettings(DbAdminClientSettings settings, string uri, string isolationLevelInUpper)
@@ -460,7 +460,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 			break;
 		// Any swap kind other than 1 or 2 is rejected.
 		default:
-			throw new RteException(Resources.pr(-1216000978), 64828, 1);
+			throw new RteException(Resources.GetString(-1216000978), 64828, 1);
 		}
 		return reader;
 	}

@@ -51,7 +51,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     {
         if (isDisposed)
         {
-            throw new ObjectDisposedException(Resources.pr(-1216001168));
+            throw new ObjectDisposedException(Resources.GetString(-1216001168));
         }
 
         this.comment = comment;
@@ -66,7 +66,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     {
         if (isDisposed)
         {
-            throw new ObjectDisposedException(Resources.pr(-1216001168));
+            throw new ObjectDisposedException(Resources.GetString(-1216001168));
         }
 
         // Forward slashes become backslashes first, so both separators pass the same checks. A
@@ -84,7 +84,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
 
         if (this.filename.EndsWith("\\") == true)
         {
-            throw new Exception(Resources.pr(-1216001261));
+            throw new Exception(Resources.GetString(-1216001261));
         }
 
         if (this.filename.IndexOf('\\') != -1)
@@ -110,7 +110,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     {
         if (isDisposed)
         {
-            throw new ObjectDisposedException(Resources.pr(-1216001168));
+            throw new ObjectDisposedException(Resources.GetString(-1216001168));
         }
 
         Core.flushMode = flushMode;
@@ -125,19 +125,19 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     {
         if (isDisposed)
         {
-            throw new ObjectDisposedException(Resources.pr(-1216001168));
+            throw new ObjectDisposedException(Resources.GetString(-1216001168));
         }
 
         // The size can only change before the codec allocates its buffer, and must be at least
         // 1024 bytes.
         if (Core.buffer != null)
         {
-            throw new AppException(Resources.pr(-1216001293));
+            throw new AppException(Resources.GetString(-1216001293));
         }
 
         if (size < 1024)
         {
-            throw new AppException(string.Format(Resources.pr(-1216001382), size, 1024));
+            throw new AppException(string.Format(Resources.GetString(-1216001382), size, 1024));
         }
 
         Core.bufferSize = size;
@@ -183,7 +183,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
         {
             if (isDisposed)
             {
-                throw new ObjectDisposedException(Resources.pr(-1216001168));
+                throw new ObjectDisposedException(Resources.GetString(-1216001168));
             }
 
             return Core.baseStream.CanRead;
@@ -201,7 +201,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
         {
             if (isDisposed)
             {
-                throw new ObjectDisposedException(Resources.pr(-1216001168));
+                throw new ObjectDisposedException(Resources.GetString(-1216001168));
             }
 
             return Core.baseStream.CanWrite;
@@ -212,7 +212,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     {
         if (isDisposed)
         {
-            throw new ObjectDisposedException(Resources.pr(-1216001168));
+            throw new ObjectDisposedException(Resources.GetString(-1216001168));
         }
 
         Core.Flush();
@@ -255,7 +255,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     {
         if (isDisposed)
         {
-            throw new ObjectDisposedException(Resources.pr(-1216001168));
+            throw new ObjectDisposedException(Resources.GetString(-1216001168));
         }
 
         var numb = Core.Read(buffer, offset, count);
@@ -285,7 +285,7 @@ internal sealed class GzipCompressionStream : System.IO.Stream, IDisposable
     {
         if (isDisposed)
         {
-            throw new ObjectDisposedException(Resources.pr(-1216001168));
+            throw new ObjectDisposedException(Resources.GetString(-1216001168));
         }
 
         // The header goes out lazily on the first Write, so name, comment and ModifiedTime set

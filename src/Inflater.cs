@@ -94,7 +94,7 @@ internal sealed partial class Inflater
         if (windowBits < 8 || windowBits > 15)
         {
             ReleaseWindow();
-            throw new AppException(Resources.pr(-1216001691));
+            throw new AppException(Resources.GetString(-1216001691));
         }
         WindowBits = windowBits;
         // Only a wrapped stream passes itself to the window.
@@ -107,7 +107,7 @@ internal sealed partial class Inflater
     {
         if (Stream.InputBuffer == null)
         {
-            throw new AppException(Resources.pr(-1216001774));
+            throw new AppException(Resources.GetString(-1216001774));
         }
         int ok = 0;
         // -5 is returned if the call ends before any byte is read. The first byte read changes the
@@ -120,7 +120,7 @@ internal sealed partial class Inflater
                 case InflateState.Done:
                     return 1;
                 case InflateState.Bad:
-                    throw new AppException(string.Format(Resources.pr(-1216001614), Stream.Message));
+                    throw new AppException(string.Format(Resources.GetString(-1216001614), Stream.Message));
                 case InflateState.Method:
                     {
                         if (Stream.AvailableIn == 0)
@@ -137,7 +137,7 @@ internal sealed partial class Inflater
                         if ((current & 0xF) != 8)
                         {
                             mode = InflateState.Bad;
-                            Stream.Message = string.Format(Resources.pr(-1216001738), CurrentByte);
+                            Stream.Message = string.Format(Resources.GetString(-1216001738), CurrentByte);
                             ErrorCode = 5;
                             continue;
                         }
@@ -146,7 +146,7 @@ internal sealed partial class Inflater
                         if ((CurrentByte >> 4) + 8 > WindowBits)
                         {
                             mode = InflateState.Bad;
-                            Stream.Message = string.Format(Resources.pr(-1216001574), (CurrentByte >> 4) + 8);
+                            Stream.Message = string.Format(Resources.GetString(-1216001574), (CurrentByte >> 4) + 8);
                             ErrorCode = 5;
                             continue;
                         }
@@ -168,7 +168,7 @@ internal sealed partial class Inflater
                         if (((CurrentByte << 8) + flag) % 31 != 0)
                         {
                             mode = InflateState.Bad;
-                            Stream.Message = Resources.pr(-1216001542);
+                            Stream.Message = Resources.GetString(-1216001542);
                             ErrorCode = 5;
                             continue;
                         }
@@ -229,7 +229,7 @@ internal sealed partial class Inflater
                     // This step is reached only when Inflate is called again without a dictionary
                     // having been set.
                     mode = InflateState.Bad;
-                    Stream.Message = Resources.pr(-1216000859);
+                    Stream.Message = Resources.GetString(-1216000859);
                     ErrorCode = 0;
                     return -2;
                 case InflateState.Blocks:
@@ -294,7 +294,7 @@ internal sealed partial class Inflater
                     mode = InflateState.Check1;
                     break;
                 default:
-                    throw new AppException(Resources.pr(-1216000584));
+                    throw new AppException(Resources.GetString(-1216000584));
                 case InflateState.Check1:
                     if (Stream.AvailableIn == 0)
                     {
@@ -309,7 +309,7 @@ internal sealed partial class Inflater
                     if (ExpectedChecksum != Checksum)
                     {
                         mode = InflateState.Bad;
-                        Stream.Message = Resources.pr(-1216001639);
+                        Stream.Message = Resources.GetString(-1216001639);
                         ErrorCode = 5;
                         continue;
                     }
@@ -326,7 +326,7 @@ internal sealed partial class Inflater
         // A dictionary is accepted only right after Inflate has returned 2.
         if (mode != InflateState.Dict0)
         {
-            throw new AppException(Resources.pr(-1216000584));
+            throw new AppException(Resources.GetString(-1216000584));
         }
         // A mismatch returns -3 and leaves the mode unchanged, so a different dictionary can still
         // be tried.

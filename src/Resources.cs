@@ -10,8 +10,6 @@ internal static class Resources
 
   internal static string GetString(int id) => StringDecoder.Resolve(id);
 
-  internal static string pr(int id) => StringDecoder.Resolve(id);
-
   internal static string str_001 => Resources.resourceManager.GetString(nameof (str_001));
 
   internal static string str_002 => Resources.resourceManager.GetString(nameof (str_002));

@@ -51,17 +51,17 @@ internal sealed class ZStream
             case CompressionMethod.Deflate:
                 if (InitializeDeflate() != 0)
                 {
-                    throw new AppException(Resources.pr(-1215998837));
+                    throw new AppException(Resources.GetString(-1215998837));
                 }
                 break;
             case CompressionMethod.Inflate:
                 if (InitializeDefault() != 0)
                 {
-                    throw new AppException(Resources.pr(-1215998634));
+                    throw new AppException(Resources.GetString(-1215998634));
                 }
                 break;
             default:
-                throw new AppException(Resources.pr(-1215998595));
+                throw new AppException(Resources.GetString(-1215998595));
         }
     }
 
@@ -96,7 +96,7 @@ internal sealed class ZStream
         WindowBits = windowBits;
         if (ActiveDeflater != null)
         {
-            throw new AppException(Resources.pr(-1215998691));
+            throw new AppException(Resources.GetString(-1215998691));
         }
         // Each call replaces any Inflater set up before.
         ActiveInflater = new Inflater(wrap);
@@ -107,7 +107,7 @@ internal sealed class ZStream
     {
         if (ActiveInflater == null)
         {
-            throw new AppException(Resources.pr(-1215998525));
+            throw new AppException(Resources.GetString(-1215998525));
         }
         return ActiveInflater.Inflate(flush);
     }
@@ -116,7 +116,7 @@ internal sealed class ZStream
     {
         if (ActiveInflater == null)
         {
-            throw new AppException(Resources.pr(-1215998525));
+            throw new AppException(Resources.GetString(-1215998525));
         }
         int result = ActiveInflater.ReleaseWindow();
         ActiveInflater = null;
@@ -127,7 +127,7 @@ internal sealed class ZStream
     {
         if (ActiveInflater == null)
         {
-            throw new AppException(Resources.pr(-1215998525));
+            throw new AppException(Resources.GetString(-1215998525));
         }
         return ActiveInflater.SyncInflate();
     }
@@ -167,7 +167,7 @@ internal sealed class ZStream
     {
         if (ActiveInflater != null)
         {
-            throw new AppException(Resources.pr(-1215998469));
+            throw new AppException(Resources.GetString(-1215998469));
         }
         ActiveDeflater = new Deflater();
         ActiveDeflater.zh(wrap);
@@ -178,7 +178,7 @@ internal sealed class ZStream
     {
         if (ActiveDeflater == null)
         {
-            throw new AppException(Resources.pr(-1215998551));
+            throw new AppException(Resources.GetString(-1215998551));
         }
         return ActiveDeflater.adb(flush);
     }
@@ -187,7 +187,7 @@ internal sealed class ZStream
     {
         if (ActiveDeflater == null)
         {
-            throw new AppException(Resources.pr(-1215998551));
+            throw new AppException(Resources.GetString(-1215998551));
         }
         // Only the reference is dropped. EndDeflate must run before the stream can inflate.
         ActiveDeflater = null;
@@ -198,7 +198,7 @@ internal sealed class ZStream
     {
         if (ActiveDeflater == null)
         {
-            throw new AppException(Resources.pr(-1215998551));
+            throw new AppException(Resources.GetString(-1215998551));
         }
         ActiveDeflater.zo();
     }
@@ -207,7 +207,7 @@ internal sealed class ZStream
     {
         if (ActiveDeflater == null)
         {
-            throw new AppException(Resources.pr(-1215998551));
+            throw new AppException(Resources.GetString(-1215998551));
         }
         return ActiveDeflater.zg(strategy, dictionary);
     }
@@ -226,7 +226,7 @@ internal sealed class ZStream
         {
             return ActiveDeflater.zg(dictionary);
         }
-        throw new AppException(Resources.pr(-1215999423));
+        throw new AppException(Resources.GetString(-1215999423));
     }
 
     /// <summary>
@@ -248,7 +248,7 @@ internal sealed class ZStream
         // unchanged.
         if (ActiveDeflater.xh.Length <= ActiveDeflater.xi || OutputBuffer.Length <= OutputOffset || ActiveDeflater.xh.Length < ActiveDeflater.xi + num || OutputBuffer.Length < OutputOffset + num)
         {
-            throw new AppException(string.Format(CultureInfo.CurrentCulture, Resources.pr(-1215999390), ActiveDeflater.xh.Length, ActiveDeflater.xj));
+            throw new AppException(string.Format(CultureInfo.CurrentCulture, Resources.GetString(-1215999390), ActiveDeflater.xh.Length, ActiveDeflater.xj));
         }
         Array.Copy(ActiveDeflater.xh, ActiveDeflater.xi, OutputBuffer, OutputOffset, num);
         OutputOffset += num;
