@@ -10,9 +10,9 @@ internal static class Resources
 
   internal static string GetString(int id) => StringDecoder.Resolve(id);
 
-  internal static string str_001 => Resources.resourceManager.GetString(nameof (str_001));
+  internal static string CommandTraceFormat => Resources.resourceManager.GetString("str_001");
 
-  internal static string str_002 => Resources.resourceManager.GetString(nameof (str_002));
+  internal static string ResultTraceFormat => Resources.resourceManager.GetString("str_002");
 
-  internal static string str_003 => Resources.resourceManager.GetString(nameof (str_003));
+  internal static string FailureTraceText => Resources.resourceManager.GetString("str_003");
 }

@@ -40,17 +40,17 @@ namespace Sellalor.MaxDb.Dbm.Tracing
 				}
 			}
 
-			this.traceWriter.WriteTrace(string.Format(Resources.str_001, adjustedCommand));
+			this.traceWriter.WriteTrace(string.Format(Resources.CommandTraceFormat, adjustedCommand));
 
 			try
 			{
 				await this.decoratedHandler.HandleCommandAsync(command, context).ConfigureAwait(false);
 
-				this.traceWriter.WriteTrace(string.Format(Resources.str_002, command.Result?.Text));
+				this.traceWriter.WriteTrace(string.Format(Resources.ResultTraceFormat, command.Result?.Text));
 			}
 			catch (RteException ex)
 			{
-				this.traceWriter.WriteTrace(Resources.str_003);
+				this.traceWriter.WriteTrace(Resources.FailureTraceText);
 				if (command?.Result?.Exception != null)
 				{
 					this.traceWriter.TraceException(command.Result.Exception);
@@ -64,7 +64,7 @@ namespace Sellalor.MaxDb.Dbm.Tracing
 			}
 			catch (DbmException ex)
 			{
-				this.traceWriter.WriteTrace(Resources.str_003);
+				this.traceWriter.WriteTrace(Resources.FailureTraceText);
 				if (command?.Result?.Exception != null)
 				{
 					this.traceWriter.TraceException(command.Result.Exception);
