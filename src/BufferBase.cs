@@ -23,7 +23,7 @@ internal class BufferBase : ByteBuffer
     /// <summary>
     /// The raw array, header bytes before dataOffset included.
     /// </summary>
-    public byte[] fc() => data;
+    public byte[] GetBuffer() => data;
 
     public int GetLength() => data.Length - dataOffset;
 

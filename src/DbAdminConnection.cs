@@ -70,7 +70,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 			SetRequestHeader(request, 65);
 			// Offset 12 carries the reply number of the session to cancel.
 			request.WriteInt32(_replyNo, 12);
-			ConnectPacket packet = new ConnectPacket(request.fc(), _dbName, state, _settings.ServicePort, _settings.ServiceType);
+			ConnectPacket packet = new ConnectPacket(request.GetBuffer(), _dbName, state, _settings.ServicePort, _settings.ServiceType);
 			packet.Finish();
 			await connection.WritePacketAsync(request, packet.GetPosition()).ConfigureAwait(false);
 			connection.TryDisconnect();
@@ -197,14 +197,14 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 	private async Task WritePacketAsync(BufferBase packet, int length)
 	{
 		SetPacketLength(packet, length);
-		await _communicationStream.WriteAsync(packet.fc(), 0, length + 24).ConfigureAwait(false);
+		await _communicationStream.WriteAsync(packet.GetBuffer(), 0, length + 24).ConfigureAwait(false);
 	}
 
 	private async Task AuthenticateAsync(string dbName, string username, string password, ConnectionInfo info)
 	{
 		BufferBase request = GetIpcWriter(info.GetMajorVersion());
 		SetRequestHeader(request, 91);
-		ConnectPacket packet = new ConnectPacket(request.fc(), dbName, info, _settings.ServicePort, _settings.ServiceType);
+		ConnectPacket packet = new ConnectPacket(request.GetBuffer(), dbName, info, _settings.ServicePort, _settings.ServiceType);
 		packet.WriteString(username, 100);
 		packet.WriteString(password, 112);
 		packet.WriteFlag(true, 89);

@@ -12,7 +12,7 @@ internal sealed class PacketHolder : BufferBase
     }
 
     private PacketHolder(BufferBase request)
-      : base(request.fc(), 24)
+      : base(request.GetBuffer(), 24)
     {
         this.tn = request;
     }

@@ -160,7 +160,7 @@ public class DbmClientTests : IDisposable
         reply.WriteAscii("OK\n", 24);
         var connection = new DbAdminConnection(Settings());
         const BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
-        typeof(DbAdminConnection).GetField("_communicationStream", own).SetValue(connection, new ZlibTests.Trickle(connect.fc().Concat(reply.fc()).ToArray()));
+        typeof(DbAdminConnection).GetField("_communicationStream", own).SetValue(connection, new ZlibTests.Trickle(connect.GetBuffer().Concat(reply.GetBuffer()).ToArray()));
 
         var header = await (Task<BufferBase>)typeof(DbAdminConnection).GetMethod("ReadPacketAsync", own).Invoke(connection, null);
         var data = await connection.ReceiveAsync();
@@ -177,7 +177,7 @@ public class DbmClientTests : IDisposable
         buffer.WriteInt32(-1, 0);
         buffer.WriteInt16(-2, 4);
 
-        Assert.Equal(new byte[] { 255, 255, 255, 255, 254, 255 }, buffer.fc());
+        Assert.Equal(new byte[] { 255, 255, 255, 255, 254, 255 }, buffer.GetBuffer());
         Assert.Equal(-1, buffer.ReadInt32(0));
     }
 
