@@ -358,7 +358,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 					int errorCode = header.ReadInt16(16);
 					if (errorCode != 0)
 					{
-						throw ErrorFactory.fd(errorCode);
+						throw ErrorFactory.FromErrorCode(errorCode);
 					}
 					readLength = header.ReadInt32(20) - count;
 					if (readLength < 0)
