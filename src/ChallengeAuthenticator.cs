@@ -28,7 +28,7 @@ internal sealed class ChallengeAuthenticator
         // The hash is computed with the uppercase flag set whenever the password contains a
         // replacement character.
         var uppercase = !AuthenticationHandlerBase.HasNoReplacementCharacter(password);
-        return $"{Resources.GetString(-1216002315)}{authenticator.Name}{Resources.GetString(-1216002336)}{HexFormatter.tm(authenticator.Encrypt(password, uppercase)).ToUpperInvariant()}";
+        return $"{Resources.GetString(-1216002315)}{authenticator.Name}{Resources.GetString(-1216002336)}{HexFormatter.ToHex(authenticator.Encrypt(password, uppercase)).ToUpperInvariant()}";
     }
 
     public async Task AuthenticateAsync(string user, string password)
@@ -50,7 +50,7 @@ internal sealed class ChallengeAuthenticator
                     sb.Append(' ');
                     sb.Append(authenticator.Name);
                     sb.Append(' ');
-                    sb.Append(HexFormatter.tm(authenticator.Serialize()).ToUpperInvariant());
+                    sb.Append(HexFormatter.ToHex(authenticator.Serialize()).ToUpperInvariant());
                     sb.Append(' ');
                 }
                 catch (AuthenticationException)
@@ -103,7 +103,7 @@ internal sealed class ChallengeAuthenticator
             // Prefix for the length-prefixed reader: two fixed bytes, then the data length. For
             // example, 32 data bytes give 00 01 20 followed by the data, 35 bytes in all.
             var authMessage = new byte[] { 0x00, 0x01, 0x00 };
-            var authReplyData = HexFormatter.tm(authReply);
+            var authReplyData = HexFormatter.FromHex(authReply);
             authMessage[2] = (byte) authReplyData.Length;
 
             var authMessageLength = new byte[authMessage.Length + authReplyData.Length];
@@ -120,7 +120,7 @@ internal sealed class ChallengeAuthenticator
                 sb.Append($"{Resources.GetString(-1216002479)}{user}{Resources.GetString(-1216002363)}");
                 sb.Append(authMethodIdentifier);
                 sb.Append(' ');
-                sb.Append(HexFormatter.tm(proposal).ToUpperInvariant());
+                sb.Append(HexFormatter.ToHex(proposal).ToUpperInvariant());
             }
         } while (proposal != null);
 

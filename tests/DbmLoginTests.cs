@@ -122,9 +122,9 @@ public class DbmLoginTests
     [Fact]
     public void HexBothWays()
     {
-        Assert.Equal("00ff10", HexFormatter.tm(new byte[] { 0, 255, 16 }));
-        Assert.Equal(new byte[] { 0, 255, 16 }, HexFormatter.tm("00FF10"));
-        Assert.Throws<FormatException>(() => HexFormatter.tm("zz"));
+        Assert.Equal("00ff10", HexFormatter.ToHex(new byte[] { 0, 255, 16 }));
+        Assert.Equal(new byte[] { 0, 255, 16 }, HexFormatter.FromHex("00FF10"));
+        Assert.Throws<FormatException>(() => HexFormatter.FromHex("zz"));
     }
 
     [Fact]
