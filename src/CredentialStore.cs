@@ -39,7 +39,7 @@ internal sealed class CredentialStore : AuthenticationHandlerBase
     /// <summary>
     /// The handler set of the dbroot connection: the same methods, in the same order.
     /// </summary>
-    public static IEnumerable<RequestPart> vg() => CreateDefaultHandlers();
+    public static IEnumerable<RequestPart> CreateDbRootHandlers() => CreateDefaultHandlers();
 
     public override async Task HandleAuthenticationAsync(AuthenticationCommand command, object context, IAsyncCommandWithContextHandler<DbmCommand> handler)
     {

@@ -37,12 +37,12 @@ namespace Sellalor.MaxDb.Dbm
         {
             var traceWriter = new DefaultTraceWriter();
             // Unlike the user connection, the inner handler here is ProtocolHandler itself, and
-            // the credential store is built from CredentialStore.vg().
+            // the credential store is built from CredentialStore.CreateDbRootHandlers().
             var handler =
                 new DbmCommandTraceDecorator(
                     new DbmCommandAuthenticationDecorator(
                         new ProtocolHandler(),
-                        new AuthenticationHandler(new SecretHasher(new CredentialStore(CredentialStore.vg())))),
+                        new AuthenticationHandler(new SecretHasher(new CredentialStore(CredentialStore.CreateDbRootHandlers())))),
                     traceWriter);
             return new DbAdminClient(new AdminConnectionFactory(), handler, traceWriter)
             {
