@@ -5,7 +5,7 @@ namespace Sellalor.MaxDb.Dbm.Authentication
         /// <summary>
         /// The command as an authentication command, or null when it is an ordinary one.
         /// </summary>
-        public static AuthenticationCommand tl(DbmCommand command)
+        public static AuthenticationCommand AsAuthenticationCommand(DbmCommand command)
         {
             return command as AuthenticationCommand;
         }

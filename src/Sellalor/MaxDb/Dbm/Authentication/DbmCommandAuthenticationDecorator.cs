@@ -20,7 +20,7 @@ namespace Sellalor.MaxDb.Dbm.Authentication
         /// </summary>
         public async Task HandleCommandAsync(DbmCommand command, object context)
         {
-            var authenticationCommand = AuthenticationCommandFactory.tl(command);
+            var authenticationCommand = AuthenticationCommandFactory.AsAuthenticationCommand(command);
             if (authenticationCommand != null)
             {
                 await authenticationHandler.HandleAuthenticationAsync(authenticationCommand, context, decoratedHandler).ConfigureAwait(false);
