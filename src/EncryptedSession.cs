@@ -56,7 +56,7 @@ internal class EncryptedSession : RequestPart
 		return randomClientBytes;
 	}
 
-	protected static byte[] m_getBytes(string serverChallenge, bool isUni)
+	protected static byte[] GetTextBytes(string serverChallenge, bool isUni)
 	{
 		if (!isUni)
 		{
@@ -73,7 +73,7 @@ internal class EncryptedSession : RequestPart
 		byte[] clientChallengeDataFromString;
 		try
 		{
-			byte[] array = EncryptedSession.m_getBytes(serverChallenge, isUni);
+			byte[] array = EncryptedSession.GetTextBytes(serverChallenge, isUni);
 			CipherTransform cipherTransform = new CipherTransform();
 			byte[] sessionKey = this.m_sessionKey;
 			byte[] array2 = array;

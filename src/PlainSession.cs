@@ -9,6 +9,6 @@ internal sealed class PlainSession : EncryptedSession
 
     protected override byte[] EncryptText(string text, bool isUni)
     {
-        return EncryptedSession.m_getBytes(text, isUni);
+        return EncryptedSession.GetTextBytes(text, isUni);
     }
 }
