@@ -5,7 +5,7 @@ using System.Text;
 
 internal class EncryptedSession : RequestPart
 {
-	private byte[] m_randomServerBytes;
+	private byte[] m_randomClientBytes;
 
 	private int m_Iterations;
 
@@ -21,10 +21,10 @@ internal class EncryptedSession : RequestPart
 	{
 		// The random value is cached, so Serialize and EncryptText use the same bytes. The value
 		// sent to the server must match the one used in the computation.
-		if (this.m_randomServerBytes != null)
-			return this.m_randomServerBytes;
+		if (this.m_randomClientBytes != null)
+			return this.m_randomClientBytes;
 		byte[] randomClientBytes;
-		this.m_randomServerBytes = new byte[64];
+		this.m_randomClientBytes = new byte[64];
 		// Up to 10 attempts are made. The last failure is wrapped in an AuthenticationException.
 		int num1 = 10;
 		for (; ; )
@@ -33,19 +33,19 @@ internal class EncryptedSession : RequestPart
 			{
 				using (RandomNumberGenerator randomNumberGenerator = RandomNumberGenerator.Create())
 				{
-					byte[] buf = this.m_randomServerBytes;
+					byte[] buf = this.m_randomClientBytes;
 					if (buf == null)
 					{
 						throw new AuthenticationException(Resources.GetString(-1216002996));
 					}
 					randomNumberGenerator.GetBytes(buf);
 				}
-				randomClientBytes = this.m_randomServerBytes;
+				randomClientBytes = this.m_randomClientBytes;
 				break;
 			}
 			catch (Exception ex)
 			{
-				this.m_randomServerBytes = null;
+				this.m_randomClientBytes = null;
 				num1--;
 				if (num1 <= 0)
 				{
