@@ -56,37 +56,32 @@ internal class EncryptedSession : RequestPart
 		return randomClientBytes;
 	}
 
-	protected static byte[] GetTextBytes(string serverChallenge, bool isUni)
+	protected static byte[] GetTextBytes(string text, bool isUni)
 	{
 		if (!isUni)
 		{
-			return Encoding.Default.GetBytes(serverChallenge);
+			return Encoding.Default.GetBytes(text);
 		}
 		// Two bytes are allocated per char for the Unicode form.
-		BufferBase maxDbStream = new BufferBase(serverChallenge.Length * 2);
-		maxDbStream.WriteChars(serverChallenge.ToCharArray(), 0, serverChallenge.Length * 2);
+		BufferBase maxDbStream = new BufferBase(text.Length * 2);
+		maxDbStream.WriteChars(text.ToCharArray(), 0, text.Length * 2);
 		return maxDbStream.ReadBytes(0, maxDbStream.GetLength());
 	}
 
-	protected virtual byte[] EncryptText(String serverChallenge, Boolean isUni)
+	protected virtual byte[] EncryptText(String password, Boolean isUni)
 	{
-		byte[] clientChallengeDataFromString;
+		byte[] proof;
 		try
 		{
-			byte[] array = EncryptedSession.GetTextBytes(serverChallenge, isUni);
+			byte[] passwordBytes = EncryptedSession.GetTextBytes(password, isUni);
 			CipherTransform cipherTransform = new CipherTransform();
-			byte[] sessionKey = this.m_sessionKey;
-			byte[] array2 = array;
-			byte[] generateClientRandomSalt = this.GenerateRandomKey();
-			byte[] array3 = this.tag;
-			byte[] array4 = cipherTransform.Compute(sessionKey, array2, generateClientRandomSalt, array3);
-			clientChallengeDataFromString = array4;
+			proof = cipherTransform.Compute(this.m_sessionKey, passwordBytes, this.GenerateRandomKey(), this.tag);
 		}
 		catch (Exception ex)
 		{
 			throw new AuthenticationException(string.Format(Resources.GetString(-1216003015), ex.Message), ex);
 		}
-		return clientChallengeDataFromString;
+		return proof;
 	}
 
 	public virtual void ParseEnvelope(byte[] chapValue)
@@ -196,14 +191,14 @@ internal class EncryptedSession : RequestPart
 		return new AuthenticationException(message, innerException);
 	}
 
-	public override byte[] Encrypt(string serverChallenge, bool isUni)
+	public override byte[] Encrypt(string password, bool isUni)
 	{
-		// A null challenge is rejected here with its own message instead of the generic wrapped
+		// A null password is rejected here with its own message instead of the generic wrapped
 		// error.
-		if (serverChallenge == null)
+		if (password == null)
 		{
 			throw new AuthenticationException(Resources.GetString(-1216002729));
 		}
-		return this.EncryptText(serverChallenge, isUni);
+		return this.EncryptText(password, isUni);
 	}
 }
