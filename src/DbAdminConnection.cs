@@ -215,7 +215,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 	public async Task SendPacketAsync(ByteBuffer packet, int length)
 	{
 		// The packet must come from CreatePacket, or the cast throws.
-		BufferBase request = ((PacketHolder)packet).tn;
+		BufferBase request = ((PacketHolder)packet).Request;
 		SetRequestHeader(request, 63);
 		await WritePacketAsync(request, length).ConfigureAwait(false);
 	}

@@ -1,10 +1,10 @@
 /// <summary>
-/// A command packet: the payload a handler fills from offset 0, over tn, the whole request whose
+/// A command packet: the payload a handler fills from offset 0, over Request, the whole request whose
 /// first 24 bytes are the header DbAdminConnection writes before sending.
 /// </summary>
 internal sealed class PacketHolder : BufferBase
 {
-    internal readonly BufferBase tn;
+    internal readonly BufferBase Request;
 
     public PacketHolder(int size)
       : this(new BufferBase(size + 24))
@@ -14,6 +14,6 @@ internal sealed class PacketHolder : BufferBase
     private PacketHolder(BufferBase request)
       : base(request.GetBuffer(), 24)
     {
-        this.tn = request;
+        this.Request = request;
     }
 }
