@@ -33,7 +33,7 @@ internal sealed class SecretHasher : AuthenticationHost
         switch (exception.ErrorCode)
         {
             case 40559:
-                SetAuthenticationHandler(new AuthenticationHandler2());
+                SetAuthenticationHandler(new PassThroughAuthenticationHandler());
                 break;
             case 40590:
                 SetAuthenticationHandler(new SecondFailoverHandler());

@@ -135,7 +135,7 @@ public class DbmLoginTests
         Assert.True(host.CanHandle(null));
         Assert.Same(first, host.AuthenticationHandler);
         Assert.True(host.CanHandle(new DbmException(40559, "", "")));
-        Assert.IsType<AuthenticationHandler2>(host.AuthenticationHandler);
+        Assert.IsType<PassThroughAuthenticationHandler>(host.AuthenticationHandler);
         Assert.True(host.CanHandle(new DbmException(40590, "", "")));
         Assert.IsType<SecondFailoverHandler>(host.AuthenticationHandler);
         var other = new DbmException(40586, "", "");

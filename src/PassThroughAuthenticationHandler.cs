@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 /// Adds no steps of its own: the login command is forwarded unchanged to the command handler with
 /// its context.
 /// </summary>
-internal sealed class AuthenticationHandler2 : IAuthenticationHandler
+internal sealed class PassThroughAuthenticationHandler : IAuthenticationHandler
 {
     public async Task HandleAuthenticationAsync(
         AuthenticationCommand command, object context, IAsyncCommandWithContextHandler<DbmCommand> handler
