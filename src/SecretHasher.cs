@@ -36,7 +36,7 @@ internal sealed class SecretHasher : AuthenticationHost
                 SetAuthenticationHandler(new PassThroughAuthenticationHandler());
                 break;
             case 40590:
-                SetAuthenticationHandler(new SecondFailoverHandler());
+                SetAuthenticationHandler(new PlainLogonAuthenticationHandler());
                 break;
             default:
                 throw exception;

@@ -137,7 +137,7 @@ public class DbmLoginTests
         Assert.True(host.CanHandle(new DbmException(40559, "", "")));
         Assert.IsType<PassThroughAuthenticationHandler>(host.AuthenticationHandler);
         Assert.True(host.CanHandle(new DbmException(40590, "", "")));
-        Assert.IsType<SecondFailoverHandler>(host.AuthenticationHandler);
+        Assert.IsType<PlainLogonAuthenticationHandler>(host.AuthenticationHandler);
         var other = new DbmException(40586, "", "");
         Assert.Same(other, Assert.Throws<DbmException>(() => host.CanHandle(other)));
         host.Cleanup();

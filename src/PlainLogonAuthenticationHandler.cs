@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 /// The handler SecretHasher switches to on error 40590: no challenge exchange, only the plain
 /// logon command carrying the logon data, as CredentialStore sends after an AuthenticationException.
 /// </summary>
-internal sealed class SecondFailoverHandler : IAuthenticationHandler
+internal sealed class PlainLogonAuthenticationHandler : IAuthenticationHandler
 {
     public async Task HandleAuthenticationAsync(
         AuthenticationCommand command, object context, IAsyncCommandWithContextHandler<DbmCommand> handler
