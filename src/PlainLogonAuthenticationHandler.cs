@@ -3,7 +3,7 @@ using Sellalor.MaxDb.Dbm.Authentication;
 using System.Threading.Tasks;
 
 /// <summary>
-/// The handler SecretHasher switches to on error 40590: no challenge exchange, only the plain
+/// The handler FailoverAuthenticationHost switches to on error 40590: no challenge exchange, only the plain
 /// logon command carrying the logon data, as CredentialStore sends after an AuthenticationException.
 /// </summary>
 internal sealed class PlainLogonAuthenticationHandler : IAuthenticationHandler

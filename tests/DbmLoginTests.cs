@@ -128,10 +128,10 @@ public class DbmLoginTests
     }
 
     [Fact]
-    public void SecretHasherSwapsHandlerOnFailoverCodesAndCleanupRestores()
+    public void FailoverAuthenticationHostSwapsHandlerOnFailoverCodesAndCleanupRestores()
     {
         var first = new Failing(1);
-        var host = new SecretHasher(first);
+        var host = new FailoverAuthenticationHost(first);
         Assert.True(host.CanHandle(null));
         Assert.Same(first, host.AuthenticationHandler);
         Assert.True(host.CanHandle(new DbmException(40559, "", "")));
@@ -149,14 +149,14 @@ public class DbmLoginTests
     {
         var failing = new Failing(40559);
         var next = new Next();
-        var handler = new AuthenticationHandler(new SecretHasher(failing));
+        var handler = new AuthenticationHandler(new FailoverAuthenticationHost(failing));
         var command = new AuthenticationCommand(new DbmCommand("logon"), "dbm,secret");
         await handler.HandleAuthenticationAsync(command, "ctx", next);
         await handler.HandleAuthenticationAsync(command, "ctx", next);
         Assert.Equal(2, failing.Calls);
         Assert.Equal(new DbmCommand[] { command, command }, next.Commands);
 
-        var refused = new AuthenticationHandler(new SecretHasher(new Failing(40586)));
+        var refused = new AuthenticationHandler(new FailoverAuthenticationHost(new Failing(40586)));
         Assert.Equal(40586, (await Assert.ThrowsAsync<DbmException>(() => refused.HandleAuthenticationAsync(command, "ctx", next))).ErrorCode);
     }
 
@@ -165,7 +165,7 @@ public class DbmLoginTests
     {
         var next = new Next();
         var command = new AuthenticationCommand(new DbmCommand("logon"), "dbm,secret");
-        var stop = await Assert.ThrowsAnyAsync<Exception>(() => new AuthenticationHandler(new SecretHasher(new CredentialStore())).HandleAuthenticationAsync(command, new CommandSession(), next));
+        var stop = await Assert.ThrowsAnyAsync<Exception>(() => new AuthenticationHandler(new FailoverAuthenticationHost(new CredentialStore())).HandleAuthenticationAsync(command, new CommandSession(), next));
         // The logon data was split and the challenge exchange began; its first text is hidden.
         Assert.Contains("ChallengeAuthenticator", stop.StackTrace);
         Assert.Empty(next.Commands);

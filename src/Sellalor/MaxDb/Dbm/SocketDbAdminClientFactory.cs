@@ -19,7 +19,7 @@ namespace Sellalor.MaxDb.Dbm
                 new DbmCommandTraceDecorator(
                     new DbmCommandAuthenticationDecorator(
                         new CommandHandler(new ProtocolHandler()),
-                        new AuthenticationHandler(new SecretHasher(new CredentialStore()))),
+                        new AuthenticationHandler(new FailoverAuthenticationHost(new CredentialStore()))),
                     traceWriter);
             return new DbAdminClient(new AdminConnectionFactory(), handler, traceWriter)
             {
@@ -42,7 +42,7 @@ namespace Sellalor.MaxDb.Dbm
                 new DbmCommandTraceDecorator(
                     new DbmCommandAuthenticationDecorator(
                         new ProtocolHandler(),
-                        new AuthenticationHandler(new SecretHasher(new CredentialStore(CredentialStore.CreateDbRootHandlers())))),
+                        new AuthenticationHandler(new FailoverAuthenticationHost(new CredentialStore(CredentialStore.CreateDbRootHandlers())))),
                     traceWriter);
             return new DbAdminClient(new AdminConnectionFactory(), handler, traceWriter)
             {

@@ -1,9 +1,9 @@
 using Sellalor.MaxDb.Dbm.Authentication;
 using Sellalor.MaxDb.Dbm.Exceptions;
 
-internal sealed class SecretHasher : AuthenticationHost
+internal sealed class FailoverAuthenticationHost : AuthenticationHost
 {
-    public SecretHasher(IAuthenticationHandler authenticationHandler)
+    public FailoverAuthenticationHost(IAuthenticationHandler authenticationHandler)
     {
         this.authenticationHandler = defaultAuthenticationHandler = authenticationHandler;
     }
