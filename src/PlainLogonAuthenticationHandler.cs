@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 /// <summary>
 /// The handler FailoverAuthenticationHost switches to on error 40590: no challenge exchange, only the plain
-/// logon command carrying the logon data, as CredentialStore sends after an AuthenticationException.
+/// logon command carrying the logon data, as ChallengeResponseAuthenticationHandler sends after an AuthenticationException.
 /// </summary>
 internal sealed class PlainLogonAuthenticationHandler : IAuthenticationHandler
 {

@@ -1,6 +1,6 @@
 /// <summary>
 /// The challenge method without the cipher: it offers and parses like EncryptedSession, but its
-/// password proof is the password's own bytes. Offered first by CredentialStore.
+/// password proof is the password's own bytes. Offered first by ChallengeResponseAuthenticationHandler.
 /// </summary>
 internal sealed class PlainSession : EncryptedSession
 {

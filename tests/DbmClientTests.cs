@@ -122,7 +122,7 @@ public class DbmClientTests : IDisposable
     public async Task CommandGoesOutAsAsciiPacketThroughTheChainThenStopsAtTheReplyCheck()
     {
         // The factory's chain without its trace decorator, whose first step is a hidden string.
-        var chain = new DbmCommandAuthenticationDecorator(new CommandHandler(new ProtocolHandler()), new AuthenticationHandler(new FailoverAuthenticationHost(new CredentialStore())));
+        var chain = new DbmCommandAuthenticationDecorator(new CommandHandler(new ProtocolHandler()), new AuthenticationHandler(new FailoverAuthenticationHost(new ChallengeResponseAuthenticationHandler())));
         var client = new DbAdminClient(new AdminConnectionFactory(), chain, new DefaultTraceWriter());
         client.Settings.Hostname = "localhost";
         client.Settings.DbName = "DB1";

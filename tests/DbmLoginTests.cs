@@ -161,11 +161,11 @@ public class DbmLoginTests
     }
 
     [Fact]
-    public async Task CredentialStoreLogonStopsAtFirstHiddenString()
+    public async Task ChallengeResponseAuthenticationHandlerLogonStopsAtFirstHiddenString()
     {
         var next = new Next();
         var command = new AuthenticationCommand(new DbmCommand("logon"), "dbm,secret");
-        var stop = await Assert.ThrowsAnyAsync<Exception>(() => new AuthenticationHandler(new FailoverAuthenticationHost(new CredentialStore())).HandleAuthenticationAsync(command, new CommandSession(), next));
+        var stop = await Assert.ThrowsAnyAsync<Exception>(() => new AuthenticationHandler(new FailoverAuthenticationHost(new ChallengeResponseAuthenticationHandler())).HandleAuthenticationAsync(command, new CommandSession(), next));
         // The logon data was split and the challenge exchange began; its first text is hidden.
         Assert.Contains("ChallengeAuthenticator", stop.StackTrace);
         Assert.Empty(next.Commands);

@@ -19,7 +19,7 @@ namespace Sellalor.MaxDb.Dbm
                 new DbmCommandTraceDecorator(
                     new DbmCommandAuthenticationDecorator(
                         new CommandHandler(new ProtocolHandler()),
-                        new AuthenticationHandler(new FailoverAuthenticationHost(new CredentialStore()))),
+                        new AuthenticationHandler(new FailoverAuthenticationHost(new ChallengeResponseAuthenticationHandler()))),
                     traceWriter);
             return new DbAdminClient(new AdminConnectionFactory(), handler, traceWriter)
             {
@@ -37,12 +37,12 @@ namespace Sellalor.MaxDb.Dbm
         {
             var traceWriter = new DefaultTraceWriter();
             // Unlike the user connection, the inner handler here is ProtocolHandler itself, and
-            // the credential store is built from CredentialStore.CreateDbRootHandlers().
+            // the challenge-response handler is built from ChallengeResponseAuthenticationHandler.CreateDbRootHandlers().
             var handler =
                 new DbmCommandTraceDecorator(
                     new DbmCommandAuthenticationDecorator(
                         new ProtocolHandler(),
-                        new AuthenticationHandler(new FailoverAuthenticationHost(new CredentialStore(CredentialStore.CreateDbRootHandlers())))),
+                        new AuthenticationHandler(new FailoverAuthenticationHost(new ChallengeResponseAuthenticationHandler(ChallengeResponseAuthenticationHandler.CreateDbRootHandlers())))),
                     traceWriter);
             return new DbAdminClient(new AdminConnectionFactory(), handler, traceWriter)
             {

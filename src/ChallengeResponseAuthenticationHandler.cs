@@ -8,16 +8,16 @@ using System.Threading.Tasks;
 /// Tries challenge-response logon first. Only an AuthenticationException falls back to a plain
 /// logon command carrying the logon data. Any other exception propagates.
 /// </summary>
-internal sealed class CredentialStore : AuthenticationHandlerBase
+internal sealed class ChallengeResponseAuthenticationHandler : AuthenticationHandlerBase
 {
     private readonly IEnumerable<RequestPart> handlers;
 
-    public CredentialStore()
+    public ChallengeResponseAuthenticationHandler()
       : this(CreateDefaultHandlers())
     {
     }
 
-    public CredentialStore(IEnumerable<RequestPart> handlers)
+    public ChallengeResponseAuthenticationHandler(IEnumerable<RequestPart> handlers)
       : base()
     {
       this.handlers = handlers;
