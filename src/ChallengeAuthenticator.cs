@@ -12,7 +12,7 @@ using Sellalor.MaxDb.Dbm;
 /// </summary>
 internal sealed class ChallengeAuthenticator
 {
-    public ChallengeAuthenticator(object context, IAsyncCommandWithContextHandler<DbmCommand> communicationLink, IEnumerable<RequestPart> authenticator)
+    public ChallengeAuthenticator(object context, IAsyncCommandWithContextHandler<DbmCommand> communicationLink, IEnumerable<AuthenticationMethod> authenticator)
     {
         connctx = context;
         commlink = communicationLink;
@@ -21,9 +21,9 @@ internal sealed class ChallengeAuthenticator
 
     private readonly object connctx;
     private readonly IAsyncCommandWithContextHandler<DbmCommand> commlink;
-    private readonly IEnumerable<RequestPart> authenticators;
+    private readonly IEnumerable<AuthenticationMethod> authenticators;
 
-    private static string FormatIdentifier(string password, RequestPart authenticator)
+    private static string FormatIdentifier(string password, AuthenticationMethod authenticator)
     {
         // The hash is computed with the uppercase flag set whenever the password contains a
         // replacement character.
@@ -34,7 +34,7 @@ internal sealed class ChallengeAuthenticator
     public async Task AuthenticateAsync(string user, string password)
     {
         var sb = new StringBuilder();
-        var authenticators = new List<RequestPart>(this.authenticators);
+        var authenticators = new List<AuthenticationMethod>(this.authenticators);
         bool skip;
         // An authenticator whose Serialize throws AuthenticationException is dropped and the offer
         // is rebuilt from scratch. An empty list ends the login with an AuthenticationException.
@@ -69,7 +69,7 @@ internal sealed class ChallengeAuthenticator
 
         } while (skip);
 
-        RequestPart selected;
+        AuthenticationMethod selected;
         byte[] proposal;
         do
         {

@@ -10,14 +10,14 @@ using System.Threading.Tasks;
 /// </summary>
 internal sealed class ChallengeResponseAuthenticationHandler : AuthenticationHandlerBase
 {
-    private readonly IEnumerable<RequestPart> handlers;
+    private readonly IEnumerable<AuthenticationMethod> handlers;
 
     public ChallengeResponseAuthenticationHandler()
       : this(CreateDefaultHandlers())
     {
     }
 
-    public ChallengeResponseAuthenticationHandler(IEnumerable<RequestPart> handlers)
+    public ChallengeResponseAuthenticationHandler(IEnumerable<AuthenticationMethod> handlers)
       : base()
     {
       this.handlers = handlers;
@@ -26,7 +26,7 @@ internal sealed class ChallengeResponseAuthenticationHandler : AuthenticationHan
     /// <summary>
     /// The handlers are passed to ChallengeAuthenticator in this order.
     /// </summary>
-    public static IEnumerable<RequestPart> CreateDefaultHandlers()
+    public static IEnumerable<AuthenticationMethod> CreateDefaultHandlers()
     {
       return new EncryptedSession[3]
       {
@@ -39,7 +39,7 @@ internal sealed class ChallengeResponseAuthenticationHandler : AuthenticationHan
     /// <summary>
     /// The handler set of the dbroot connection: the same methods, in the same order.
     /// </summary>
-    public static IEnumerable<RequestPart> CreateDbRootHandlers() => CreateDefaultHandlers();
+    public static IEnumerable<AuthenticationMethod> CreateDbRootHandlers() => CreateDefaultHandlers();
 
     public override async Task HandleAuthenticationAsync(AuthenticationCommand command, object context, IAsyncCommandWithContextHandler<DbmCommand> handler)
     {

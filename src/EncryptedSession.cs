@@ -3,7 +3,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Text;
 
-internal class EncryptedSession : RequestPart
+internal class EncryptedSession : AuthenticationMethod
 {
 	private byte[] m_randomClientBytes;
 

@@ -1,7 +1,7 @@
 /// <summary>
-/// One request part; implementations supply encoding, the command text and the serialized bytes.
+/// One authentication method; implementations supply encoding, the command text and the serialized bytes.
 /// </summary>
-internal abstract class RequestPart
+internal abstract class AuthenticationMethod
 {
     public abstract byte[] Deserialize(LengthPrefixedBuffer buffer);
     public abstract byte[] Encrypt(string text, bool flag);
