@@ -28,11 +28,11 @@ internal sealed class ChallengeResponseAuthenticationHandler : AuthenticationHan
     /// </summary>
     public static IEnumerable<AuthenticationMethod> CreateDefaultHandlers()
     {
-      return new EncryptedSession[3]
+      return new Sha256ChallengeMethod[3]
       {
-        new PlainSession(),
-        new EncryptedSession(),
-        new EnvelopeCodec()
+        new PlainChallengeMethod(),
+        new Sha256ChallengeMethod(),
+        new MultiKeyChallengeMethod()
       };
     }
 

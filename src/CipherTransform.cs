@@ -13,7 +13,7 @@ internal sealed class CipherTransform
     }
 
     /// <summary>
-    /// One 16-byte cipher block per key (EnvelopeCodec's block size): the leading half of the
+    /// One 16-byte cipher block per key (MultiKeyChallengeMethod's block size): the leading half of the
     /// proof for that key.
     /// </summary>
     public byte[] Encrypt(byte[] key, byte[] text, byte[] clientRandom, byte[] tag)

@@ -70,11 +70,11 @@ public class DbmLoginTests
     }
 
     [Fact]
-    public void EncryptedSessionProvesWithServerKeyTagAndTheRandomItSent()
+    public void Sha256ChallengeMethodProvesWithServerKeyTagAndTheRandomItSent()
     {
         var key = B("8bytekey");
         var tag = Enumerable.Range(1, 32).Select(i => (byte) i).ToArray();
-        var session = new EncryptedSession();
+        var session = new Sha256ChallengeMethod();
         var sent = session.Serialize();
         Assert.Equal(64, sent.Length);
         Assert.Null(session.Deserialize(Reader(Env(key.Concat(tag).ToArray()))));
@@ -83,40 +83,40 @@ public class DbmLoginTests
     }
 
     [Fact]
-    public void EncryptedSessionReadsNestedEnvelopeAndStopsAtOptionsOrShortData()
+    public void Sha256ChallengeMethodReadsNestedEnvelopeAndStopsAtOptionsOrShortData()
     {
-        var nested = new EncryptedSession();
+        var nested = new Sha256ChallengeMethod();
         nested.Deserialize(Reader(Env(Env(B("key"), B("tag")))));
         Assert.Equal(Proof(B("key"), nested.Serialize(), B("tag")), nested.Encrypt("PW", false));
 
-        var parsed = new EncryptedSession();
+        var parsed = new Sha256ChallengeMethod();
         parsed.ParseEnvelope(Env(B("k2"), B("t2")));
         Assert.Equal(Proof(B("k2"), parsed.Serialize(), B("t2")), parsed.Encrypt("PW", false));
 
         // Key and tag are read before the option block, whose names are hidden strings.
-        var withOptions = new EncryptedSession();
+        var withOptions = new Sha256ChallengeMethod();
         Assert.ThrowsAny<Exception>(() => withOptions.Deserialize(Reader(Env(Env(B("key"), B("tag")), Env(B("n"), B("4096"))))));
         Assert.Equal(Proof(B("key"), withOptions.Serialize(), B("tag")), withOptions.Encrypt("PW", false));
 
         // A key without tag is invalid data (its message is a hidden string).
-        Assert.ThrowsAny<Exception>(() => new EncryptedSession().Deserialize(Reader(Env(Env(B("key"))))));
-        Assert.ThrowsAny<Exception>(() => new EncryptedSession().ParseEnvelope(Env(B("key"))));
+        Assert.ThrowsAny<Exception>(() => new Sha256ChallengeMethod().Deserialize(Reader(Env(Env(B("key"))))));
+        Assert.ThrowsAny<Exception>(() => new Sha256ChallengeMethod().ParseEnvelope(Env(B("key"))));
     }
 
     [Fact]
-    public void EnvelopeCodecTakesLastItemAsTagAndTheRestAsKeys()
+    public void MultiKeyChallengeMethodTakesLastItemAsTagAndTheRestAsKeys()
     {
-        var parsed = new EnvelopeCodec();
+        var parsed = new MultiKeyChallengeMethod();
         parsed.ParseEnvelope(Env(B("k1"), B("k2"), B("k3"), B("tag")));
-        var read = new EnvelopeCodec();
+        var read = new MultiKeyChallengeMethod();
         Assert.Null(read.Deserialize(Reader(Env(Env(B("k1"), B("k2"), B("k3"), B("tag"))))));
         foreach (var codec in new[] { parsed, read })
         {
-            Assert.Equal(new[] { B("k1"), B("k2"), B("k3") }, ((ArrayList) Field(typeof(EnvelopeCodec), "keys", codec)).Cast<byte[]>());
-            Assert.Equal(B("tag"), Field(typeof(EncryptedSession), "tag", codec));
+            Assert.Equal(new[] { B("k1"), B("k2"), B("k3") }, ((ArrayList) Field(typeof(MultiKeyChallengeMethod), "keys", codec)).Cast<byte[]>());
+            Assert.Equal(B("tag"), Field(typeof(Sha256ChallengeMethod), "tag", codec));
         }
         Assert.Equal(-1, parsed.GetVersion());
-        Assert.ThrowsAny<Exception>(() => new EnvelopeCodec().ParseEnvelope(Env(B("k1"))));
+        Assert.ThrowsAny<Exception>(() => new MultiKeyChallengeMethod().ParseEnvelope(Env(B("k1"))));
     }
 
     [Fact]

@@ -2,10 +2,10 @@
 /// The server challenge holds key items, then one trailing tag item; the password is encrypted once
 /// per key.
 /// </summary>
-internal sealed class EnvelopeCodec : EncryptedSession
+internal sealed class MultiKeyChallengeMethod : Sha256ChallengeMethod
 {
     private readonly System.Collections.ArrayList keys = new System.Collections.ArrayList();
-    public EnvelopeCodec() { }
+    public MultiKeyChallengeMethod() { }
 
     private static byte[] EncodeText(string text)
     {

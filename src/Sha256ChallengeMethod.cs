@@ -3,7 +3,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Text;
 
-internal class EncryptedSession : AuthenticationMethod
+internal class Sha256ChallengeMethod : AuthenticationMethod
 {
 	private byte[] m_randomClientBytes;
 
@@ -13,7 +13,7 @@ internal class EncryptedSession : AuthenticationMethod
 
 	protected byte[] tag;
 
-	public EncryptedSession()
+	public Sha256ChallengeMethod()
 	{
 	}
 
@@ -73,7 +73,7 @@ internal class EncryptedSession : AuthenticationMethod
 		byte[] proof;
 		try
 		{
-			byte[] passwordBytes = EncryptedSession.GetTextBytes(password, isUni);
+			byte[] passwordBytes = Sha256ChallengeMethod.GetTextBytes(password, isUni);
 			CipherTransform cipherTransform = new CipherTransform();
 			proof = cipherTransform.Compute(this.m_sessionKey, passwordBytes, this.GenerateRandomKey(), this.tag);
 		}
@@ -136,12 +136,12 @@ internal class EncryptedSession : AuthenticationMethod
 		LengthPrefixedBuffer keyParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetCurrentValue())));
 		if (!keyParser.MoveNextItem())
 		{
-			throw EncryptedSession.InvalidServerData(serverData, null);
+			throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 		}
 		this.m_sessionKey = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetCurrentValue());
 		if (!keyParser.MoveNextItem())
 		{
-			throw EncryptedSession.InvalidServerData(serverData, null);
+			throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 		}
 		this.tag = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetCurrentValue());
 
@@ -151,7 +151,7 @@ internal class EncryptedSession : AuthenticationMethod
 			LengthPrefixedBuffer optionParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetCurrentValue())));
 			if (!optionParser.MoveNextItem())
 			{
-				throw EncryptedSession.InvalidServerData(serverData, null);
+				throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 			}
 			do
 			{
@@ -160,7 +160,7 @@ internal class EncryptedSession : AuthenticationMethod
 				{
 					if (!optionParser.MoveNextItem())
 					{
-						throw EncryptedSession.InvalidServerData(serverData, null);
+						throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 					}
 					try
 					{
@@ -170,12 +170,12 @@ internal class EncryptedSession : AuthenticationMethod
 					}
 					catch (Exception ex)
 					{
-						throw EncryptedSession.InvalidServerData(serverData, ex);
+						throw Sha256ChallengeMethod.InvalidServerData(serverData, ex);
 					}
 				}
 				else if (!optionParser.MoveNextItem())
 				{
-					throw EncryptedSession.InvalidServerData(serverData, null);
+					throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 				}
 			}
 			while (optionParser.MoveNextItem());
