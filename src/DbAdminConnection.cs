@@ -298,7 +298,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 		if (settings.ReplyCompression != DbAdminCompression.Auto)
 		{
 			// Integer division: a ReplyLength of 32768 gives "32K", and 1500 gives "1K".
-			CompressionCommand = string.Format("COMPRESS {0}K {1} ASCII", (int)settings.ReplyLength / 1024, settings.ReplyCompression.ToString().ToLowerInvariant());
+			CompressionCommand = string.Format("COMPRESS {0}K {1} ASCII", settings.ReplyLength / 1024, settings.ReplyCompression.ToString().ToLowerInvariant());
 		}
 		// The ordinal search is case-sensitive, so callers pass the level in upper case.
 		// Compression is enabled only when a compression command was also built.

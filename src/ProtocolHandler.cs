@@ -58,7 +58,7 @@ internal sealed class ProtocolHandler : IAsyncCommandWithContextHandler<DbmComma
       }
       else
       {
-        command.Result.Exception = (Exception)ErrorParser.ParseError(reply);
+        command.Result.Exception = ErrorParser.ParseError(reply);
         throw command.Result.Exception;
       }
     }
