@@ -55,7 +55,7 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
             }
             catch (ArgumentException)
             {
-                throw new DbmException(40586, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + options.GetEncodingType());
+                throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + options.GetEncodingType());
             }
             // Same multiple-of-8 rounding as the ASCII path, but over encoded bytes, which may
             // outnumber the characters.
@@ -187,7 +187,7 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
                         }
                         catch (ArgumentException)
                         {
-                            throw new DbmException(40586, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + session.GetOptions().GetEncodingType());
+                            throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + session.GetOptions().GetEncodingType());
                         }
                     }
                 }
@@ -225,7 +225,7 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
                     }
                     catch (ArgumentException)
                     {
-                        throw new DbmException(40586, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + encodingName);
+                        throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + encodingName);
                     }
                 }
             }

@@ -39,7 +39,7 @@ internal sealed class ProtocolHandler : IAsyncCommandWithContextHandler<DbmComma
         catch (ArgumentException)
         {
           // An unknown encoding name is reported as DbmException 40586.
-          throw new DbmException(40586, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + encodingName);
+          throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + encodingName);
         }
         length = (bytes.Length + 8 - 1) / 8 * 8;
         request.WriteBuffer(bytes, 0);
