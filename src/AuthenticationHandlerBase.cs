@@ -27,22 +27,22 @@ internal abstract class AuthenticationHandlerBase : IAuthenticationHandler
 		return true;
 	}
 
-	protected static (string, string) SplitKeyAndUpperValue(string implementationDetailsString)
+	protected static (string, string) SplitUserAndUpperPassword(string logonData)
 	{
-		// Only the first comma splits the string, so the algorithm list may itself hold further
+		// Only the first comma splits the string, so the password may itself hold further
 		// commas.
-		var commaIndex = implementationDetailsString.IndexOf(',');
-		// A string with no comma has no realm part and is rejected as a read error.
+		var commaIndex = logonData.IndexOf(',');
+		// A string with no comma has no password part and is rejected as a read error.
 		if (-1 == commaIndex)
 		{
 			throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.GetString(-1216002328), Resources.GetString(-1216002427));
 		}
 
-		var realmString = implementationDetailsString.Substring(0, commaIndex);
+		var userName = logonData.Substring(0, commaIndex);
 
-		// Normalize hash algorithm names to upper case.
-		var hashAlgorithmNamesString = implementationDetailsString.Substring(commaIndex + 1).ToUpperInvariant();
+		// Normalize the password to upper case.
+		var upperPassword = logonData.Substring(commaIndex + 1).ToUpperInvariant();
 
-		return (realmString, hashAlgorithmNamesString);
+		return (userName, upperPassword);
 	}
 }

@@ -43,7 +43,7 @@ internal sealed class ChallengeResponseAuthenticationHandler : AuthenticationHan
 
     public override async Task HandleAuthenticationAsync(AuthenticationCommand command, object context, IAsyncCommandWithContextHandler<DbmCommand> handler)
     {
-      var (userName, password) = SplitKeyAndUpperValue(command.LogonData);
+      var (userName, password) = SplitUserAndUpperPassword(command.LogonData);
       bool failed = false;
       try
       {
