@@ -25,10 +25,10 @@ internal sealed class ChallengeAuthenticator
 
     private static string FormatIdentifier(string password, AuthenticationMethod authenticator)
     {
-        // The hash is computed with the uppercase flag set whenever the password contains a
+        // The hash is computed with the Unicode flag set whenever the password contains a
         // replacement character.
-        var uppercase = !AuthenticationHandlerBase.HasNoReplacementCharacter(password);
-        return $"{Resources.GetString(-1216002315)}{authenticator.Name}{Resources.GetString(-1216002336)}{HexFormatter.ToHex(authenticator.Encrypt(password, uppercase)).ToUpperInvariant()}";
+        var isUnicode = !AuthenticationHandlerBase.HasNoReplacementCharacter(password);
+        return $"{Resources.GetString(-1216002315)}{authenticator.Name}{Resources.GetString(-1216002336)}{HexFormatter.ToHex(authenticator.Encrypt(password, isUnicode)).ToUpperInvariant()}";
     }
 
     public async Task AuthenticateAsync(string user, string password)
