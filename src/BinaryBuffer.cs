@@ -40,9 +40,9 @@ internal class BinaryBuffer : ByteBuffer
         return Inner.ReadInt32(pos);
     }
 
-    public virtual long GetShortLongAtPos (int pos)
+    public virtual long ReadInt64 (int pos)
     {
-        return Inner.GetShortLongAtPos(pos);
+        return Inner.ReadInt64(pos);
     }
 
     /// <summary>
@@ -104,9 +104,9 @@ internal class BinaryBuffer : ByteBuffer
         Inner.ReadBytes(buffer, pos, count);
     }
 
-    public virtual void ReadPacketBytes (byte[] buffer, int pos, int count)
+    public virtual void WritePacketBytes (byte[] buffer, int pos, int count)
     {
-        Inner.ReadPacketBytes(buffer, pos, count);
+        Inner.WritePacketBytes(buffer, pos, count);
     }
 
     public virtual void WriteUTF8StringAtPos (byte[] buffer, int pos, int count)
@@ -159,9 +159,9 @@ internal class BinaryBuffer : ByteBuffer
         return Inner.GetLength();
     }
 
-    public virtual int ReadString (string value, int pos)
+    public virtual int WriteUnicode (string value, int pos)
     {
-        return Inner.ReadString(value, pos);
+        return Inner.WriteUnicode(value, pos);
     }
 
     public virtual void WriteBytes (byte[] bytes, int pos, int count)

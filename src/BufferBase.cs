@@ -60,7 +60,7 @@ internal class BufferBase : ByteBuffer
     /// </summary>
     public int ReadInt(int offset) => data[dataOffset + offset];
 
-    public long GetShortLongAtPos(int offset) => (long)ReadInt32(offset) << 32 | (uint)ReadInt32(offset + 4);
+    public long ReadInt64(int offset) => (long)ReadInt32(offset) << 32 | (uint)ReadInt32(offset + 4);
 
     public void WriteInteger64(long value, int offset)
     {
@@ -104,7 +104,7 @@ internal class BufferBase : ByteBuffer
     /// <summary>
     /// Takes the bytes of a packet part from the caller's array into this buffer.
     /// </summary>
-    public void ReadPacketBytes(byte[] value, int offset, int count) => WriteBytes(value, offset, count);
+    public void WritePacketBytes(byte[] value, int offset, int count) => WriteBytes(value, offset, count);
 
     /// <summary>
     /// Takes text already encoded as UTF-8 (ASCII included) into this buffer.
@@ -127,7 +127,7 @@ internal class BufferBase : ByteBuffer
     /// <summary>
     /// The text as 2-byte characters; gives the bytes written.
     /// </summary>
-    public int ReadString(string value, int offset)
+    public int WriteUnicode(string value, int offset)
     {
         WriteChars(value.ToCharArray(), offset, value.Length * 2);
         return value.Length * 2;

@@ -18,7 +18,7 @@ internal interface ByteBuffer
 
     void ReadBytes(byte[] buffer, int offset, int count);
 
-    void ReadPacketBytes(byte[] buffer, int offset, int count);
+    void WritePacketBytes(byte[] buffer, int offset, int count);
 
     void WriteUTF8StringAtPos(byte[] buffer, int offset, int count);
 
@@ -32,7 +32,7 @@ internal interface ByteBuffer
 
     void WriteInteger64(long value, int position);
 
-    int ReadString(string value, int position);
+    int WriteUnicode(string value, int position);
 
     byte[] ReadBytes(int position, int count);
 
@@ -40,7 +40,7 @@ internal interface ByteBuffer
 
     int ReadInt16(int position);
 
-    long GetShortLongAtPos(int position);
+    long ReadInt64(int position);
 
     ByteBuffer GetObjectAtPos(int position);
 

@@ -213,11 +213,11 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         this.position += len;
     }
 
-    public override void ReadPacketBytes(byte[] value, int offset, int length)
+    public override void WritePacketBytes(byte[] value, int offset, int length)
     {
         int len = value.Length;
         this.position += this.WriteLength(len, this.position);
-        base.ReadPacketBytes(value, this.position, len);
+        base.WritePacketBytes(value, this.position, len);
         this.position += len;
     }
 
@@ -273,10 +273,10 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         return base.ReadInt32(this.GetPosition());
     }
 
-    public override long GetShortLongAtPos(int index)
+    public override long ReadInt64(int index)
     {
         this.MoveTo(index);
-        return base.GetShortLongAtPos(this.GetPosition());
+        return base.ReadInt64(this.GetPosition());
     }
 
     public override string ReadString(int index, int length)
