@@ -30,9 +30,9 @@ internal class BinaryBuffer : ByteBuffer
         return Inner.ReadInt16(pos);
     }
 
-    public virtual int ReadInt (int pos)
+    public virtual int ReadUnsignedByte (int pos)
     {
-        return Inner.ReadInt(pos);
+        return Inner.ReadUnsignedByte(pos);
     }
 
     public virtual int ReadInt32 (int pos)
@@ -46,12 +46,12 @@ internal class BinaryBuffer : ByteBuffer
     }
 
     /// <summary>
-    /// GetObjectAtPos, ResetBeforeRead, GetLength and GetBuffer are not virtual. Subclasses
+    /// SliceAt, ClearFrom, GetLength and GetBuffer are not virtual. Subclasses
     /// cannot override them, and calls through this type always reach Inner.
     /// </summary>
-    public ByteBuffer GetObjectAtPos (int pos)
+    public ByteBuffer SliceAt (int pos)
     {
-        return Inner.GetObjectAtPos(pos);
+        return Inner.SliceAt(pos);
     }
 
     public virtual string ReadString (int pos, int count)
@@ -59,9 +59,9 @@ internal class BinaryBuffer : ByteBuffer
         return Inner.ReadString(pos, count);
     }
 
-    public virtual string FormatMessage (int pos, int lenPos, int count)
+    public virtual string ReadEncodedString (int pos, int count, int kind)
     {
-        return Inner.FormatMessage(pos, lenPos, count);
+        return Inner.ReadEncodedString(pos, count, kind);
     }
 
     public virtual byte[] GetDbStringBytesAtPos (int pos, int count)
@@ -89,9 +89,9 @@ internal class BinaryBuffer : ByteBuffer
         return Inner.GetCharsAtPos(pos, count);
     }
 
-    public void ResetBeforeRead (int resetPos)
+    public void ClearFrom (int resetPos)
     {
-        Inner.ResetBeforeRead(resetPos);
+        Inner.ClearFrom(resetPos);
     }
 
     public virtual void WriteBuffer (byte[] bytes, int pos)

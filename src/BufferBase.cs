@@ -58,7 +58,7 @@ internal class BufferBase : ByteBuffer
     /// <summary>
     /// One unsigned byte.
     /// </summary>
-    public int ReadInt(int offset) => data[dataOffset + offset];
+    public int ReadUnsignedByte(int offset) => data[dataOffset + offset];
 
     public long ReadInt64(int offset) => (long)ReadInt32(offset) << 32 | (uint)ReadInt32(offset + 4);
 
@@ -82,9 +82,9 @@ internal class BufferBase : ByteBuffer
         WriteInt16(length, offset + 1);
     }
 
-    public ByteBuffer GetObjectAtPos(int offset) => new BufferBase(data, dataOffset + offset);
+    public ByteBuffer SliceAt(int offset) => new BufferBase(data, dataOffset + offset);
 
-    public void ResetBeforeRead(int offset) => Array.Clear(data, dataOffset + offset, GetLength() - offset);
+    public void ClearFrom(int offset) => Array.Clear(data, dataOffset + offset, GetLength() - offset);
 
     public byte[] ReadBytes(int offset, int count)
     {
@@ -170,5 +170,5 @@ internal class BufferBase : ByteBuffer
     /// <summary>
     /// Encoding type 0 is one byte per character, any other two.
     /// </summary>
-    public string FormatMessage(int offset, int count, int kind) => kind == 0 ? ReadString(offset, count) : ReadText(offset, count);
+    public string ReadEncodedString(int offset, int count, int kind) => kind == 0 ? ReadString(offset, count) : ReadText(offset, count);
 }

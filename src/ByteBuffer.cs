@@ -8,11 +8,11 @@ internal interface ByteBuffer
 {
     void WriteBytes(byte[] buffer, int offset, int count);
 
-    int ReadInt(int position);
+    int ReadUnsignedByte(int position);
 
     int ReadInt32(int position);
 
-    string FormatMessage(int position, int length, int kind);
+    string ReadEncodedString(int position, int length, int kind);
 
     void WriteBuffer(byte[] buffer, int position);
 
@@ -42,7 +42,7 @@ internal interface ByteBuffer
 
     long ReadInt64(int position);
 
-    ByteBuffer GetObjectAtPos(int position);
+    ByteBuffer SliceAt(int position);
 
     string ReadString(int position, int count);
 
@@ -56,7 +56,7 @@ internal interface ByteBuffer
 
     char[] GetCharsAtPos(int position, int count);
 
-    void ResetBeforeRead(int position);
+    void ClearFrom(int position);
 
     void WriteByte(int value, int position);
 

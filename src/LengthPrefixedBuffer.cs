@@ -98,7 +98,7 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
 
     private int ReadLength(int offset)
     {
-        int num = base.ReadInt(offset);
+        int num = base.ReadUnsignedByte(offset);
         // 0 to 245 are literal lengths. 255 introduces a 16-bit length. 254, 251 and 249 become
         // the special values -1, -2 and -3. Any other byte throws.
         if (num <= 245)
@@ -255,10 +255,10 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         return base.ReadByte(this.GetPosition());
     }
 
-    public override int ReadInt(int index)
+    public override int ReadUnsignedByte(int index)
     {
         this.MoveTo(index);
-        return base.ReadInt(this.GetPosition());
+        return base.ReadUnsignedByte(this.GetPosition());
     }
 
     public override int ReadInt16(int index)

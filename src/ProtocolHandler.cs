@@ -53,7 +53,7 @@ internal sealed class ProtocolHandler : IAsyncCommandWithContextHandler<DbmComma
         // The payload starts after the first newline. With no newline, IndexOf returns -1, so
         // start is 0 and the whole reply is used.
         int start = header.IndexOf('\n') + 1;
-        command.Result.Text = reply.FormatMessage(start, reply.GetLength() - start, options.GetEncodingType());
+        command.Result.Text = reply.ReadEncodedString(start, reply.GetLength() - start, options.GetEncodingType());
         command.Result.Binary = reply.ReadBytes(start, reply.GetLength() - start);
       }
       else
