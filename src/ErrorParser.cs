@@ -10,34 +10,34 @@ internal static class ErrorParser
     /// </summary>
     internal static DbmException ParseError(ByteBuffer buffer)
     {
-        int num;
-        int num2;
+        int index;
+        int nameStart;
         string text;
-        int num4 = 0;
+        int errorCode = 0;
         string errorName = string.Empty;
-        string text2 = null;
+        string message = null;
         // Replies shorter than 4 bytes are reported as error 64729 instead of being parsed.
         if (buffer.GetLength() < 4)
         {
             return new DbmException(64729, string.Empty, "Data is too short : " + buffer.GetLength() + ".");
         }
         text = buffer.ReadString(4, buffer.GetLength() - 4);
-        num = text.IndexOf(',');
-        if (num != -1 && int.TryParse(text.Substring(0, num), out num4))
+        index = text.IndexOf(',');
+        if (index != -1 && int.TryParse(text.Substring(0, index), out errorCode))
         {
-            num2 = num + 1;
-            num = text.IndexOf(':', num2);
-            if (num != -1)
+            nameStart = index + 1;
+            index = text.IndexOf(':', nameStart);
+            if (index != -1)
             {
-                errorName = text.Substring(num2, num - num2);
-                text2 = text.Substring(num + 1).Trim();
+                errorName = text.Substring(nameStart, index - nameStart);
+                message = text.Substring(index + 1).Trim();
             }
         }
-        if (text2 == null)
+        if (message == null)
         {
-            text2 = text;
+            message = text;
         }
-        return new DbmException(num4, errorName, text2);
+        return new DbmException(errorCode, errorName, message);
     }
 
     /// <summary>
@@ -45,31 +45,31 @@ internal static class ErrorParser
     /// </summary>
     internal static DbmException ParseErrorText(string text)
     {
-        int num;
+        int index;
         if (text.Length < 4)
         {
             return new DbmException(64729, string.Empty, "Data is too short : " + text.Length + ".");
         }
-        string text2 = text.Substring(4);
-        int num4 = 0;
+        string body = text.Substring(4);
+        int errorCode = 0;
         string errorName = string.Empty;
-        string text3 = null;
-        num = text2.IndexOf(',');
-        int num2;
-        if (num != -1 && int.TryParse(text2.Substring(0, num), out num4))
+        string message = null;
+        index = body.IndexOf(',');
+        int nameStart;
+        if (index != -1 && int.TryParse(body.Substring(0, index), out errorCode))
         {
-            num2 = num + 1;
-            num = text2.IndexOf(':', num2);
-            if (num != -1)
+            nameStart = index + 1;
+            index = body.IndexOf(':', nameStart);
+            if (index != -1)
             {
-                errorName = text2.Substring(num2, num - num2);
-                text3 = text2.Substring(num + 1).Trim();
+                errorName = body.Substring(nameStart, index - nameStart);
+                message = body.Substring(index + 1).Trim();
             }
         }
-        if (text3 == null)
+        if (message == null)
         {
-            text3 = text2;
+            message = body;
         }
-        return new DbmException(num4, errorName, text3);
+        return new DbmException(errorCode, errorName, message);
     }
 }
