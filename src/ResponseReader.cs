@@ -30,56 +30,56 @@ internal sealed class ResponseReader
         // Only the first 320 bytes after the offset are scanned, so all four header lines must end
         // within that window or parsing fails.
         string text = buffer.ReadString(offset, Math.Min(320, buffer.GetLength() - offset));
-        int num = text.IndexOf('\n');
-        if (num == -1)
+        int lineEnd = text.IndexOf('\n');
+        if (lineEnd == -1)
         {
             throw new DbmException(40559, Resources.GetString(-1216002198), Resources.GetString(-1216003536));
         }
         // The header is four newline-terminated lines: name, payload length, encoding, and a
         // more-data marker; any missing newline or a non-numeric length raises the same error.
-        m_name = text.Substring(0, num).Trim();
-        int num2 = num + 1;
-        num = text.IndexOf('\n', num2);
-        if (num == -1)
+        m_name = text.Substring(0, lineEnd).Trim();
+        int lineStart = lineEnd + 1;
+        lineEnd = text.IndexOf('\n', lineStart);
+        if (lineEnd == -1)
         {
             throw new DbmException(40559, Resources.GetString(-1216002198), Resources.GetString(-1216003536));
         }
-        int num3;
+        int payloadLength;
         try
         {
-            num3 = Convert.ToInt32(text.Substring(num2, num - num2).Trim());
+            payloadLength = Convert.ToInt32(text.Substring(lineStart, lineEnd - lineStart).Trim());
         }
         catch (FormatException)
         {
             throw new DbmException(40559, Resources.GetString(-1216002198), Resources.GetString(-1216003536));
         }
-        num2 = num + 1;
-        num = text.IndexOf('\n', num2);
-        if (num == -1)
+        lineStart = lineEnd + 1;
+        lineEnd = text.IndexOf('\n', lineStart);
+        if (lineEnd == -1)
         {
             throw new DbmException(40559, Resources.GetString(-1216002198), Resources.GetString(-1216003536));
         }
-        m_encoding = text.Substring(num2, num - num2).Trim();
-        num2 = num + 1;
-        num = text.IndexOf('\n', num2);
-        if (num == -1)
+        m_encoding = text.Substring(lineStart, lineEnd - lineStart).Trim();
+        lineStart = lineEnd + 1;
+        lineEnd = text.IndexOf('\n', lineStart);
+        if (lineEnd == -1)
         {
             throw new DbmException(40559, Resources.GetString(-1216002198), Resources.GetString(-1216003536));
         }
-        string text2 = text.Substring(num2, num - num2).Trim();
+        string marker = text.Substring(lineStart, lineEnd - lineStart).Trim();
         // Any marker text other than the expected value counts as more data pending.
-        m_moreData = text2 != Resources.GetString(-1216003387);
-        num++;
-        // After the increment, num is the header length, so everything left in the buffer must be
+        m_moreData = marker != Resources.GetString(-1216003387);
+        lineEnd++;
+        // After the increment, lineEnd is the header length, so everything left in the buffer must be
         // exactly the declared payload length.
-        int val = buffer.GetLength() - offset - num;
-        if (val != num3)
+        int received = buffer.GetLength() - offset - lineEnd;
+        if (received != payloadLength)
         {
-            throw new DbmException(40559, Resources.GetString(-1216002198), Resources.GetString(-1216003379) + val + Resources.GetString(-1216003336) + num3 + Resources.GetString(-1216003443));
+            throw new DbmException(40559, Resources.GetString(-1216002198), Resources.GetString(-1216003379) + received + Resources.GetString(-1216003336) + payloadLength + Resources.GetString(-1216003443));
         }
         // The payload is copied out so later reads index from zero regardless of the source
         // buffer.
-        m_buffer = buffer.ReadBytes(offset + num, num3);
+        m_buffer = buffer.ReadBytes(offset + lineEnd, payloadLength);
         m_offset = 0;
     }
 
@@ -131,30 +131,30 @@ internal sealed class ResponseReader
 
     public async Task<int> ReadAsync(byte[] destination, int destinationOffset, int remaining)
     {
-        int direction;
+        int result;
         // Returns -1 when the current block is exhausted while the more-data flag is set.
         if (remaining > 0 && m_offset == m_buffer.Length && m_moreData)
         {
-            direction = -1;
+            result = -1;
         }
         else
         {
-            int num = 0;
+            int copied = 0;
             while (remaining > 0)
             {
-                int num2 = m_buffer.Length - m_offset;
-                if (num2 >= remaining)
+                int available = m_buffer.Length - m_offset;
+                if (available >= remaining)
                 {
                     Buffer.BlockCopy(m_buffer, m_offset, destination, destinationOffset, remaining);
-                    num += remaining;
+                    copied += remaining;
                     m_offset += remaining;
                     remaining = 0;
                     break;
                 }
-                Buffer.BlockCopy(m_buffer, m_offset, destination, destinationOffset, num2);
-                destinationOffset += num2;
-                num += num2;
-                m_offset += num2;
+                Buffer.BlockCopy(m_buffer, m_offset, destination, destinationOffset, available);
+                destinationOffset += available;
+                copied += available;
+                m_offset += available;
                 // When more data is flagged, a partial block ends the read instead of fetching the
                 // next block.
                 if (m_moreData)
@@ -162,14 +162,14 @@ internal sealed class ResponseReader
                     remaining = 0;
                     break;
                 }
-                remaining -= num2;
+                remaining -= available;
                 // A fetch happens only while the more-data flag is false; a successful fetch
                 // replaces the buffer and resets the offset.
                 await ReadFromConnectionAsync().ConfigureAwait(continueOnCapturedContext: false);
             }
-            direction = num;
+            result = copied;
         }
-        return direction;
+        return result;
     }
 
     public void ThrowIfFailed()
