@@ -86,7 +86,7 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         return true;
     }
 
-    public int GetCurrentValue()
+    public int GetValueLength()
     {
         return this.valueLength;
     }
@@ -246,7 +246,7 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
     {
         this.MoveTo(index);
         // The length argument is ignored. The item's own value length is used.
-        return base.ReadBytes(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadBytes(this.GetPosition(), this.GetValueLength());
     }
 
     public override byte ReadByte(int index)
@@ -282,25 +282,25 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
     public override string ReadString(int index, int length)
     {
         this.MoveTo(index);
-        return base.ReadString(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadString(this.GetPosition(), this.GetValueLength());
     }
 
     public override byte[] GetDbStringBytesAtPos(int index, int length)
     {
         this.MoveTo(index);
-        return base.GetDbStringBytesAtPos(this.GetPosition(), this.GetCurrentValue());
+        return base.GetDbStringBytesAtPos(this.GetPosition(), this.GetValueLength());
     }
 
     public override string ReadText(int index, int length)
     {
         this.MoveTo(index);
-        return base.ReadText(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadText(this.GetPosition(), this.GetValueLength());
     }
 
     public override string ReadAsciiText(int index, int length)
     {
         this.MoveTo(index);
-        return base.ReadAsciiText(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadAsciiText(this.GetPosition(), this.GetValueLength());
     }
 
     public override char GetCharAtPos(int index)
@@ -312,6 +312,6 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
     public override char[] GetCharsAtPos(int index, int length)
     {
         this.MoveTo(index);
-        return base.GetCharsAtPos(this.GetPosition(), this.GetCurrentValue());
+        return base.GetCharsAtPos(this.GetPosition(), this.GetValueLength());
     }
 }

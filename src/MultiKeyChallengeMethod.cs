@@ -57,7 +57,7 @@ internal sealed class MultiKeyChallengeMethod : Sha256ChallengeMethod
         if (!reader.MoveNextItem())
             throw new System.Security.Authentication.AuthenticationException(string.Format(Resources.GetString(-1216002820), HexFormatter.ToHex(data)));
 
-        var item = reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetCurrentValue());
+        var item = reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetValueLength());
         keys.Add(item);
 
         if (!reader.MoveNextItem())
@@ -66,7 +66,7 @@ internal sealed class MultiKeyChallengeMethod : Sha256ChallengeMethod
         // An item is known to be a key only once another item follows it.
         while (true)
         {
-            item = reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetCurrentValue());
+            item = reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetValueLength());
 
             if (!reader.MoveNextItem())
             {
@@ -87,11 +87,11 @@ internal sealed class MultiKeyChallengeMethod : Sha256ChallengeMethod
     /// </summary>
     public override byte[] Deserialize(LengthPrefixedBuffer response)
     {
-        var reader = new LengthPrefixedBuffer(new BufferBase(response.GetBuffer().ReadBytes(response.GetPosition(), response.GetCurrentValue())));
+        var reader = new LengthPrefixedBuffer(new BufferBase(response.GetBuffer().ReadBytes(response.GetPosition(), response.GetValueLength())));
         if (!reader.MoveNextItem())
             throw new System.Security.Authentication.AuthenticationException(string.Format(Resources.GetString(-1216002820), HexFormatter.ToHex(response.GetBuffer().ReadBytes(0, response.GetLength()))));
 
-        var item = reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetCurrentValue());
+        var item = reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetValueLength());
         keys.Add(item);
 
         if (!reader.MoveNextItem())
@@ -99,7 +99,7 @@ internal sealed class MultiKeyChallengeMethod : Sha256ChallengeMethod
 
         while (true)
         {
-            item = reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetCurrentValue());
+            item = reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetValueLength());
 
             if (!reader.MoveNextItem())
             {

@@ -93,12 +93,12 @@ internal class Sha256ChallengeMethod : AuthenticationMethod
 		{
 			throw new AuthenticationException(string.Format(Resources.GetString(-1216003015), HexFormatter.ToHex(chapValue)));
 		}
-		this.m_sessionKey = maxDbParser.GetBuffer().ReadBytes(maxDbParser.GetPosition(), maxDbParser.GetCurrentValue());
+		this.m_sessionKey = maxDbParser.GetBuffer().ReadBytes(maxDbParser.GetPosition(), maxDbParser.GetValueLength());
 		if (!maxDbParser.MoveNextItem())
 		{
 			throw new AuthenticationException(string.Format(Resources.GetString(-1216003015), HexFormatter.ToHex(chapValue)));
 		}
-		this.tag = maxDbParser.GetBuffer().ReadBytes(maxDbParser.GetPosition(), maxDbParser.GetCurrentValue());
+		this.tag = maxDbParser.GetBuffer().ReadBytes(maxDbParser.GetPosition(), maxDbParser.GetValueLength());
 	}
 
 	/// <summary>
@@ -126,36 +126,36 @@ internal class Sha256ChallengeMethod : AuthenticationMethod
 	{
 		// A 40-byte item is taken as an 8-byte session key followed by a 32-byte tag. No options
 		// are read, so the iteration count stays 0.
-		if (serverData.GetCurrentValue() == 40)
+		if (serverData.GetValueLength() == 40)
 		{
 			this.m_sessionKey = serverData.GetBuffer().ReadBytes(serverData.GetPosition(), 8);
-			this.tag = serverData.GetBuffer().ReadBytes(serverData.GetPosition() + 8, serverData.GetCurrentValue() - 8);
+			this.tag = serverData.GetBuffer().ReadBytes(serverData.GetPosition() + 8, serverData.GetValueLength() - 8);
 			return null;
 		}
 
-		LengthPrefixedBuffer keyParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetCurrentValue())));
+		LengthPrefixedBuffer keyParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetValueLength())));
 		if (!keyParser.MoveNextItem())
 		{
 			throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 		}
-		this.m_sessionKey = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetCurrentValue());
+		this.m_sessionKey = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetValueLength());
 		if (!keyParser.MoveNextItem())
 		{
 			throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 		}
-		this.tag = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetCurrentValue());
+		this.tag = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetValueLength());
 
 		// The option block is optional. It holds name and value items in turn.
 		if (serverData.MoveNextItem())
 		{
-			LengthPrefixedBuffer optionParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetCurrentValue())));
+			LengthPrefixedBuffer optionParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetValueLength())));
 			if (!optionParser.MoveNextItem())
 			{
 				throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 			}
 			do
 			{
-				string optionName = optionParser.GetBuffer().ReadString(optionParser.GetPosition(), optionParser.GetCurrentValue());
+				string optionName = optionParser.GetBuffer().ReadString(optionParser.GetPosition(), optionParser.GetValueLength());
 				if (optionName == Resources.GetString(-1216002888))
 				{
 					if (!optionParser.MoveNextItem())
@@ -166,7 +166,7 @@ internal class Sha256ChallengeMethod : AuthenticationMethod
 					{
 						// A value that is not a number, or does not fit in an int, is reported as
 						// invalid server data.
-						this.m_Iterations = Convert.ToInt32(optionParser.GetBuffer().ReadString(optionParser.GetPosition(), optionParser.GetCurrentValue()));
+						this.m_Iterations = Convert.ToInt32(optionParser.GetBuffer().ReadString(optionParser.GetPosition(), optionParser.GetValueLength()));
 					}
 					catch (Exception ex)
 					{

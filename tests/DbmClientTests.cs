@@ -224,11 +224,11 @@ public class DbmClientTests : IDisposable
         var reader = new LengthPrefixedBuffer(new BufferBase(data));
 
         Assert.True(reader.MoveNextItem());
-        Assert.Equal("AB", reader.GetBuffer().ReadString(reader.GetPosition(), reader.GetCurrentValue()));
+        Assert.Equal("AB", reader.GetBuffer().ReadString(reader.GetPosition(), reader.GetValueLength()));
         Assert.True(reader.MoveNextItem());
-        Assert.Equal(long300, reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetCurrentValue()));
+        Assert.Equal(long300, reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetValueLength()));
         Assert.True(reader.MoveNextItem());
-        Assert.Equal("CDE", reader.GetBuffer().ReadString(reader.GetPosition(), reader.GetCurrentValue()));
+        Assert.Equal("CDE", reader.GetBuffer().ReadString(reader.GetPosition(), reader.GetValueLength()));
         Assert.False(reader.MoveNextItem());
         // Indexed reads walk back to the item asked for.
         Assert.Equal("AB", reader.ReadString(1, 0));
