@@ -8,7 +8,7 @@ internal sealed class BlockLimits : ConnectionInfo
     /// <summary>
     /// 16336 - 100 = 16236.
     /// </summary>
-    public int GetMajorVersion()
+    public int GetMaxPacketSize()
     {
       return this.GetMaxDataSize() - this.GetBuildNumber();
     }

@@ -3,7 +3,7 @@
 /// </summary>
 internal interface ConnectionInfo
 {
-    int GetMajorVersion();
+    int GetMaxPacketSize();
 
     int GetMinorVersion();
 

@@ -202,7 +202,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 
 	private async Task AuthenticateAsync(string dbName, string username, string password, ConnectionInfo info)
 	{
-		BufferBase request = GetIpcWriter(info.GetMajorVersion());
+		BufferBase request = GetIpcWriter(info.GetMaxPacketSize());
 		SetRequestHeader(request, 91);
 		ConnectPacket packet = new ConnectPacket(request.GetBuffer(), dbName, info, _settings.ServicePort, _settings.ServiceType);
 		packet.WriteString(username, 100);
@@ -236,7 +236,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 
 	public ByteBuffer CreatePacket()
 	{
-		return new PacketHolder(_connectionInfo.GetMajorVersion());
+		return new PacketHolder(_connectionInfo.GetMaxPacketSize());
 	}
 
 	public bool IsSocketConnection()
@@ -267,7 +267,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 
 	public int GetMaxPacketSize()
 	{
-		return _connectionInfo.GetMajorVersion();
+		return _connectionInfo.GetMaxPacketSize();
 	}
 
 	public void TraceConnection(ITraceWriter writer)

@@ -40,7 +40,7 @@ internal sealed class StateBuffer : ConnectionInfo
 
     public int GetMinorVersion() => GetRelease();
 
-    public int GetMajorVersion () => GetRelease() - GetBuildNumber();
+    public int GetMaxPacketSize () => GetRelease() - GetBuildNumber();
 
     private void ReadFrom(ByteBuffer buffer)
     {

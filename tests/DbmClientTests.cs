@@ -47,7 +47,7 @@ public class DbmClientTests : IDisposable
         Assert.Equal(new[] { limits.GetPatchLevel(), limits.GetMinorVersion(), limits.GetProtocolVersion(), limits.GetBuildNumber() },
             new[] { 32, 36, 40, 44 }.Select(connect.ReadInt32));
         // The server's release minus its build, both read back through StateBuffer.
-        Assert.Equal(limits.GetMajorVersion(), connection.GetMaxPacketSize());
+        Assert.Equal(limits.GetMaxPacketSize(), connection.GetMaxPacketSize());
         Assert.True(connection.IsSocketConnection());
 
         await connection.CancelAsync();
