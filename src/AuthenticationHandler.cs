@@ -20,7 +20,6 @@ internal sealed class AuthenticationHandler : IAuthenticationHandler
     {
         // The handler set goes back to its default before the first try.
         this._host.Cleanup();
-        DbmException dbmException = null;
         // Retries for as long as the host reports a caught DbmException as handled; other
         // exceptions pass straight out.
         while (true)
@@ -34,8 +33,7 @@ internal sealed class AuthenticationHandler : IAuthenticationHandler
             }
             catch (DbmException ex)
             {
-                dbmException = ex;
-                if (!this._host.CanHandle(dbmException))
+                if (!this._host.CanHandle(ex))
                     throw;
             }
         }
