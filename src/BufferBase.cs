@@ -2,7 +2,7 @@ using System;
 
 /// <summary>
 /// Byte-array packet buffer; every position is counted from dataOffset. Numbers are big-endian
-/// here, BufferAccessor reads and writes them little-endian, and characters are 2-byte code units
+/// here, LittleEndianBuffer reads and writes them little-endian, and characters are 2-byte code units
 /// in the buffer's byte order.
 /// </summary>
 internal class BufferBase : ByteBuffer

@@ -456,7 +456,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 			reader = new BufferBase(buffer);
 			break;
 		case 2:
-			reader = new BufferAccessor(buffer);
+			reader = new LittleEndianBuffer(buffer);
 			break;
 		// Any swap kind other than 1 or 2 is rejected.
 		default:

@@ -172,7 +172,7 @@ public class DbmClientTests : IDisposable
     [Fact]
     public void LittleEndianNegativeNumbersKeepTheirSign()
     {
-        var buffer = new BufferAccessor(new byte[6]);
+        var buffer = new LittleEndianBuffer(new byte[6]);
 
         buffer.WriteInt32(-1, 0);
         buffer.WriteInt16(-2, 4);

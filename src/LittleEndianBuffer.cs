@@ -1,6 +1,6 @@
-internal sealed class BufferAccessor : BufferBase
+internal sealed class LittleEndianBuffer : BufferBase
 {
-    public BufferAccessor(byte[] unmanagedBuffer) : base(unmanagedBuffer)
+    public LittleEndianBuffer(byte[] unmanagedBuffer) : base(unmanagedBuffer)
     {
     }
     public override int ReadInt16(int offset)
