@@ -26,7 +26,7 @@ internal class Sha256ChallengeMethod : AuthenticationMethod
 		byte[] randomClientBytes;
 		this.m_randomClientBytes = new byte[64];
 		// Up to 10 attempts are made. The last failure is wrapped in an AuthenticationException.
-		int num1 = 10;
+		int attemptsLeft = 10;
 		for (; ; )
 		{
 			try
@@ -46,8 +46,8 @@ internal class Sha256ChallengeMethod : AuthenticationMethod
 			catch (Exception ex)
 			{
 				this.m_randomClientBytes = null;
-				num1--;
-				if (num1 <= 0)
+				attemptsLeft--;
+				if (attemptsLeft <= 0)
 				{
 					throw new AuthenticationException(string.Format(Resources.GetString(-1216002968), ex.Message), ex);
 				}
