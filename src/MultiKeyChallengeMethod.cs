@@ -78,7 +78,7 @@ internal sealed class MultiKeyChallengeMethod : Sha256ChallengeMethod
         }
     }
 
-    public override int GetVersion() => -1;
+    public override int GetIterations() => -1;
 
     public override string Name => Resources.GetString(-1216002768);
 

@@ -104,7 +104,7 @@ internal class Sha256ChallengeMethod : AuthenticationMethod
 	/// <summary>
 	/// This returns 0 until an iteration option has been parsed.
 	/// </summary>
-	public virtual int GetVersion()
+	public virtual int GetIterations()
 	{
 		return this.m_Iterations;
 	}

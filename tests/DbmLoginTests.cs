@@ -78,7 +78,7 @@ public class DbmLoginTests
         var sent = session.Serialize();
         Assert.Equal(64, sent.Length);
         Assert.Null(session.Deserialize(Reader(Env(key.Concat(tag).ToArray()))));
-        Assert.Equal(0, session.GetVersion());
+        Assert.Equal(0, session.GetIterations());
         Assert.Equal(Proof(key, sent, tag), session.Encrypt("PW", false));
     }
 
@@ -115,7 +115,7 @@ public class DbmLoginTests
             Assert.Equal(new[] { B("k1"), B("k2"), B("k3") }, ((ArrayList) Field(typeof(MultiKeyChallengeMethod), "keys", codec)).Cast<byte[]>());
             Assert.Equal(B("tag"), Field(typeof(Sha256ChallengeMethod), "tag", codec));
         }
-        Assert.Equal(-1, parsed.GetVersion());
+        Assert.Equal(-1, parsed.GetIterations());
         Assert.ThrowsAny<Exception>(() => new MultiKeyChallengeMethod().ParseEnvelope(Env(B("k1"))));
     }
 
