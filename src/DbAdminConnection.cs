@@ -158,16 +158,16 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 	/// The size argument excludes the 24-byte header. 8236 gives 8260 bytes, the size
 	/// ReadPacketAsync reads into.
 	/// </summary>
-	private static BufferBase GetIpcWriter(int request)
+	private static BufferBase GetIpcWriter(int size)
 	{
-		return new BufferBase(request + 24);
+		return new BufferBase(size + 24);
 	}
 
-	private void SetRequestHeader(ByteBuffer request, int mRequest)
+	private void SetRequestHeader(ByteBuffer request, int requestKind)
 	{
 		request.WriteInt32(0, 0);
 		request.WriteByte(3, 4);
-		request.WriteByte(mRequest, 5);
+		request.WriteByte(requestKind, 5);
 		request.WriteByte(0, 6);
 		request.WriteByte(0, 7);
 		// This is the reply number taken from the sign-in reply. It stays 0 while signing in.
