@@ -106,11 +106,11 @@ internal sealed class ChallengeAuthenticator
             var authReplyData = HexFormatter.FromHex(authReply);
             authMessage[2] = (byte) authReplyData.Length;
 
-            var authMessageLength = new byte[authMessage.Length + authReplyData.Length];
-            System.Buffer.BlockCopy(authMessage, 0, authMessageLength, 0, authMessage.Length);
-            System.Buffer.BlockCopy(authReplyData, 0, authMessageLength, authMessage.Length, authReplyData.Length);
+            var lengthPrefixedReply = new byte[authMessage.Length + authReplyData.Length];
+            System.Buffer.BlockCopy(authMessage, 0, lengthPrefixedReply, 0, authMessage.Length);
+            System.Buffer.BlockCopy(authReplyData, 0, lengthPrefixedReply, authMessage.Length, authReplyData.Length);
 
-            var reader = new LengthPrefixedBuffer(new BufferBase(authMessageLength));
+            var reader = new LengthPrefixedBuffer(new BufferBase(lengthPrefixedReply));
             reader.MoveNextItem();
             proposal = selected?.Deserialize(reader);
 

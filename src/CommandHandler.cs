@@ -138,14 +138,14 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
             // reply.
             if (byte1 == 79 && byte2 == 75)
             {
-                int num;
+                int nextByte;
                 // Skips the rest of the status line up to and including the newline (10), or up to
                 // end of stream (-1).
                 do
                 {
                     try
                     {
-                        num = inputStream.ReadByte();
+                        nextByte = inputStream.ReadByte();
                     }
                     catch (IOException ex)
                     {
@@ -153,10 +153,10 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
                         throw new DbmException(40559, Resources.GetString(-1216002198), Resources.GetString(-1216003471) + ex.Message);
                     }
                 }
-                while (num != 10 && num != -1);
+                while (nextByte != 10 && nextByte != -1);
                 // A reply with an OK line but no newline yields empty text and an empty byte
                 // array, not an error.
-                if (num == -1)
+                if (nextByte == -1)
                 {
                     command.Result.Binary = new byte[0];
                     command.Result.Text = string.Empty;

@@ -63,12 +63,12 @@ internal sealed class ConnectPacket : BufferBase
     /// </summary>
     public void WriteString(string value, int key)
     {
-        int num = value.Length + 3;
-        this.WriteByte(num, this.position);
+        int length = value.Length + 3;
+        this.WriteByte(length, this.position);
         this.WriteByte(key, this.position + 1);
         this.WriteAscii(value, this.position + 2);
-        this.WriteByte(0, this.position + num - 1);
-        this.position += num;
+        this.WriteByte(0, this.position + length - 1);
+        this.position += length;
     }
 
     /// <summary>
@@ -93,12 +93,12 @@ internal sealed class ConnectPacket : BufferBase
 
     private void WriteString(int key, string value)
     {
-        int num = 2 + value.Length;
-        this.WriteByte(num + 1, this.position);
+        int length = 2 + value.Length;
+        this.WriteByte(length + 1, this.position);
         this.WriteByte(key, this.position + 1);
         this.WriteAscii(value, this.position + 2);
-        this.WriteByte(0, this.position + num);
-        this.position += num + 1;
+        this.WriteByte(0, this.position + length);
+        this.position += length + 1;
     }
 
     public int GetPosition()
@@ -112,10 +112,10 @@ internal sealed class ConnectPacket : BufferBase
     /// </summary>
     public void Finish()
     {
-        int num = this.GetPosition();
-        if (num < 40)
+        int length = this.GetPosition();
+        if (length < 40)
         {
-            this.position += 40 - num;
+            this.position += 40 - length;
         }
         this.WriteInt16(this.position, 2);
     }

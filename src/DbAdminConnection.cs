@@ -376,13 +376,13 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 				}
 				while (chunkSize > 0)
 				{
-					int num = await _communicationStream.ReadAsync(dataBuffer, currentSize, chunkSize).ConfigureAwait(false);
-					if (num <= 0)
+					int received = await _communicationStream.ReadAsync(dataBuffer, currentSize, chunkSize).ConfigureAwait(false);
+					if (received <= 0)
 					{
 						throw new RteException("Nicht genügend Bytes für Header gelesen", ErrorCatalog.ErrorCodes[8], 8);
 					}
-					currentSize += num;
-					chunkSize -= num;
+					currentSize += received;
+					chunkSize -= received;
 				}
 			}
 			return rdr;
@@ -429,11 +429,11 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 			{
 				throw new RteException("Ungültige Datenpaketlänge: Protokollfehler", ErrorCatalog.ErrorCodes[8], 8);
 			}
-			int num;
-			for (; rc < packetLength; rc += num)
+			int received;
+			for (; rc < packetLength; rc += received)
 			{
-				num = await _communicationStream.ReadAsync(headerBuffer, rc, packetLength - rc).ConfigureAwait(false);
-				if (num <= 0)
+				received = await _communicationStream.ReadAsync(headerBuffer, rc, packetLength - rc).ConfigureAwait(false);
+				if (received <= 0)
 				{
 					throw new RteException("Nicht genügend Bytes für Header gelesen", ErrorCatalog.ErrorCodes[1], 1);
 				}
