@@ -10,23 +10,23 @@ using System.Threading.Tasks;
 /// </summary>
 internal sealed class ChallengeResponseAuthenticationHandler : AuthenticationHandlerBase
 {
-    private readonly IEnumerable<AuthenticationMethod> handlers;
+    private readonly IEnumerable<AuthenticationMethod> methods;
 
     public ChallengeResponseAuthenticationHandler()
-      : this(CreateDefaultHandlers())
+      : this(CreateDefaultMethods())
     {
     }
 
-    public ChallengeResponseAuthenticationHandler(IEnumerable<AuthenticationMethod> handlers)
+    public ChallengeResponseAuthenticationHandler(IEnumerable<AuthenticationMethod> methods)
       : base()
     {
-      this.handlers = handlers;
+      this.methods = methods;
     }
 
     /// <summary>
-    /// The handlers are passed to ChallengeAuthenticator in this order.
+    /// The methods are passed to ChallengeAuthenticator in this order.
     /// </summary>
-    public static IEnumerable<AuthenticationMethod> CreateDefaultHandlers()
+    public static IEnumerable<AuthenticationMethod> CreateDefaultMethods()
     {
       return new Sha256ChallengeMethod[3]
       {
@@ -37,9 +37,9 @@ internal sealed class ChallengeResponseAuthenticationHandler : AuthenticationHan
     }
 
     /// <summary>
-    /// The handler set of the dbroot connection: the same methods, in the same order.
+    /// The method set of the dbroot connection: the same methods, in the same order.
     /// </summary>
-    public static IEnumerable<AuthenticationMethod> CreateDbRootHandlers() => CreateDefaultHandlers();
+    public static IEnumerable<AuthenticationMethod> CreateDbRootMethods() => CreateDefaultMethods();
 
     public override async Task HandleAuthenticationAsync(AuthenticationCommand command, object context, IAsyncCommandWithContextHandler<DbmCommand> handler)
     {
@@ -47,7 +47,7 @@ internal sealed class ChallengeResponseAuthenticationHandler : AuthenticationHan
       bool failed = false;
       try
       {
-        await new ChallengeAuthenticator(context, handler, handlers).AuthenticateAsync(userName, password).ConfigureAwait(false);
+        await new ChallengeAuthenticator(context, handler, methods).AuthenticateAsync(userName, password).ConfigureAwait(false);
       }
       catch (AuthenticationException)
       {

@@ -37,12 +37,12 @@ namespace Sellalor.MaxDb.Dbm
         {
             var traceWriter = new DefaultTraceWriter();
             // Unlike the user connection, the inner handler here is ProtocolHandler itself, and
-            // the challenge-response handler is built from ChallengeResponseAuthenticationHandler.CreateDbRootHandlers().
+            // the challenge-response handler is built from ChallengeResponseAuthenticationHandler.CreateDbRootMethods().
             var handler =
                 new DbmCommandTraceDecorator(
                     new DbmCommandAuthenticationDecorator(
                         new ProtocolHandler(),
-                        new AuthenticationHandler(new FailoverAuthenticationHost(new ChallengeResponseAuthenticationHandler(ChallengeResponseAuthenticationHandler.CreateDbRootHandlers())))),
+                        new AuthenticationHandler(new FailoverAuthenticationHost(new ChallengeResponseAuthenticationHandler(ChallengeResponseAuthenticationHandler.CreateDbRootMethods())))),
                     traceWriter);
             return new DbAdminClient(new AdminConnectionFactory(), handler, traceWriter)
             {
