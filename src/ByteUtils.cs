@@ -17,9 +17,9 @@ internal sealed class ByteUtils
         }
 
         // Sized to dest, not length, so startIndex plus length must fit within dest.
-        char[] blub = new char[dest.Length];
+        char[] chars = new char[dest.Length];
 
-        int read = reader.Read(blub, startIndex, length);
+        int read = reader.Read(chars, startIndex, length);
         if (0 == read)
         {
             // A zero-char read is reported as -1, the end-of-stream signal.
@@ -29,7 +29,7 @@ internal sealed class ByteUtils
         for (int i = startIndex; i < startIndex + read; i++)
         {
             // Each char keeps only its low 8 bits; higher code units are truncated.
-            dest[i] = (byte)blub[i];
+            dest[i] = (byte)chars[i];
         }
 
         return read;
