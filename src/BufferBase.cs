@@ -2,7 +2,7 @@ using System;
 
 /// <summary>
 /// Byte-array packet buffer; every position is counted from dataOffset. Numbers are big-endian
-/// here, BufferAccessor reads and writes them little-endian, and characters are 2-byte code units
+/// here, LittleEndianBuffer reads and writes them little-endian, and characters are 2-byte code units
 /// in the buffer's byte order.
 /// </summary>
 internal class BufferBase : ByteBuffer
@@ -23,7 +23,7 @@ internal class BufferBase : ByteBuffer
     /// <summary>
     /// The raw array, header bytes before dataOffset included.
     /// </summary>
-    public byte[] fc() => data;
+    public byte[] GetBuffer() => data;
 
     public int GetLength() => data.Length - dataOffset;
 
@@ -58,9 +58,9 @@ internal class BufferBase : ByteBuffer
     /// <summary>
     /// One unsigned byte.
     /// </summary>
-    public int ReadInt(int offset) => data[dataOffset + offset];
+    public int ReadUnsignedByte(int offset) => data[dataOffset + offset];
 
-    public long GetShortLongAtPos(int offset) => (long)ReadInt32(offset) << 32 | (uint)ReadInt32(offset + 4);
+    public long ReadInt64(int offset) => (long)ReadInt32(offset) << 32 | (uint)ReadInt32(offset + 4);
 
     public void WriteInteger64(long value, int offset)
     {
@@ -82,9 +82,9 @@ internal class BufferBase : ByteBuffer
         WriteInt16(length, offset + 1);
     }
 
-    public ByteBuffer GetObjectAtPos(int offset) => new BufferBase(data, dataOffset + offset);
+    public ByteBuffer SliceAt(int offset) => new BufferBase(data, dataOffset + offset);
 
-    public void ResetBeforeRead(int offset) => Array.Clear(data, dataOffset + offset, GetLength() - offset);
+    public void ClearFrom(int offset) => Array.Clear(data, dataOffset + offset, GetLength() - offset);
 
     public byte[] ReadBytes(int offset, int count)
     {
@@ -104,7 +104,7 @@ internal class BufferBase : ByteBuffer
     /// <summary>
     /// Takes the bytes of a packet part from the caller's array into this buffer.
     /// </summary>
-    public void ReadPacketBytes(byte[] value, int offset, int count) => WriteBytes(value, offset, count);
+    public void WritePacketBytes(byte[] value, int offset, int count) => WriteBytes(value, offset, count);
 
     /// <summary>
     /// Takes text already encoded as UTF-8 (ASCII included) into this buffer.
@@ -127,7 +127,7 @@ internal class BufferBase : ByteBuffer
     /// <summary>
     /// The text as 2-byte characters; gives the bytes written.
     /// </summary>
-    public int ReadString(string value, int offset)
+    public int WriteUnicode(string value, int offset)
     {
         WriteChars(value.ToCharArray(), offset, value.Length * 2);
         return value.Length * 2;
@@ -170,5 +170,5 @@ internal class BufferBase : ByteBuffer
     /// <summary>
     /// Encoding type 0 is one byte per character, any other two.
     /// </summary>
-    public string FormatMessage(int offset, int count, int kind) => kind == 0 ? ReadString(offset, count) : ReadText(offset, count);
+    public string ReadEncodedString(int offset, int count, int kind) => kind == 0 ? ReadString(offset, count) : ReadText(offset, count);
 }

@@ -8,17 +8,17 @@ internal interface ByteBuffer
 {
     void WriteBytes(byte[] buffer, int offset, int count);
 
-    int ReadInt(int position);
+    int ReadUnsignedByte(int position);
 
     int ReadInt32(int position);
 
-    string FormatMessage(int position, int length, int kind);
+    string ReadEncodedString(int position, int length, int kind);
 
     void WriteBuffer(byte[] buffer, int position);
 
     void ReadBytes(byte[] buffer, int offset, int count);
 
-    void ReadPacketBytes(byte[] buffer, int offset, int count);
+    void WritePacketBytes(byte[] buffer, int offset, int count);
 
     void WriteUTF8StringAtPos(byte[] buffer, int offset, int count);
 
@@ -32,7 +32,7 @@ internal interface ByteBuffer
 
     void WriteInteger64(long value, int position);
 
-    int ReadString(string value, int position);
+    int WriteUnicode(string value, int position);
 
     byte[] ReadBytes(int position, int count);
 
@@ -40,9 +40,9 @@ internal interface ByteBuffer
 
     int ReadInt16(int position);
 
-    long GetShortLongAtPos(int position);
+    long ReadInt64(int position);
 
-    ByteBuffer GetObjectAtPos(int position);
+    ByteBuffer SliceAt(int position);
 
     string ReadString(int position, int count);
 
@@ -56,7 +56,7 @@ internal interface ByteBuffer
 
     char[] GetCharsAtPos(int position, int count);
 
-    void ResetBeforeRead(int position);
+    void ClearFrom(int position);
 
     void WriteByte(int value, int position);
 

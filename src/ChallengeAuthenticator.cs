@@ -12,7 +12,7 @@ using Sellalor.MaxDb.Dbm;
 /// </summary>
 internal sealed class ChallengeAuthenticator
 {
-    public ChallengeAuthenticator(object context, IAsyncCommandWithContextHandler<DbmCommand> communicationLink, IEnumerable<RequestPart> authenticator)
+    public ChallengeAuthenticator(object context, IAsyncCommandWithContextHandler<DbmCommand> communicationLink, IEnumerable<AuthenticationMethod> authenticator)
     {
         connctx = context;
         commlink = communicationLink;
@@ -21,26 +21,26 @@ internal sealed class ChallengeAuthenticator
 
     private readonly object connctx;
     private readonly IAsyncCommandWithContextHandler<DbmCommand> commlink;
-    private readonly IEnumerable<RequestPart> authenticators;
+    private readonly IEnumerable<AuthenticationMethod> authenticators;
 
-    private static string FormatIdentifier(string password, RequestPart authenticator)
+    private static string FormatIdentifier(string password, AuthenticationMethod authenticator)
     {
-        // The hash is computed with the uppercase flag set whenever the password contains a
+        // The hash is computed with the Unicode flag set whenever the password contains a
         // replacement character.
-        var uppercase = !AuthenticationHandlerBase.HasNoReplacementCharacter(password);
-        return $"{Resources.pr(-1216002315)}{authenticator.Name}{Resources.pr(-1216002336)}{HexFormatter.tm(authenticator.Encrypt(password, uppercase)).ToUpperInvariant()}";
+        var isUnicode = !AuthenticationHandlerBase.HasNoReplacementCharacter(password);
+        return $"{Resources.GetString(-1216002315)}{authenticator.Name}{Resources.GetString(-1216002336)}{HexFormatter.ToHex(authenticator.Encrypt(password, isUnicode)).ToUpperInvariant()}";
     }
 
     public async Task AuthenticateAsync(string user, string password)
     {
         var sb = new StringBuilder();
-        var authenticators = new List<RequestPart>(this.authenticators);
+        var authenticators = new List<AuthenticationMethod>(this.authenticators);
         bool skip;
         // An authenticator whose Serialize throws AuthenticationException is dropped and the offer
         // is rebuilt from scratch. An empty list ends the login with an AuthenticationException.
         do
         {
-            sb.Append($"{Resources.pr(-1216002479)}{user}{Resources.pr(-1216002488)}");
+            sb.Append($"{Resources.GetString(-1216002479)}{user}{Resources.GetString(-1216002488)}");
 
             skip = false;
             foreach (var authenticator in authenticators)
@@ -50,7 +50,7 @@ internal sealed class ChallengeAuthenticator
                     sb.Append(' ');
                     sb.Append(authenticator.Name);
                     sb.Append(' ');
-                    sb.Append(HexFormatter.tm(authenticator.Serialize()).ToUpperInvariant());
+                    sb.Append(HexFormatter.ToHex(authenticator.Serialize()).ToUpperInvariant());
                     sb.Append(' ');
                 }
                 catch (AuthenticationException)
@@ -61,7 +61,7 @@ internal sealed class ChallengeAuthenticator
 
                     if (authenticators.Count == 0)
                     {
-                        throw new AuthenticationException(Resources.pr(-1216002439));
+                        throw new AuthenticationException(Resources.GetString(-1216002439));
                     }
                     break;
                 }
@@ -69,7 +69,7 @@ internal sealed class ChallengeAuthenticator
 
         } while (skip);
 
-        RequestPart selected;
+        AuthenticationMethod selected;
         byte[] proposal;
         do
         {
@@ -82,7 +82,7 @@ internal sealed class ChallengeAuthenticator
                 authMethodIndex = authReply.IndexOf('\n');
                 if (authMethodIndex == -1)
                 {
-                    throw new AuthenticationException(Resources.pr(-1216002439));
+                    throw new AuthenticationException(Resources.GetString(-1216002439));
                 }
             }
             var authMethodIdentifier = authReply.Substring(0, authMethodIndex);
@@ -93,7 +93,7 @@ internal sealed class ChallengeAuthenticator
             // data.
             if (authReply.Length - authMethodIndex < 8)
             {
-                throw new AuthenticationException(string.Format(Resources.pr(-1216002557), authReply));
+                throw new AuthenticationException(string.Format(Resources.GetString(-1216002557), authReply));
             }
 
             authReply = authReply.Substring(authMethodIndex).Trim();
@@ -103,24 +103,24 @@ internal sealed class ChallengeAuthenticator
             // Prefix for the length-prefixed reader: two fixed bytes, then the data length. For
             // example, 32 data bytes give 00 01 20 followed by the data, 35 bytes in all.
             var authMessage = new byte[] { 0x00, 0x01, 0x00 };
-            var authReplyData = HexFormatter.tm(authReply);
+            var authReplyData = HexFormatter.FromHex(authReply);
             authMessage[2] = (byte) authReplyData.Length;
 
-            var authMessageLength = new byte[authMessage.Length + authReplyData.Length];
-            System.Buffer.BlockCopy(authMessage, 0, authMessageLength, 0, authMessage.Length);
-            System.Buffer.BlockCopy(authReplyData, 0, authMessageLength, authMessage.Length, authReplyData.Length);
+            var lengthPrefixedReply = new byte[authMessage.Length + authReplyData.Length];
+            System.Buffer.BlockCopy(authMessage, 0, lengthPrefixedReply, 0, authMessage.Length);
+            System.Buffer.BlockCopy(authReplyData, 0, lengthPrefixedReply, authMessage.Length, authReplyData.Length);
 
-            var reader = new LengthPrefixedBuffer(new BufferBase(authMessageLength));
+            var reader = new LengthPrefixedBuffer(new BufferBase(lengthPrefixedReply));
             reader.MoveNextItem();
             proposal = selected?.Deserialize(reader);
 
             if (proposal != null)
             {
                 sb = new StringBuilder();
-                sb.Append($"{Resources.pr(-1216002479)}{user}{Resources.pr(-1216002363)}");
+                sb.Append($"{Resources.GetString(-1216002479)}{user}{Resources.GetString(-1216002363)}");
                 sb.Append(authMethodIdentifier);
                 sb.Append(' ');
-                sb.Append(HexFormatter.tm(proposal).ToUpperInvariant());
+                sb.Append(HexFormatter.ToHex(proposal).ToUpperInvariant());
             }
         } while (proposal != null);
 

@@ -55,7 +55,7 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
             }
             catch (ArgumentException)
             {
-                throw new DbmException(40586, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + options.GetEncodingType());
+                throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + options.GetEncodingType());
             }
             // Same multiple-of-8 rounding as the ASCII path, but over encoded bytes, which may
             // outnumber the characters.
@@ -138,14 +138,14 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
             // reply.
             if (byte1 == 79 && byte2 == 75)
             {
-                int num;
+                int nextByte;
                 // Skips the rest of the status line up to and including the newline (10), or up to
                 // end of stream (-1).
                 do
                 {
                     try
                     {
-                        num = inputStream.ReadByte();
+                        nextByte = inputStream.ReadByte();
                     }
                     catch (IOException ex)
                     {
@@ -153,10 +153,10 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
                         throw new DbmException(40559, Resources.GetString(-1216002198), Resources.GetString(-1216003471) + ex.Message);
                     }
                 }
-                while (num != 10 && num != -1);
+                while (nextByte != 10 && nextByte != -1);
                 // A reply with an OK line but no newline yields empty text and an empty byte
                 // array, not an error.
-                if (num == -1)
+                if (nextByte == -1)
                 {
                     command.Result.Binary = new byte[0];
                     command.Result.Text = string.Empty;
@@ -187,7 +187,7 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
                         }
                         catch (ArgumentException)
                         {
-                            throw new DbmException(40586, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + session.GetOptions().GetEncodingType());
+                            throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + session.GetOptions().GetEncodingType());
                         }
                     }
                 }
@@ -225,7 +225,7 @@ internal sealed class CommandHandler : IAsyncCommandWithContextHandler<DbmComman
                     }
                     catch (ArgumentException)
                     {
-                        throw new DbmException(40586, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + encodingName);
+                        throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + encodingName);
                     }
                 }
             }

@@ -70,7 +70,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 			SetRequestHeader(request, 65);
 			// Offset 12 carries the reply number of the session to cancel.
 			request.WriteInt32(_replyNo, 12);
-			ConnectPacket packet = new ConnectPacket(request.fc(), _dbName, state, _settings.ServicePort, _settings.ServiceType);
+			ConnectPacket packet = new ConnectPacket(request.GetBuffer(), _dbName, state, _settings.ServicePort, _settings.ServiceType);
 			packet.Finish();
 			await connection.WritePacketAsync(request, packet.GetPosition()).ConfigureAwait(false);
 			connection.TryDisconnect();
@@ -158,16 +158,16 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 	/// The size argument excludes the 24-byte header. 8236 gives 8260 bytes, the size
 	/// ReadPacketAsync reads into.
 	/// </summary>
-	private static BufferBase GetIpcWriter(int request)
+	private static BufferBase GetIpcWriter(int size)
 	{
-		return new BufferBase(request + 24);
+		return new BufferBase(size + 24);
 	}
 
-	private void SetRequestHeader(ByteBuffer request, int mRequest)
+	private void SetRequestHeader(ByteBuffer request, int requestKind)
 	{
 		request.WriteInt32(0, 0);
 		request.WriteByte(3, 4);
-		request.WriteByte(mRequest, 5);
+		request.WriteByte(requestKind, 5);
 		request.WriteByte(0, 6);
 		request.WriteByte(0, 7);
 		// This is the reply number taken from the sign-in reply. It stays 0 while signing in.
@@ -197,14 +197,14 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 	private async Task WritePacketAsync(BufferBase packet, int length)
 	{
 		SetPacketLength(packet, length);
-		await _communicationStream.WriteAsync(packet.fc(), 0, length + 24).ConfigureAwait(false);
+		await _communicationStream.WriteAsync(packet.GetBuffer(), 0, length + 24).ConfigureAwait(false);
 	}
 
 	private async Task AuthenticateAsync(string dbName, string username, string password, ConnectionInfo info)
 	{
-		BufferBase request = GetIpcWriter(info.GetMajorVersion());
+		BufferBase request = GetIpcWriter(info.GetMaxPacketSize());
 		SetRequestHeader(request, 91);
-		ConnectPacket packet = new ConnectPacket(request.fc(), dbName, info, _settings.ServicePort, _settings.ServiceType);
+		ConnectPacket packet = new ConnectPacket(request.GetBuffer(), dbName, info, _settings.ServicePort, _settings.ServiceType);
 		packet.WriteString(username, 100);
 		packet.WriteString(password, 112);
 		packet.WriteFlag(true, 89);
@@ -215,7 +215,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 	public async Task SendPacketAsync(ByteBuffer packet, int length)
 	{
 		// The packet must come from CreatePacket, or the cast throws.
-		BufferBase request = ((PacketHolder)packet).tn;
+		BufferBase request = ((PacketHolder)packet).Request;
 		SetRequestHeader(request, 63);
 		await WritePacketAsync(request, length).ConfigureAwait(false);
 	}
@@ -236,7 +236,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 
 	public ByteBuffer CreatePacket()
 	{
-		return new PacketHolder(_connectionInfo.GetMajorVersion());
+		return new PacketHolder(_connectionInfo.GetMaxPacketSize());
 	}
 
 	public bool IsSocketConnection()
@@ -267,23 +267,23 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 
 	public int GetMaxPacketSize()
 	{
-		return _connectionInfo.GetMajorVersion();
+		return _connectionInfo.GetMaxPacketSize();
 	}
 
 	public void TraceConnection(ITraceWriter writer)
 	{
-		writer.WriteTrace(string.Concat(Resources.pr(-1216000193), IsDefaultIsolation ? Resources.pr(-1216000037) : "SERIALIZABLE", Resources.pr(-1216000049)));
+		writer.WriteTrace(string.Concat(Resources.GetString(-1216000193), IsDefaultIsolation ? Resources.GetString(-1216000037) : "SERIALIZABLE", Resources.GetString(-1216000049)));
 		if (!CompressionEnabled)
 		{
-			writer.WriteTrace(Resources.pr(-1216000009));
+			writer.WriteTrace(Resources.GetString(-1216000009));
 		}
 		else
 		{
-			writer.WriteTrace(Resources.pr(-1216000099));
-			writer.WriteTrace(string.Concat(Resources.pr(-1216000065), _settings.ReplyCompression, Resources.pr(-1216000049)));
-			writer.WriteTrace(string.Concat(Resources.pr(-1216000931), _settings.ReplyLength, Resources.pr(-1216000049)));
+			writer.WriteTrace(Resources.GetString(-1216000099));
+			writer.WriteTrace(string.Concat(Resources.GetString(-1216000065), _settings.ReplyCompression, Resources.GetString(-1216000049)));
+			writer.WriteTrace(string.Concat(Resources.GetString(-1216000931), _settings.ReplyLength, Resources.GetString(-1216000049)));
 		}
-		writer.WriteTrace(string.Concat(Resources.pr(-1216000909), this));
+		writer.WriteTrace(string.Concat(Resources.GetString(-1216000909), this));
 	}
 
 	public void ConfigureCommunicationSettings(DbAdminClientSettings settings, string uri, string isolationLevelInUpper)
@@ -298,7 +298,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 		if (settings.ReplyCompression != DbAdminCompression.Auto)
 		{
 			// Integer division: a ReplyLength of 32768 gives "32K", and 1500 gives "1K".
-			CompressionCommand = string.Format("COMPRESS {0}K {1} ASCII", (int)settings.ReplyLength / 1024, settings.ReplyCompression.ToString().ToLowerInvariant());
+			CompressionCommand = string.Format("COMPRESS {0}K {1} ASCII", settings.ReplyLength / 1024, settings.ReplyCompression.ToString().ToLowerInvariant());
 		}
 		// The ordinal search is case-sensitive, so callers pass the level in upper case.
 		// Compression is enabled only when a compression command was also built.
@@ -358,7 +358,7 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 					int errorCode = header.ReadInt16(16);
 					if (errorCode != 0)
 					{
-						throw ErrorFactory.fd(errorCode);
+						throw ErrorFactory.FromErrorCode(errorCode);
 					}
 					readLength = header.ReadInt32(20) - count;
 					if (readLength < 0)
@@ -376,13 +376,13 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 				}
 				while (chunkSize > 0)
 				{
-					int num = await _communicationStream.ReadAsync(dataBuffer, currentSize, chunkSize).ConfigureAwait(false);
-					if (num <= 0)
+					int received = await _communicationStream.ReadAsync(dataBuffer, currentSize, chunkSize).ConfigureAwait(false);
+					if (received <= 0)
 					{
 						throw new RteException("Nicht genügend Bytes für Header gelesen", ErrorCatalog.ErrorCodes[8], 8);
 					}
-					currentSize += num;
-					chunkSize -= num;
+					currentSize += received;
+					chunkSize -= received;
 				}
 			}
 			return rdr;
@@ -429,11 +429,11 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 			{
 				throw new RteException("Ungültige Datenpaketlänge: Protokollfehler", ErrorCatalog.ErrorCodes[8], 8);
 			}
-			int num;
-			for (; rc < packetLength; rc += num)
+			int received;
+			for (; rc < packetLength; rc += received)
 			{
-				num = await _communicationStream.ReadAsync(headerBuffer, rc, packetLength - rc).ConfigureAwait(false);
-				if (num <= 0)
+				received = await _communicationStream.ReadAsync(headerBuffer, rc, packetLength - rc).ConfigureAwait(false);
+				if (received <= 0)
 				{
 					throw new RteException("Nicht genügend Bytes für Header gelesen", ErrorCatalog.ErrorCodes[1], 1);
 				}
@@ -456,11 +456,11 @@ internal sealed class DbAdminConnection : ConnectionOptions, IConnection, IDispo
 			reader = new BufferBase(buffer);
 			break;
 		case 2:
-			reader = new BufferAccessor(buffer);
+			reader = new LittleEndianBuffer(buffer);
 			break;
 		// Any swap kind other than 1 or 2 is rejected.
 		default:
-			throw new RteException(Resources.pr(-1216000978), 64828, 1);
+			throw new RteException(Resources.GetString(-1216000978), 64828, 1);
 		}
 		return reader;
 	}

@@ -86,7 +86,7 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         return true;
     }
 
-    public int GetCurrentValue()
+    public int GetValueLength()
     {
         return this.valueLength;
     }
@@ -98,7 +98,7 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
 
     private int ReadLength(int offset)
     {
-        int num = base.ReadInt(offset);
+        int num = base.ReadUnsignedByte(offset);
         // 0 to 245 are literal lengths. 255 introduces a 16-bit length. 254, 251 and 249 become
         // the special values -1, -2 and -3. Any other byte throws.
         if (num <= 245)
@@ -213,11 +213,11 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         this.position += len;
     }
 
-    public override void ReadPacketBytes(byte[] value, int offset, int length)
+    public override void WritePacketBytes(byte[] value, int offset, int length)
     {
         int len = value.Length;
         this.position += this.WriteLength(len, this.position);
-        base.ReadPacketBytes(value, this.position, len);
+        base.WritePacketBytes(value, this.position, len);
         this.position += len;
     }
 
@@ -246,7 +246,7 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
     {
         this.MoveTo(index);
         // The length argument is ignored. The item's own value length is used.
-        return base.ReadBytes(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadBytes(this.GetPosition(), this.GetValueLength());
     }
 
     public override byte ReadByte(int index)
@@ -255,10 +255,10 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         return base.ReadByte(this.GetPosition());
     }
 
-    public override int ReadInt(int index)
+    public override int ReadUnsignedByte(int index)
     {
         this.MoveTo(index);
-        return base.ReadInt(this.GetPosition());
+        return base.ReadUnsignedByte(this.GetPosition());
     }
 
     public override int ReadInt16(int index)
@@ -273,34 +273,34 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
         return base.ReadInt32(this.GetPosition());
     }
 
-    public override long GetShortLongAtPos(int index)
+    public override long ReadInt64(int index)
     {
         this.MoveTo(index);
-        return base.GetShortLongAtPos(this.GetPosition());
+        return base.ReadInt64(this.GetPosition());
     }
 
     public override string ReadString(int index, int length)
     {
         this.MoveTo(index);
-        return base.ReadString(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadString(this.GetPosition(), this.GetValueLength());
     }
 
     public override byte[] GetDbStringBytesAtPos(int index, int length)
     {
         this.MoveTo(index);
-        return base.GetDbStringBytesAtPos(this.GetPosition(), this.GetCurrentValue());
+        return base.GetDbStringBytesAtPos(this.GetPosition(), this.GetValueLength());
     }
 
     public override string ReadText(int index, int length)
     {
         this.MoveTo(index);
-        return base.ReadText(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadText(this.GetPosition(), this.GetValueLength());
     }
 
     public override string ReadAsciiText(int index, int length)
     {
         this.MoveTo(index);
-        return base.ReadAsciiText(this.GetPosition(), this.GetCurrentValue());
+        return base.ReadAsciiText(this.GetPosition(), this.GetValueLength());
     }
 
     public override char GetCharAtPos(int index)
@@ -312,6 +312,6 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
     public override char[] GetCharsAtPos(int index, int length)
     {
         this.MoveTo(index);
-        return base.GetCharsAtPos(this.GetPosition(), this.GetCurrentValue());
+        return base.GetCharsAtPos(this.GetPosition(), this.GetValueLength());
     }
 }

@@ -39,7 +39,7 @@ internal sealed class ProtocolHandler : IAsyncCommandWithContextHandler<DbmComma
         catch (ArgumentException)
         {
           // An unknown encoding name is reported as DbmException 40586.
-          throw new DbmException(40586, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + encodingName);
+          throw new DbmException(ErrorCode.DBM_READ_ERROR, Resources.GetString(-1216002328), Resources.GetString(-1216002611) + encodingName);
         }
         length = (bytes.Length + 8 - 1) / 8 * 8;
         request.WriteBuffer(bytes, 0);
@@ -53,12 +53,12 @@ internal sealed class ProtocolHandler : IAsyncCommandWithContextHandler<DbmComma
         // The payload starts after the first newline. With no newline, IndexOf returns -1, so
         // start is 0 and the whole reply is used.
         int start = header.IndexOf('\n') + 1;
-        command.Result.Text = reply.FormatMessage(start, reply.GetLength() - start, options.GetEncodingType());
+        command.Result.Text = reply.ReadEncodedString(start, reply.GetLength() - start, options.GetEncodingType());
         command.Result.Binary = reply.ReadBytes(start, reply.GetLength() - start);
       }
       else
       {
-        command.Result.Exception = (Exception)ErrorParser.ParseError(reply);
+        command.Result.Exception = ErrorParser.ParseError(reply);
         throw command.Result.Exception;
       }
     }

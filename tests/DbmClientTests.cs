@@ -47,7 +47,7 @@ public class DbmClientTests : IDisposable
         Assert.Equal(new[] { limits.GetPatchLevel(), limits.GetMinorVersion(), limits.GetProtocolVersion(), limits.GetBuildNumber() },
             new[] { 32, 36, 40, 44 }.Select(connect.ReadInt32));
         // The server's release minus its build, both read back through StateBuffer.
-        Assert.Equal(limits.GetMajorVersion(), connection.GetMaxPacketSize());
+        Assert.Equal(limits.GetMaxPacketSize(), connection.GetMaxPacketSize());
         Assert.True(connection.IsSocketConnection());
 
         await connection.CancelAsync();
@@ -122,7 +122,7 @@ public class DbmClientTests : IDisposable
     public async Task CommandGoesOutAsAsciiPacketThroughTheChainThenStopsAtTheReplyCheck()
     {
         // The factory's chain without its trace decorator, whose first step is a hidden string.
-        var chain = new DbmCommandAuthenticationDecorator(new CommandHandler(new ProtocolHandler()), new AuthenticationHandler(new SecretHasher(new CredentialStore())));
+        var chain = new DbmCommandAuthenticationDecorator(new CommandHandler(new ProtocolHandler()), new AuthenticationHandler(new FailoverAuthenticationHost(new ChallengeResponseAuthenticationHandler())));
         var client = new DbAdminClient(new AdminConnectionFactory(), chain, new DefaultTraceWriter());
         client.Settings.Hostname = "localhost";
         client.Settings.DbName = "DB1";
@@ -160,7 +160,7 @@ public class DbmClientTests : IDisposable
         reply.WriteAscii("OK\n", 24);
         var connection = new DbAdminConnection(Settings());
         const BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
-        typeof(DbAdminConnection).GetField("_communicationStream", own).SetValue(connection, new ZlibTests.Trickle(connect.fc().Concat(reply.fc()).ToArray()));
+        typeof(DbAdminConnection).GetField("_communicationStream", own).SetValue(connection, new ZlibTests.Trickle(connect.GetBuffer().Concat(reply.GetBuffer()).ToArray()));
 
         var header = await (Task<BufferBase>)typeof(DbAdminConnection).GetMethod("ReadPacketAsync", own).Invoke(connection, null);
         var data = await connection.ReceiveAsync();
@@ -172,12 +172,12 @@ public class DbmClientTests : IDisposable
     [Fact]
     public void LittleEndianNegativeNumbersKeepTheirSign()
     {
-        var buffer = new BufferAccessor(new byte[6]);
+        var buffer = new LittleEndianBuffer(new byte[6]);
 
         buffer.WriteInt32(-1, 0);
         buffer.WriteInt16(-2, 4);
 
-        Assert.Equal(new byte[] { 255, 255, 255, 255, 254, 255 }, buffer.fc());
+        Assert.Equal(new byte[] { 255, 255, 255, 255, 254, 255 }, buffer.GetBuffer());
         Assert.Equal(-1, buffer.ReadInt32(0));
     }
 
@@ -224,11 +224,11 @@ public class DbmClientTests : IDisposable
         var reader = new LengthPrefixedBuffer(new BufferBase(data));
 
         Assert.True(reader.MoveNextItem());
-        Assert.Equal("AB", reader.GetBuffer().ReadString(reader.GetPosition(), reader.GetCurrentValue()));
+        Assert.Equal("AB", reader.GetBuffer().ReadString(reader.GetPosition(), reader.GetValueLength()));
         Assert.True(reader.MoveNextItem());
-        Assert.Equal(long300, reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetCurrentValue()));
+        Assert.Equal(long300, reader.GetBuffer().ReadBytes(reader.GetPosition(), reader.GetValueLength()));
         Assert.True(reader.MoveNextItem());
-        Assert.Equal("CDE", reader.GetBuffer().ReadString(reader.GetPosition(), reader.GetCurrentValue()));
+        Assert.Equal("CDE", reader.GetBuffer().ReadString(reader.GetPosition(), reader.GetValueLength()));
         Assert.False(reader.MoveNextItem());
         // Indexed reads walk back to the item asked for.
         Assert.Equal("AB", reader.ReadString(1, 0));

@@ -70,74 +70,74 @@ public class DbmLoginTests
     }
 
     [Fact]
-    public void EncryptedSessionProvesWithServerKeyTagAndTheRandomItSent()
+    public void Sha256ChallengeMethodProvesWithServerKeyTagAndTheRandomItSent()
     {
         var key = B("8bytekey");
         var tag = Enumerable.Range(1, 32).Select(i => (byte) i).ToArray();
-        var session = new EncryptedSession();
+        var session = new Sha256ChallengeMethod();
         var sent = session.Serialize();
         Assert.Equal(64, sent.Length);
         Assert.Null(session.Deserialize(Reader(Env(key.Concat(tag).ToArray()))));
-        Assert.Equal(0, session.GetVersion());
+        Assert.Equal(0, session.GetIterations());
         Assert.Equal(Proof(key, sent, tag), session.Encrypt("PW", false));
     }
 
     [Fact]
-    public void EncryptedSessionReadsNestedEnvelopeAndStopsAtOptionsOrShortData()
+    public void Sha256ChallengeMethodReadsNestedEnvelopeAndStopsAtOptionsOrShortData()
     {
-        var nested = new EncryptedSession();
+        var nested = new Sha256ChallengeMethod();
         nested.Deserialize(Reader(Env(Env(B("key"), B("tag")))));
         Assert.Equal(Proof(B("key"), nested.Serialize(), B("tag")), nested.Encrypt("PW", false));
 
-        var parsed = new EncryptedSession();
+        var parsed = new Sha256ChallengeMethod();
         parsed.ParseEnvelope(Env(B("k2"), B("t2")));
         Assert.Equal(Proof(B("k2"), parsed.Serialize(), B("t2")), parsed.Encrypt("PW", false));
 
         // Key and tag are read before the option block, whose names are hidden strings.
-        var withOptions = new EncryptedSession();
+        var withOptions = new Sha256ChallengeMethod();
         Assert.ThrowsAny<Exception>(() => withOptions.Deserialize(Reader(Env(Env(B("key"), B("tag")), Env(B("n"), B("4096"))))));
         Assert.Equal(Proof(B("key"), withOptions.Serialize(), B("tag")), withOptions.Encrypt("PW", false));
 
         // A key without tag is invalid data (its message is a hidden string).
-        Assert.ThrowsAny<Exception>(() => new EncryptedSession().Deserialize(Reader(Env(Env(B("key"))))));
-        Assert.ThrowsAny<Exception>(() => new EncryptedSession().ParseEnvelope(Env(B("key"))));
+        Assert.ThrowsAny<Exception>(() => new Sha256ChallengeMethod().Deserialize(Reader(Env(Env(B("key"))))));
+        Assert.ThrowsAny<Exception>(() => new Sha256ChallengeMethod().ParseEnvelope(Env(B("key"))));
     }
 
     [Fact]
-    public void EnvelopeCodecTakesLastItemAsTagAndTheRestAsKeys()
+    public void MultiKeyChallengeMethodTakesLastItemAsTagAndTheRestAsKeys()
     {
-        var parsed = new EnvelopeCodec();
+        var parsed = new MultiKeyChallengeMethod();
         parsed.ParseEnvelope(Env(B("k1"), B("k2"), B("k3"), B("tag")));
-        var read = new EnvelopeCodec();
+        var read = new MultiKeyChallengeMethod();
         Assert.Null(read.Deserialize(Reader(Env(Env(B("k1"), B("k2"), B("k3"), B("tag"))))));
         foreach (var codec in new[] { parsed, read })
         {
-            Assert.Equal(new[] { B("k1"), B("k2"), B("k3") }, ((ArrayList) Field(typeof(EnvelopeCodec), "keys", codec)).Cast<byte[]>());
-            Assert.Equal(B("tag"), Field(typeof(EncryptedSession), "tag", codec));
+            Assert.Equal(new[] { B("k1"), B("k2"), B("k3") }, ((ArrayList) Field(typeof(MultiKeyChallengeMethod), "keys", codec)).Cast<byte[]>());
+            Assert.Equal(B("tag"), Field(typeof(Sha256ChallengeMethod), "tag", codec));
         }
-        Assert.Equal(-1, parsed.GetVersion());
-        Assert.ThrowsAny<Exception>(() => new EnvelopeCodec().ParseEnvelope(Env(B("k1"))));
+        Assert.Equal(-1, parsed.GetIterations());
+        Assert.ThrowsAny<Exception>(() => new MultiKeyChallengeMethod().ParseEnvelope(Env(B("k1"))));
     }
 
     [Fact]
     public void HexBothWays()
     {
-        Assert.Equal("00ff10", HexFormatter.tm(new byte[] { 0, 255, 16 }));
-        Assert.Equal(new byte[] { 0, 255, 16 }, HexFormatter.tm("00FF10"));
-        Assert.Throws<FormatException>(() => HexFormatter.tm("zz"));
+        Assert.Equal("00ff10", HexFormatter.ToHex(new byte[] { 0, 255, 16 }));
+        Assert.Equal(new byte[] { 0, 255, 16 }, HexFormatter.FromHex("00FF10"));
+        Assert.Throws<FormatException>(() => HexFormatter.FromHex("zz"));
     }
 
     [Fact]
-    public void SecretHasherSwapsHandlerOnFailoverCodesAndCleanupRestores()
+    public void FailoverAuthenticationHostSwapsHandlerOnFailoverCodesAndCleanupRestores()
     {
         var first = new Failing(1);
-        var host = new SecretHasher(first);
+        var host = new FailoverAuthenticationHost(first);
         Assert.True(host.CanHandle(null));
         Assert.Same(first, host.AuthenticationHandler);
         Assert.True(host.CanHandle(new DbmException(40559, "", "")));
-        Assert.IsType<AuthenticationHandler2>(host.AuthenticationHandler);
+        Assert.IsType<PassThroughAuthenticationHandler>(host.AuthenticationHandler);
         Assert.True(host.CanHandle(new DbmException(40590, "", "")));
-        Assert.IsType<SecondFailoverHandler>(host.AuthenticationHandler);
+        Assert.IsType<PlainLogonAuthenticationHandler>(host.AuthenticationHandler);
         var other = new DbmException(40586, "", "");
         Assert.Same(other, Assert.Throws<DbmException>(() => host.CanHandle(other)));
         host.Cleanup();
@@ -149,23 +149,23 @@ public class DbmLoginTests
     {
         var failing = new Failing(40559);
         var next = new Next();
-        var handler = new AuthenticationHandler(new SecretHasher(failing));
+        var handler = new AuthenticationHandler(new FailoverAuthenticationHost(failing));
         var command = new AuthenticationCommand(new DbmCommand("logon"), "dbm,secret");
         await handler.HandleAuthenticationAsync(command, "ctx", next);
         await handler.HandleAuthenticationAsync(command, "ctx", next);
         Assert.Equal(2, failing.Calls);
         Assert.Equal(new DbmCommand[] { command, command }, next.Commands);
 
-        var refused = new AuthenticationHandler(new SecretHasher(new Failing(40586)));
+        var refused = new AuthenticationHandler(new FailoverAuthenticationHost(new Failing(40586)));
         Assert.Equal(40586, (await Assert.ThrowsAsync<DbmException>(() => refused.HandleAuthenticationAsync(command, "ctx", next))).ErrorCode);
     }
 
     [Fact]
-    public async Task CredentialStoreLogonStopsAtFirstHiddenString()
+    public async Task ChallengeResponseAuthenticationHandlerLogonStopsAtFirstHiddenString()
     {
         var next = new Next();
         var command = new AuthenticationCommand(new DbmCommand("logon"), "dbm,secret");
-        var stop = await Assert.ThrowsAnyAsync<Exception>(() => new AuthenticationHandler(new SecretHasher(new CredentialStore())).HandleAuthenticationAsync(command, new CommandSession(), next));
+        var stop = await Assert.ThrowsAnyAsync<Exception>(() => new AuthenticationHandler(new FailoverAuthenticationHost(new ChallengeResponseAuthenticationHandler())).HandleAuthenticationAsync(command, new CommandSession(), next));
         // The logon data was split and the challenge exchange began; its first text is hidden.
         Assert.Contains("ChallengeAuthenticator", stop.StackTrace);
         Assert.Empty(next.Commands);

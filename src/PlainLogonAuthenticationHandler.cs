@@ -3,10 +3,10 @@ using Sellalor.MaxDb.Dbm.Authentication;
 using System.Threading.Tasks;
 
 /// <summary>
-/// The handler SecretHasher switches to on error 40590: no challenge exchange, only the plain
-/// logon command carrying the logon data, as CredentialStore sends after an AuthenticationException.
+/// The handler FailoverAuthenticationHost switches to on error 40590: no challenge exchange, only the plain
+/// logon command carrying the logon data, as ChallengeResponseAuthenticationHandler sends after an AuthenticationException.
 /// </summary>
-internal sealed class SecondFailoverHandler : IAuthenticationHandler
+internal sealed class PlainLogonAuthenticationHandler : IAuthenticationHandler
 {
     public async Task HandleAuthenticationAsync(
         AuthenticationCommand command, object context, IAsyncCommandWithContextHandler<DbmCommand> handler

@@ -3,9 +3,9 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Text;
 
-internal class EncryptedSession : RequestPart
+internal class Sha256ChallengeMethod : AuthenticationMethod
 {
-	private byte[] m_randomServerBytes;
+	private byte[] m_randomClientBytes;
 
 	private int m_Iterations;
 
@@ -13,7 +13,7 @@ internal class EncryptedSession : RequestPart
 
 	protected byte[] tag;
 
-	public EncryptedSession()
+	public Sha256ChallengeMethod()
 	{
 	}
 
@@ -21,33 +21,33 @@ internal class EncryptedSession : RequestPart
 	{
 		// The random value is cached, so Serialize and EncryptText use the same bytes. The value
 		// sent to the server must match the one used in the computation.
-		if (this.m_randomServerBytes != null)
-			return this.m_randomServerBytes;
+		if (this.m_randomClientBytes != null)
+			return this.m_randomClientBytes;
 		byte[] randomClientBytes;
-		this.m_randomServerBytes = new byte[64];
+		this.m_randomClientBytes = new byte[64];
 		// Up to 10 attempts are made. The last failure is wrapped in an AuthenticationException.
-		int num1 = 10;
+		int attemptsLeft = 10;
 		for (; ; )
 		{
 			try
 			{
 				using (RandomNumberGenerator randomNumberGenerator = RandomNumberGenerator.Create())
 				{
-					byte[] buf = this.m_randomServerBytes;
+					byte[] buf = this.m_randomClientBytes;
 					if (buf == null)
 					{
 						throw new AuthenticationException(Resources.GetString(-1216002996));
 					}
 					randomNumberGenerator.GetBytes(buf);
 				}
-				randomClientBytes = this.m_randomServerBytes;
+				randomClientBytes = this.m_randomClientBytes;
 				break;
 			}
 			catch (Exception ex)
 			{
-				this.m_randomServerBytes = null;
-				num1--;
-				if (num1 <= 0)
+				this.m_randomClientBytes = null;
+				attemptsLeft--;
+				if (attemptsLeft <= 0)
 				{
 					throw new AuthenticationException(string.Format(Resources.GetString(-1216002968), ex.Message), ex);
 				}
@@ -56,37 +56,32 @@ internal class EncryptedSession : RequestPart
 		return randomClientBytes;
 	}
 
-	protected static byte[] m_getBytes(string serverChallenge, bool isUni)
+	protected static byte[] GetTextBytes(string text, bool isUni)
 	{
 		if (!isUni)
 		{
-			return Encoding.Default.GetBytes(serverChallenge);
+			return Encoding.Default.GetBytes(text);
 		}
 		// Two bytes are allocated per char for the Unicode form.
-		BufferBase maxDbStream = new BufferBase(serverChallenge.Length * 2);
-		maxDbStream.WriteChars(serverChallenge.ToCharArray(), 0, serverChallenge.Length * 2);
+		BufferBase maxDbStream = new BufferBase(text.Length * 2);
+		maxDbStream.WriteChars(text.ToCharArray(), 0, text.Length * 2);
 		return maxDbStream.ReadBytes(0, maxDbStream.GetLength());
 	}
 
-	protected virtual byte[] EncryptText(String serverChallenge, Boolean isUni)
+	protected virtual byte[] EncryptText(String password, Boolean isUni)
 	{
-		byte[] clientChallengeDataFromString;
+		byte[] proof;
 		try
 		{
-			byte[] array = EncryptedSession.m_getBytes(serverChallenge, isUni);
+			byte[] passwordBytes = Sha256ChallengeMethod.GetTextBytes(password, isUni);
 			CipherTransform cipherTransform = new CipherTransform();
-			byte[] sessionKey = this.m_sessionKey;
-			byte[] array2 = array;
-			byte[] generateClientRandomSalt = this.GenerateRandomKey();
-			byte[] array3 = this.tag;
-			byte[] array4 = cipherTransform.Compute(sessionKey, array2, generateClientRandomSalt, array3);
-			clientChallengeDataFromString = array4;
+			proof = cipherTransform.Compute(this.m_sessionKey, passwordBytes, this.GenerateRandomKey(), this.tag);
 		}
 		catch (Exception ex)
 		{
 			throw new AuthenticationException(string.Format(Resources.GetString(-1216003015), ex.Message), ex);
 		}
-		return clientChallengeDataFromString;
+		return proof;
 	}
 
 	public virtual void ParseEnvelope(byte[] chapValue)
@@ -98,18 +93,18 @@ internal class EncryptedSession : RequestPart
 		{
 			throw new AuthenticationException(string.Format(Resources.GetString(-1216003015), HexFormatter.ToHex(chapValue)));
 		}
-		this.m_sessionKey = maxDbParser.GetBuffer().ReadBytes(maxDbParser.GetPosition(), maxDbParser.GetCurrentValue());
+		this.m_sessionKey = maxDbParser.GetBuffer().ReadBytes(maxDbParser.GetPosition(), maxDbParser.GetValueLength());
 		if (!maxDbParser.MoveNextItem())
 		{
 			throw new AuthenticationException(string.Format(Resources.GetString(-1216003015), HexFormatter.ToHex(chapValue)));
 		}
-		this.tag = maxDbParser.GetBuffer().ReadBytes(maxDbParser.GetPosition(), maxDbParser.GetCurrentValue());
+		this.tag = maxDbParser.GetBuffer().ReadBytes(maxDbParser.GetPosition(), maxDbParser.GetValueLength());
 	}
 
 	/// <summary>
 	/// This returns 0 until an iteration option has been parsed.
 	/// </summary>
-	public virtual int GetVersion()
+	public virtual int GetIterations()
 	{
 		return this.m_Iterations;
 	}
@@ -131,56 +126,56 @@ internal class EncryptedSession : RequestPart
 	{
 		// A 40-byte item is taken as an 8-byte session key followed by a 32-byte tag. No options
 		// are read, so the iteration count stays 0.
-		if (serverData.GetCurrentValue() == 40)
+		if (serverData.GetValueLength() == 40)
 		{
 			this.m_sessionKey = serverData.GetBuffer().ReadBytes(serverData.GetPosition(), 8);
-			this.tag = serverData.GetBuffer().ReadBytes(serverData.GetPosition() + 8, serverData.GetCurrentValue() - 8);
+			this.tag = serverData.GetBuffer().ReadBytes(serverData.GetPosition() + 8, serverData.GetValueLength() - 8);
 			return null;
 		}
 
-		LengthPrefixedBuffer keyParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetCurrentValue())));
+		LengthPrefixedBuffer keyParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetValueLength())));
 		if (!keyParser.MoveNextItem())
 		{
-			throw EncryptedSession.InvalidServerData(serverData, null);
+			throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 		}
-		this.m_sessionKey = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetCurrentValue());
+		this.m_sessionKey = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetValueLength());
 		if (!keyParser.MoveNextItem())
 		{
-			throw EncryptedSession.InvalidServerData(serverData, null);
+			throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 		}
-		this.tag = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetCurrentValue());
+		this.tag = keyParser.GetBuffer().ReadBytes(keyParser.GetPosition(), keyParser.GetValueLength());
 
 		// The option block is optional. It holds name and value items in turn.
 		if (serverData.MoveNextItem())
 		{
-			LengthPrefixedBuffer optionParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetCurrentValue())));
+			LengthPrefixedBuffer optionParser = new LengthPrefixedBuffer(new BufferBase(serverData.GetBuffer().ReadBytes(serverData.GetPosition(), serverData.GetValueLength())));
 			if (!optionParser.MoveNextItem())
 			{
-				throw EncryptedSession.InvalidServerData(serverData, null);
+				throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 			}
 			do
 			{
-				string optionName = optionParser.GetBuffer().ReadString(optionParser.GetPosition(), optionParser.GetCurrentValue());
+				string optionName = optionParser.GetBuffer().ReadString(optionParser.GetPosition(), optionParser.GetValueLength());
 				if (optionName == Resources.GetString(-1216002888))
 				{
 					if (!optionParser.MoveNextItem())
 					{
-						throw EncryptedSession.InvalidServerData(serverData, null);
+						throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 					}
 					try
 					{
 						// A value that is not a number, or does not fit in an int, is reported as
 						// invalid server data.
-						this.m_Iterations = Convert.ToInt32(optionParser.GetBuffer().ReadString(optionParser.GetPosition(), optionParser.GetCurrentValue()));
+						this.m_Iterations = Convert.ToInt32(optionParser.GetBuffer().ReadString(optionParser.GetPosition(), optionParser.GetValueLength()));
 					}
 					catch (Exception ex)
 					{
-						throw EncryptedSession.InvalidServerData(serverData, ex);
+						throw Sha256ChallengeMethod.InvalidServerData(serverData, ex);
 					}
 				}
 				else if (!optionParser.MoveNextItem())
 				{
-					throw EncryptedSession.InvalidServerData(serverData, null);
+					throw Sha256ChallengeMethod.InvalidServerData(serverData, null);
 				}
 			}
 			while (optionParser.MoveNextItem());
@@ -196,14 +191,14 @@ internal class EncryptedSession : RequestPart
 		return new AuthenticationException(message, innerException);
 	}
 
-	public override byte[] Encrypt(string serverChallenge, bool isUni)
+	public override byte[] Encrypt(string password, bool isUni)
 	{
-		// A null challenge is rejected here with its own message instead of the generic wrapped
+		// A null password is rejected here with its own message instead of the generic wrapped
 		// error.
-		if (serverChallenge == null)
+		if (password == null)
 		{
 			throw new AuthenticationException(Resources.GetString(-1216002729));
 		}
-		return this.EncryptText(serverChallenge, isUni);
+		return this.EncryptText(password, isUni);
 	}
 }

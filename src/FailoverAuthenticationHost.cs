@@ -1,9 +1,9 @@
 using Sellalor.MaxDb.Dbm.Authentication;
 using Sellalor.MaxDb.Dbm.Exceptions;
 
-internal sealed class SecretHasher : AuthenticationHost
+internal sealed class FailoverAuthenticationHost : AuthenticationHost
 {
-    public SecretHasher(IAuthenticationHandler authenticationHandler)
+    public FailoverAuthenticationHost(IAuthenticationHandler authenticationHandler)
     {
         this.authenticationHandler = defaultAuthenticationHandler = authenticationHandler;
     }
@@ -33,10 +33,10 @@ internal sealed class SecretHasher : AuthenticationHost
         switch (exception.ErrorCode)
         {
             case 40559:
-                SetAuthenticationHandler(new AuthenticationHandler2());
+                SetAuthenticationHandler(new PassThroughAuthenticationHandler());
                 break;
             case 40590:
-                SetAuthenticationHandler(new SecondFailoverHandler());
+                SetAuthenticationHandler(new PlainLogonAuthenticationHandler());
                 break;
             default:
                 throw exception;
