@@ -98,20 +98,20 @@ internal sealed class LengthPrefixedBuffer : BinaryBuffer
 
     private int ReadLength(int offset)
     {
-        int num = base.ReadUnsignedByte(offset);
+        int lengthByte = base.ReadUnsignedByte(offset);
         // 0 to 245 are literal lengths. 255 introduces a 16-bit length. 254, 251 and 249 become
         // the special values -1, -2 and -3. Any other byte throws.
-        if (num <= 245)
-            return num;
-        if (num == 255)
+        if (lengthByte <= 245)
+            return lengthByte;
+        if (lengthByte == 255)
             return base.ReadInt16(offset + 1);
-        if (num == 254)
+        if (lengthByte == 254)
             return -1;
-        if (num == 251)
+        if (lengthByte == 251)
             return -2;
-        if (num == 249)
+        if (lengthByte == 249)
             return -3;
-        throw new CommunicationException(string.Format(Resources.GetString(-1216003209), num));
+        throw new CommunicationException(string.Format(Resources.GetString(-1216003209), lengthByte));
     }
 
     private int WriteLength(int length, int offset)
