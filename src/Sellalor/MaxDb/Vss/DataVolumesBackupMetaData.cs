@@ -49,9 +49,9 @@ namespace Sellalor.MaxDb.Vss
     /// </summary>
     public static DataVolumesBackupMetaData FromJson (string json, IWriterConfigurationService configurationService)
     {
-      var obj = JsonConvert.DeserializeObject<DataVolumesBackupMetaData> (json);
-      obj.FixCompatibility (configurationService);
-      return obj;
+      var metaData = JsonConvert.DeserializeObject<DataVolumesBackupMetaData> (json);
+      metaData.FixCompatibility (configurationService);
+      return metaData;
     }
     private void FixCompatibility (IWriterConfigurationService configurationService)
     {
